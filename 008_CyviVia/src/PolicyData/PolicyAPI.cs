@@ -100,7 +100,7 @@ namespace PolicyData
             {
                 if (policy.PolicyInfo.Interval == PolicyPeriodicInterval.Once)
                     return true;
-                if (policy.PolicyInfo.Interval != PolicyPeriodicInterval.Triggers.OnBoot)
+                if (policy.PolicyInfo.Interval != PolicyPeriodicInterval.OnBoot)
                 {
                     if (status == null)
                         return false;
@@ -1516,7 +1516,7 @@ namespace PolicyData
                 {
                     return false;
                 }
-                if ((p.PolicyInfo.Interval != PolicyPeriodicInterval.Triggers.OnBoot))
+                if ((p.PolicyInfo.Interval != PolicyPeriodicInterval.OnBoot))
                 {
                     // Check for recurring
                     if (s == null)

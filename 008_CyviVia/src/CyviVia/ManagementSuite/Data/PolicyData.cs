@@ -33,6 +33,7 @@ namespace CyviVia.ManagementSuite.Data
         Weekly = 2,
         Daily = 3,
         Hourly = 4,
-        Once = 5
+        Once = 5,
+        OnBoot = 6
     }
 }

@@ -22,7 +22,16 @@ namespace CyviVia.ManagementSuite.Data
             CANCELED = 6,
             DEFERED = 7,
             FAILED_EXCEPTION = 8,
-            IN_REBOOT = 9
+            IN_REBOOT = 9,
+            // The states below have no number in any file; they are numbered from 10 so that they
+            // collide neither with 0-9 above nor with the -1 the agent writes first.
+            INPROGRESS = 10,
+            NOT_APPLICABLE = 11,
+            WAITING = 12,
+            CANCELING = 13,
+            COMPLETED = 14,
+            PENDING = 15,
+            QUEUED = 16
         }
 
         #endregion Enums
