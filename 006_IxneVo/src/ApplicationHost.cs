@@ -58,7 +58,7 @@ namespace IxneVo
         {
             get
             {
-                return bIsRunning;
+                return _appProcess != null && !_appProcess.HasExited;
             }
         }
 
