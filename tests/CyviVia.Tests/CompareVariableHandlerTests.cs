@@ -100,6 +100,8 @@ namespace CyviVia.Tests
                     Run(env, Request("Between", "1")));
                 Assert.Contains("<status>FAILED</status><error><code>5</code></error><execute><code>0</code><output>Variable Count - (seven) &gt; 5  = False</output>",
                     Run(env, Request("GreaterThan", "5", count: "seven")));
+                // Test mode with an operation it does not know prints the usage.
+                Assert.StartsWith("CompareVariableHandler [testvariable=value]", env.Run(Exe, "Count=7 Count Foo 5").Output);
             }
         }
 

@@ -177,7 +177,10 @@ namespace CyviVia.Provisioning.TargetServer.CompareVariableHandler
             ProvisionAppContext context = new ProvisionAppContext();
 
             useCommandLine = false;
-            ParseCmdLine(args);
+            if (!ParseCmdLine(args))
+            {
+                printUsage();
+            }
 
             // The handler starts from Idle so that it runs inside the message loop.
             Application.Idle += StartForm;
