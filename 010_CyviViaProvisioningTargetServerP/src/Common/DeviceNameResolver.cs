@@ -5,12 +5,12 @@ namespace CyviVia.Provisioning.TargetServer.Common
 {
     /// <summary>
     /// Turns a device name template into a name. Text between two '%' names a variable, replaced by
-    /// ResolveVariable; a name made only of '#' is the template's sequence number from GetSequence,
-    /// padded with zeros to the number of '#'. A variable that does not resolve, or a '%' left
-    /// open, gives the text of GetErrorString instead of a name.
+    /// ResolveVariable; %seq% is the template's sequence number from GetSequence. A variable that
+    /// does not resolve, or a '%' left open, gives the text of GetErrorString instead of a name.
     /// </summary>
     public abstract class DeviceNameResolver
     {
+        public const string Sequence = "seq";
         public const string ErrorUnknownVariable = "ErrorUnknownVariable";
         public const string ErrorUnterminatedVariable = "ErrorUnterminatedVariable";
 
@@ -44,14 +44,14 @@ namespace CyviVia.Provisioning.TargetServer.Common
                 name.Append(Template, pos, start - pos);
                 string variable = Template.Substring(start + 1, end - start - 1);
                 string value;
-                if (variable.Length > 0 && variable.Trim('#').Length == 0)
+                if (String.Equals(variable, Sequence, StringComparison.OrdinalIgnoreCase))
                 {
                     // One sequence number per template, however often it is used.
                     if (null == sequence)
                     {
                         sequence = GetSequence(Template);
                     }
-                    value = sequence.PadLeft(variable.Length, '0');
+                    value = sequence;
                 }
                 else
                 {
