@@ -64,9 +64,9 @@ namespace customdataformscreateshortcut
                 Directory.CreateDirectory(shortcutFolder);
             }
 
-            // Creates the Windows Script Host shell through its COM CLSID rather than a typed
-            // constructor.
-            WshShell shell = (WshShell)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("72C24DD5-D70A-438B-8A42-98424B88AFB8")));
+            // Creates the Windows Script Host shell through the interop's CoClass (its CLSID
+            // 72C24DD5-D70A-438B-8A42-98424B88AFB8).
+            WshShell shell = new WshShell();
             IWshShortcut shortcut = (IWshShortcut)shell.CreateShortcut(ShortCutLocation);
 
             shortcut.Description = ElbeTia.Properties.Resources.ShortcutDescription;
