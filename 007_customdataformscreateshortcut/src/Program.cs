@@ -58,15 +58,15 @@ namespace customdataformscreateshortcut
             string applicationLocation = applicationPath(@"SWD\IxneVo.exe");
 
             // The program group folder may not exist on first install, and Save would fail without
-            // it.
-            if(!Directory.Exists(shortcutFolder))
+            // it. A common folder Mono does not know is "", which leaves the shortcut in the current folder.
+            if(shortcutFolder != "" && !Directory.Exists(shortcutFolder))
             {
                 Directory.CreateDirectory(shortcutFolder);
             }
 
-            // Creates the Windows Script Host shell through its COM CLSID rather than a typed
-            // constructor.
-            WshShell shell = (WshShell)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("72C24DD5-D70A-438B-8A42-98424B88AFB8")));
+            // Creates the Windows Script Host shell through the interop's CoClass (its CLSID
+            // 72C24DD5-D70A-438B-8A42-98424B88AFB8).
+            WshShell shell = new WshShell();
             IWshShortcut shortcut = (IWshShortcut)shell.CreateShortcut(ShortCutLocation);
 
             shortcut.Description = ElbeTia.Properties.Resources.ShortcutDescription;
