@@ -10,7 +10,6 @@ using CyviVia.ClientRollingLog;
 using CyviVia.ManagementSuite.Data;
 using CymeVia.Resources;
 using System.Collections.Generic;
-using CymeVia.Properties;
 
 namespace CymeVia
 {
@@ -112,7 +111,7 @@ namespace CymeVia
             for (; i < 10; i++)
             {
                 Thread.Sleep(500);
-                if(_policyApi.PolicyStatusLoadFromFile(pkg.Pkg.PolicyPath).Status == (int)PolicyStatusInfo.InstStatus.STATUS_CANCELLED)
+                if(_policyApi.PolicyStatusLoadFromFile(pkg.Pkg.PolicyPath).Status == (int)PolicyStatusInfo.InstStatus.CANCELED)
                 {
                     RollingLog.Log("StopInstallOne: stop OK for {0} ", pkg.Name);
                     return true;
@@ -134,8 +133,8 @@ namespace CymeVia
                 pkg.ShowProgressBar = Visibility.Visible;
                 pkg.Pkg.ShowProgressBar = Visibility.Visible;
                 RollingLog.Log("Start install: " + pkg.Name);
-                this._curInstStatus = PolicyStatusInfo.InstStatus.STATUS_RUNNING;
-                pkg.Pkg.Status = PolicyStatusInfo.InstStatus.STATUS_RUNNING;
+                this._curInstStatus = PolicyStatusInfo.InstStatus.WORKING;
+                pkg.Pkg.Status = PolicyStatusInfo.InstStatus.WORKING;
                 this._installOneStartTime = DateTime.Now;
                 return _policyApi.RunPolicy(pkg.Pkg.PolicyPath);
             }
@@ -147,7 +146,7 @@ namespace CymeVia
             pkg.ShowProgressBar = Visibility.Visible;
             pkg.Pkg.ShowProgressBar = Visibility.Visible;
             pkg.Pkg.ShowPendingBar = Visibility.Hidden;
-            this._curInstStatus = PolicyStatusInfo.InstStatus.STATUS_DOWNLOADING;
+            this._curInstStatus = PolicyStatusInfo.InstStatus.DOWNLOADING;
         }
 
         private void UpdateDownload(DeployPackage pkg, int curDownloadPercent)
@@ -164,7 +163,7 @@ namespace CymeVia
             pkg.CurPercent = 100;
             pkg.Description = string.Format(UIStrings.DownloadStatus, pkg.SizeForDisplay(100), pkg.TotalSizeForDisplay, pkg.SizeUnit);
             pkg.Pkg.DownloadingPercentage = 100;
-            this._curInstStatus = PolicyStatusInfo.InstStatus.STATUS_SUCCESSFUL;
+            this._curInstStatus = PolicyStatusInfo.InstStatus.INSTALLING;
             RollingLog.Log(" Downloading Finished for {0}", pkg.Name);
         }
 
@@ -178,7 +177,7 @@ namespace CymeVia
             pkg.Description = UIStrings.Installing;
             // Leaves the status at SUCCESSFUL so the next SUCCESSFUL read is not taken as a new
             // download.
-            this._curInstStatus = PolicyStatusInfo.InstStatus.STATUS_SUCCESSFUL;
+            this._curInstStatus = PolicyStatusInfo.InstStatus.INSTALLING;
             RollingLog.Log(" Installing {0}", pkg.Name);
             // The timer is stopped while this poller runs; its completion restarts the timer.
             this._installStatusPoller.RunWorkerAsync();
@@ -228,23 +227,23 @@ namespace CymeVia
             {
                 case FinalState.INST_SUCCESS:
                     pkg.Description = UIStrings.SuccessfullyInstalled;
-                    pkg.Pkg.Status = PolicyStatusInfo.InstStatus.STATUS_INSTALLED;
-                    this._curInstStatus = PolicyStatusInfo.InstStatus.STATUS_INSTALLED;
+                    pkg.Pkg.Status = PolicyStatusInfo.InstStatus.SUCCESS;
+                    this._curInstStatus = PolicyStatusInfo.InstStatus.SUCCESS;
                     break;
                 case FinalState.INST_FAILED:
                     pkg.Description = UIStrings.Failed;
-                    pkg.Pkg.Status = PolicyStatusInfo.InstStatus.STATUS_FAILED;
-                    this._curInstStatus = PolicyStatusInfo.InstStatus.STATUS_FAILED;
+                    pkg.Pkg.Status = PolicyStatusInfo.InstStatus.FAILED;
+                    this._curInstStatus = PolicyStatusInfo.InstStatus.FAILED;
                     break;
                 case FinalState.INST_CANCELED:
                     pkg.Description = UIStrings.Cancelled;
-                    pkg.Pkg.Status = PolicyStatusInfo.InstStatus.STATUS_CANCELLED;
-                    this._curInstStatus = PolicyStatusInfo.InstStatus.STATUS_CANCELLED;
+                    pkg.Pkg.Status = PolicyStatusInfo.InstStatus.CANCELED;
+                    this._curInstStatus = PolicyStatusInfo.InstStatus.CANCELED;
                     break;
                 case FinalState.INST_DEFERRED:
                     pkg.Description = UIStrings.Deferred;
-                    pkg.Pkg.Status = PolicyStatusInfo.InstStatus.STATUS_DEFERRED;
-                    this._curInstStatus = PolicyStatusInfo.InstStatus.STATUS_DEFERRED;
+                    pkg.Pkg.Status = PolicyStatusInfo.InstStatus.DEFERED;
+                    this._curInstStatus = PolicyStatusInfo.InstStatus.DEFERED;
                     break;
                 default:
                     break;
@@ -277,8 +276,8 @@ namespace CymeVia
             }
             switch ((PolicyStatusInfo.InstStatus)status.Status)
             {
-                case PolicyStatusInfo.InstStatus.STATUS_DOWNLOADING:
-                    if (this._curInstStatus == PolicyStatusInfo.InstStatus.STATUS_RUNNING)
+                case PolicyStatusInfo.InstStatus.DOWNLOADING:
+                    if (this._curInstStatus == PolicyStatusInfo.InstStatus.WORKING)
                     {
                         this.DownloadStarted(pkg);
                     }
@@ -302,13 +301,13 @@ namespace CymeVia
                     break;
                 // SUCCESSFUL is reported both after download and during install, so the step is
                 // chosen by the status already seen: RUNNING, then DOWNLOADING, then install.
-                case PolicyStatusInfo.InstStatus.STATUS_SUCCESSFUL:
+                case PolicyStatusInfo.InstStatus.INSTALLING:
                     {
-                        if (this._curInstStatus == PolicyStatusInfo.InstStatus.STATUS_RUNNING)
+                        if (this._curInstStatus == PolicyStatusInfo.InstStatus.WORKING)
                         {
                             this.DownloadStarted(pkg);
                         }
-                        else if (_curInstStatus == PolicyStatusInfo.InstStatus.STATUS_DOWNLOADING)
+                        else if (_curInstStatus == PolicyStatusInfo.InstStatus.DOWNLOADING)
                         {
                             this.FinishDownload(pkg);
                         }
@@ -321,19 +320,19 @@ namespace CymeVia
                         }
                     }
                     break;
-                case PolicyStatusInfo.InstStatus.STATUS_DEFERRED:
+                case PolicyStatusInfo.InstStatus.DEFERED:
                     this.FinishInstall(pkg, FinalState.INST_DEFERRED);
                     break;
-                case PolicyStatusInfo.InstStatus.STATUS_INSTALLED:
+                case PolicyStatusInfo.InstStatus.SUCCESS:
                     this.FinishInstall(pkg, FinalState.INST_SUCCESS);
                     break;
-                case PolicyStatusInfo.InstStatus.STATUS_FAILED:
+                case PolicyStatusInfo.InstStatus.FAILED:
                     this.FinishInstall(pkg, FinalState.INST_FAILED);
                     break;
-                case PolicyStatusInfo.InstStatus.STATUS_CANCELLED:
+                case PolicyStatusInfo.InstStatus.CANCELED:
                     this.FinishInstall(pkg, FinalState.INST_CANCELED);
                     break;
-                case PolicyStatusInfo.InstStatus.STATUS_RUNNING:
+                case PolicyStatusInfo.InstStatus.WORKING:
                     break;
                 default:
                     pkg.Description = UIStrings.UnspecifiedError;
@@ -404,9 +403,9 @@ namespace CymeVia
             {
                 switch ((PolicyStatusInfo.InstStatus)this._policyApi.PolicyStatusLoadFromFile(pkg.Pkg.PolicyPath).Status)
                 {
-                    case PolicyStatusInfo.InstStatus.STATUS_INSTALLED:
-                    case PolicyStatusInfo.InstStatus.STATUS_CANCELLED:
-                    case PolicyStatusInfo.InstStatus.STATUS_DEFERRED:
+                    case PolicyStatusInfo.InstStatus.SUCCESS:
+                    case PolicyStatusInfo.InstStatus.CANCELED:
+                    case PolicyStatusInfo.InstStatus.DEFERED:
                         {
                             sucessCount++;
                             if (sucessCount >= 3)
@@ -415,7 +414,7 @@ namespace CymeVia
                             }
                         }
                         break;
-                    case PolicyStatusInfo.InstStatus.STATUS_FAILED:
+                    case PolicyStatusInfo.InstStatus.FAILED:
                         done = true;
                         break;
                     default:

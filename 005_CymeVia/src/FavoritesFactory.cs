@@ -81,7 +81,7 @@ namespace CymeVia {
             return new OnlineFavorites();
         }
 
-        public bool HasBeenFavorited(string path)
+        public bool HasBeenFavorited(Package p)
         {
             throw new NotSupportedException();
         }
@@ -95,12 +95,12 @@ namespace CymeVia {
             throw new NotSupportedException();
         }
 
-        public void AddFavorite(string path, string name)
+        public void AddFavorite(Package p)
         {
             throw new NotSupportedException();
         }
 
-        public void RemoveFavorite(string path, string name)
+        public void RemoveFavorite(Package p)
         {
             throw new NotSupportedException();
         }

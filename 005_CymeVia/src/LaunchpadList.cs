@@ -6,6 +6,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Data;
 using CyviVia.ManagementSuite.Data;
+using PolicyData;
 
 namespace CymeVia
 {
@@ -257,11 +258,9 @@ namespace CymeVia
         private Boolean IsAllowedType(Package.PackageType type)
         {
             return (type == Package.PackageType.Package ||
-                    type == Package.PackageType.SoftwareUpdate ||
-                    type == Package.PackageType.BIOSFlash ||
-                    type == Package.PackageType.StandAlone ||
-                    type == Package.PackageType.Image ||
-                    type == Package.PackageType.ImageReplication);
+                    type == Package.PackageType.Patch ||
+                    type == Package.PackageType.Provisioning ||
+                    type == Package.PackageType.Installer);
         }
 
         /// <summary>

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using CyviVia.ClientRollingLog;
 using Microsoft.Win32;
+using PolicyData;
 
 namespace CymeVia
 {
@@ -235,7 +236,7 @@ namespace CymeVia
 				if (File.Exists(LocalStoreProgramDataFullPath))
 				{
 					RollingLog.Log("Attempting to load favorites...");
-					_favoritesCollection = File.ReadAllText(LocalStoreProgramDataFullPath, System.Text.Encoding.UTF8).FromJSON<IEnumerable<FavoriteItem>>();
+					_favoritesCollection = IxneVo.Extensions.FromJSON<IEnumerable<FavoriteItem>>(File.ReadAllText(LocalStoreProgramDataFullPath, System.Text.Encoding.UTF8));
 					
 					if (_favoritesCollection == null)
 					{

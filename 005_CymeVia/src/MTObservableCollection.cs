@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.Windows.Threading;
@@ -35,6 +36,25 @@ namespace CymeVia
 
                     nh.Invoke(this, e);
                 }
+            }
+        }
+
+        /// <summary>
+        /// Puts the items in the order the comparison gives, moving each into place so that
+        /// subscribers see Move changes.
+        /// </summary>
+        public void Sort(Comparison<T> comparison)
+        {
+            var sorted = new List<T>(this);
+            sorted.Sort(comparison);
+            for (int i = 0; i < sorted.Count; i++)
+            {
+                // Items before i are in place, so the search starts at i (equal items stay apart).
+                int oldIndex = i;
+                while (!Equals(this[oldIndex], sorted[i]))
+                    oldIndex++;
+                if (oldIndex != i)
+                    Move(oldIndex, i);
             }
         }
     }

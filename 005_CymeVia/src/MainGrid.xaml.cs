@@ -1,4 +1,3 @@
-using CyviViaLaunchPad;
 using CyviVia.ClientRollingLog;
 using CyviVia.ManagementSuite.Data;
 using Microsoft.Win32;
@@ -128,7 +127,7 @@ namespace CymeVia
 
             try
             {
-                Dictionary<string, string> dict = options.FromJSON<Dictionary<string, string>>();
+                Dictionary<string, string> dict = IxneVo.Extensions.FromJSON<Dictionary<string, string>>(options);
 
                 string processPath = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
 
@@ -869,7 +868,7 @@ namespace CymeVia
                     PolicyStatusInfo PSInfo = api.PolicyStatusLoadFromFile(p.PolicyPath);
                     if (PSInfo != null)
                     {
-                        if(PSInfo.Status != (int)PolicyStatusInfo.InstStatus.Running) 
+                        if(PSInfo.Status != (int)PolicyStatusInfo.InstStatus.WORKING) 
                         {
                             p.Status = (PolicyStatusInfo.InstStatus)PSInfo.Status;
                             p.LastRun = PackageManager.TimeTToDateTime(PSInfo.LastRunTime);
@@ -935,7 +934,7 @@ namespace CymeVia
             foreach (Package pkg in pkgList)
             {
                 api.RunPolicy(pkg.PolicyPath);
-                pkg.Status = PolicyStatusInfo.InstStatus.Running;
+                pkg.Status = PolicyStatusInfo.InstStatus.WORKING;
                 bRefresh = true;
             }
 

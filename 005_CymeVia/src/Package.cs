@@ -63,17 +63,17 @@ namespace CymeVia {
         public string DisplayableStatus {
             get {
                 switch( Status ) {
-                    case PolicyStatusInfo.InstStatus.Complete:
+                    case PolicyStatusInfo.InstStatus.SUCCESS:
                         return UIStrings.Complete;
-                    case PolicyStatusInfo.InstStatus.InProgress:
+                    case PolicyStatusInfo.InstStatus.WORKING:
                         return UIStrings.Working;
-                    case PolicyStatusInfo.InstStatus.Failed:
+                    case PolicyStatusInfo.InstStatus.FAILED:
                         return UIStrings.Failed;
-                    case PolicyStatusInfo.InstStatus.StoppedByUser:
+                    case PolicyStatusInfo.InstStatus.CANCELED:
                         return UIStrings.Stopped;
-                    case PolicyStatusInfo.InstStatus.Deferred:
+                    case PolicyStatusInfo.InstStatus.DEFERED:
                         return UIStrings.Deferred;
-                    case PolicyStatusInfo.InstStatus.None:
+                    case PolicyStatusInfo.InstStatus.UNKNOWN:
                     default:
                         return string.Empty;
                 }
@@ -155,7 +155,7 @@ namespace CymeVia {
         /// Only the three finished states block a run. Any other status, None, InProgress and
         /// Deferred among them, still counts as runnable.
         /// </summary>
-        internal bool ShouldRun => Status != PolicyStatusInfo.InstStatus.Complete && Status != PolicyStatusInfo.InstStatus.Failed && Status != PolicyStatusInfo.InstStatus.StoppedByUser;
+        internal bool ShouldRun => Status != PolicyStatusInfo.InstStatus.SUCCESS && Status != PolicyStatusInfo.InstStatus.FAILED && Status != PolicyStatusInfo.InstStatus.CANCELED;
         #endregion
         
         #region UI Related Properties
@@ -280,7 +280,7 @@ namespace CymeVia {
         /// Any status other than None counts as installed, Failed included. With None, only a
         /// LastRun after 1970 does.
         /// </summary>
-        internal bool IsInstalled => Status == PolicyStatusInfo.InstStatus.None ? LastRun.Year > 1970 : true;
+        internal bool IsInstalled => Status == PolicyStatusInfo.InstStatus.UNKNOWN ? LastRun.Year > 1970 : true;
 
         /// <summary>
         /// Shared by both constructors. The FromBinary(0) LastRun sits below the 1970 cut-off used
@@ -289,8 +289,8 @@ namespace CymeVia {
         private void Init() {
             this.Cat = string.Empty;
             this.LastRun = DateTime.FromBinary( 0 );
-            this.Status = PolicyStatusInfo.InstStatus.None;
-            this.PolType = PolicyOperationMode.Undefined;
+            this.Status = PolicyStatusInfo.InstStatus.UNKNOWN;
+            this.PolType = PolicyOperationMode.Unknown;
             ShowInstallingBar = Visibility.Hidden;
             ShowProgressBar = Visibility.Hidden;
             ShowPendingBar = Visibility.Hidden;

@@ -304,15 +304,15 @@ namespace CymeVia
             // Item types without a mapping become Unknown.
             switch (type)
             {
-                case PolicyItemType.AVItemType:
+                case PolicyItemType.AV:
                     return Package.PackageType.AV;
-                case PolicyItemType.ChangeSettingsItemType:
+                case PolicyItemType.ChangeSettings:
                     return Package.PackageType.ChangeSettings;
-                case PolicyItemType.InstallerItemType:
+                case PolicyItemType.Installer:
                     return Package.PackageType.Installer;
-                case PolicyItemType.PatchItemType:
+                case PolicyItemType.Patch:
                     return Package.PackageType.Patch;
-                case PolicyItemType.RebootItemType:
+                case PolicyItemType.Reboot:
                     return Package.PackageType.Reboot;
                 default:
                     return Package.PackageType.Unknown;
@@ -420,10 +420,10 @@ namespace CymeVia
                 });
                 var CreatePackageAddToList = new Action<ClientPolicy>((policy) =>
                 {
-                    if (policy.PolicyInfo.Mode == PolicyOperationMode.AvailableMode ||
-                        policy.PolicyInfo.Mode == PolicyOperationMode.ForcedMode)
+                    if (policy.PolicyInfo.Mode == PolicyOperationMode.Optional ||
+                        policy.PolicyInfo.Mode == PolicyOperationMode.Required)
                     {
-                        if (policy.PolicyInfo.Interval == PolicyPeriodicInterval.OneTime &&
+                        if (policy.PolicyInfo.Interval == PolicyPeriodicInterval.Once &&
                             !policy.PolicyInfo.LeaveInPortal)
                         {
                             // See if we should still show this policy to the user.
@@ -435,7 +435,7 @@ namespace CymeVia
                             {
                                 PolicyStatusInfo.GetInstance().ToStatusFile(policy.AssociatedPolicyFile);
                             }
-                            else if (portalStatusInfo.Status == (uint)PolicyStatusInfo.InstStatus.STATUS_RUN_SUCCESS)
+                            else if (portalStatusInfo.Status == (uint)PolicyStatusInfo.InstStatus.SUCCESS)
                             {
                                 return; // The one time policy has completed and we aren't supposed to leave it in the portal.
                             }
