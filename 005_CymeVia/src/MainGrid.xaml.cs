@@ -471,6 +471,10 @@ namespace CymeVia
 
         private void InitView()
         {
+            // The views show the shared package and download lists; Refresh needs both set.
+            this.LaunchpadListView.ItemsSource = new LaunchpadList().GetLaunchpadList();
+            this.InstallAppListView.ItemsSource = new DeployList().GetDeployList();
+
             SelectViewType(this.CurrentView);
 
             //support showing other default window types, based on options (desktop may want to only show optionals)
@@ -1484,6 +1488,19 @@ namespace CymeVia
             {
                 RollingLog.Log("HandlePackageFavorites: Got an excpetion trying to update favorites, package was: [{0}], exception was: [{1}]", p.Name, e.Message);
             }
+        }
+
+        // The favourite check box of a row; its binding has already set IsFavorite.
+        private void Favorite_Click(object sender, RoutedEventArgs e)
+        {
+            HandlePackageFavorites((sender as FrameworkElement).DataContext as Package);
+        }
+
+        // The details button of a row opens the flyout for that row's package.
+        private void Details_Click(object sender, RoutedEventArgs e)
+        {
+            ShowDetailsView((sender as FrameworkElement).DataContext as Package);
+            e.Handled = true;
         }
 
         #endregion Favorites
