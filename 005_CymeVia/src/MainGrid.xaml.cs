@@ -1,4 +1,3 @@
-using CyviViaLaunchPad;
 using CyviVia.ClientRollingLog;
 using CyviVia.ManagementSuite.Data;
 using Microsoft.Win32;
@@ -128,7 +127,7 @@ namespace CymeVia
 
             try
             {
-                Dictionary<string, string> dict = options.FromJSON<Dictionary<string, string>>();
+                Dictionary<string, string> dict = IxneVo.Extensions.FromJSON<Dictionary<string, string>>(options);
 
                 string processPath = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
 
@@ -472,6 +471,10 @@ namespace CymeVia
 
         private void InitView()
         {
+            // The views show the shared package and download lists; Refresh needs both set.
+            this.LaunchpadListView.ItemsSource = new LaunchpadList().GetLaunchpadList();
+            this.InstallAppListView.ItemsSource = new DeployList().GetDeployList();
+
             SelectViewType(this.CurrentView);
 
             //support showing other default window types, based on options (desktop may want to only show optionals)
@@ -869,7 +872,7 @@ namespace CymeVia
                     PolicyStatusInfo PSInfo = api.PolicyStatusLoadFromFile(p.PolicyPath);
                     if (PSInfo != null)
                     {
-                        if(PSInfo.Status != (int)PolicyStatusInfo.InstStatus.Running) 
+                        if(PSInfo.Status != (int)PolicyStatusInfo.InstStatus.WORKING) 
                         {
                             p.Status = (PolicyStatusInfo.InstStatus)PSInfo.Status;
                             p.LastRun = PackageManager.TimeTToDateTime(PSInfo.LastRunTime);
@@ -935,7 +938,7 @@ namespace CymeVia
             foreach (Package pkg in pkgList)
             {
                 api.RunPolicy(pkg.PolicyPath);
-                pkg.Status = PolicyStatusInfo.InstStatus.Running;
+                pkg.Status = PolicyStatusInfo.InstStatus.WORKING;
                 bRefresh = true;
             }
 
@@ -1485,6 +1488,19 @@ namespace CymeVia
             {
                 RollingLog.Log("HandlePackageFavorites: Got an excpetion trying to update favorites, package was: [{0}], exception was: [{1}]", p.Name, e.Message);
             }
+        }
+
+        // The favourite check box of a row; its binding has already set IsFavorite.
+        private void Favorite_Click(object sender, RoutedEventArgs e)
+        {
+            HandlePackageFavorites((sender as FrameworkElement).DataContext as Package);
+        }
+
+        // The details button of a row opens the flyout for that row's package.
+        private void Details_Click(object sender, RoutedEventArgs e)
+        {
+            ShowDetailsView((sender as FrameworkElement).DataContext as Package);
+            e.Handled = true;
         }
 
         #endregion Favorites
