@@ -108,7 +108,8 @@ namespace CyviVia.Provisioning.TargetServer.CustomizeMapSoftwareHandler
 
         private void dataGridViewPackages_CellValueChanged(object sender, DataGridViewCellEventArgs e)
         {
-            if (e.RowIndex < 0 || e.RowIndex >= _products.Length)
+            if (e.RowIndex < 0 || e.RowIndex >= _products.Length
+                || (e.ColumnIndex != ColumnSelected.Index && e.ColumnIndex != ColumnCritical.Index))
             {
                 return;
             }
