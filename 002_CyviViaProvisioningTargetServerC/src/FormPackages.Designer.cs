@@ -61,8 +61,10 @@ namespace CyviVia.Provisioning.TargetServer.CustomizeMapSoftwareHandler
             this.dataGridViewPackages.Location = new System.Drawing.Point(12, 90);
             this.dataGridViewPackages.Name = "dataGridViewPackages";
             this.dataGridViewPackages.Size = new System.Drawing.Size(496, 200);
-            this.dataGridViewPackages.CurrentCellDirtyStateChanged += new System.EventHandler(this.dataGridViewPackages_CurrentCellDirtyStateChanged);
-            this.dataGridViewPackages.CellValueChanged += new System.Windows.Forms.DataGridViewCellEventHandler(this.dataGridViewPackages_CellValueChanged);
+            this.dataGridViewPackages.ReadOnly = true;
+            this.dataGridViewPackages.StandardTab = true;
+            this.dataGridViewPackages.TabIndex = 0;
+            this.dataGridViewPackages.CellClick += new System.Windows.Forms.DataGridViewCellEventHandler(this.dataGridViewPackages_CellClick);
             // 
             // ColumnSelected
             // 
@@ -74,7 +76,6 @@ namespace CyviVia.Provisioning.TargetServer.CustomizeMapSoftwareHandler
             // 
             this.ColumnName.HeaderText = "Package";
             this.ColumnName.Name = "ColumnName";
-            this.ColumnName.ReadOnly = true;
             this.ColumnName.Width = 256;
             // 
             // ColumnCritical
@@ -87,7 +88,6 @@ namespace CyviVia.Provisioning.TargetServer.CustomizeMapSoftwareHandler
             // 
             this.ColumnRunning.HeaderText = "Installed";
             this.ColumnRunning.Name = "ColumnRunning";
-            this.ColumnRunning.ReadOnly = true;
             this.ColumnRunning.Width = 80;
             // 
             // TimeoutLabel
@@ -110,6 +110,7 @@ namespace CyviVia.Provisioning.TargetServer.CustomizeMapSoftwareHandler
             this.buttonOK.Location = new System.Drawing.Point(352, 300);
             this.buttonOK.Name = "buttonOK";
             this.buttonOK.Size = new System.Drawing.Size(75, 23);
+            this.buttonOK.TabIndex = 1;
             this.buttonOK.Text = "OK";
             this.buttonOK.UseVisualStyleBackColor = true;
             this.buttonOK.Click += new System.EventHandler(this.buttonOK_Click);
@@ -120,6 +121,7 @@ namespace CyviVia.Provisioning.TargetServer.CustomizeMapSoftwareHandler
             this.buttonCancel.Location = new System.Drawing.Point(433, 300);
             this.buttonCancel.Name = "buttonCancel";
             this.buttonCancel.Size = new System.Drawing.Size(75, 23);
+            this.buttonCancel.TabIndex = 2;
             this.buttonCancel.Text = "Cancel";
             this.buttonCancel.UseVisualStyleBackColor = true;
             this.buttonCancel.Click += new System.EventHandler(this.buttonCancel_Click);

@@ -62,7 +62,7 @@ namespace CyviVia.Provisioning.TargetServer.CustomizeMapSoftwareHandler
         }
 
         /// <summary>
-        /// Shows the products. The grid edits these objects in place.
+        /// Shows the products. The user's choices change these objects in place.
         /// </summary>
         public void setPackageDataSource(Product[] products)
         {
@@ -75,8 +75,7 @@ namespace CyviVia.Provisioning.TargetServer.CustomizeMapSoftwareHandler
                 {
                     product.Selected = true;
                 }
-                int i = dataGridViewPackages.Rows.Add(product.Selected, product.Name, product.Critical, product.Running);
-                ApplyRules(i);
+                dataGridViewPackages.Rows.Add(product.Selected, product.Name, product.Critical, product.Running);
             }
         }
 
@@ -93,44 +92,37 @@ namespace CyviVia.Provisioning.TargetServer.CustomizeMapSoftwareHandler
             Product product = _products[row];
             dataGridViewPackages.Rows[row].Cells[ColumnSelected.Index].Value = product.Selected;
             dataGridViewPackages.Rows[row].Cells[ColumnCritical.Index].Value = product.Critical;
-            dataGridViewPackages.Rows[row].Cells[ColumnSelected.Index].ReadOnly = product.Critical;
-            dataGridViewPackages.Rows[row].Cells[ColumnCritical.Index].ReadOnly = !product.Customizable;
         }
 
-        private void dataGridViewPackages_CurrentCellDirtyStateChanged(object sender, EventArgs e)
+        /// <summary>
+        /// The user clicked a check box, or pressed space on it. A critical package stays
+        /// selected; only a customizable package changes its critical setting.
+        /// </summary>
+        private void Toggle(int row, int column)
         {
-            // Check boxes take effect on the click, not when the cell is left.
-            if (dataGridViewPackages.IsCurrentCellDirty)
-            {
-                dataGridViewPackages.CommitEdit(DataGridViewDataErrorContexts.Commit);
-            }
-        }
-
-        private void dataGridViewPackages_CellValueChanged(object sender, DataGridViewCellEventArgs e)
-        {
-            if (e.RowIndex < 0 || e.RowIndex >= _products.Length
-                || (e.ColumnIndex != ColumnSelected.Index && e.ColumnIndex != ColumnCritical.Index))
+            if (row < 0 || row >= _products.Length)
             {
                 return;
             }
-            bool value = Convert.ToBoolean(dataGridViewPackages.Rows[e.RowIndex].Cells[e.ColumnIndex].Value);
-            Product product = _products[e.RowIndex];
-            if (e.ColumnIndex == ColumnSelected.Index && value != product.Selected)
+            Product product = _products[row];
+            if (column == ColumnSelected.Index)
             {
                 DisableTimer();
-                product.Selected = value || product.Critical;
-                ApplyRules(e.RowIndex);
+                product.Selected = !product.Selected || product.Critical;
             }
-            else if (e.ColumnIndex == ColumnCritical.Index && value != product.Critical)
+            else if (column == ColumnCritical.Index && product.Customizable)
             {
                 DisableTimer();
-                if (product.Customizable)
-                {
-                    product.Critical = value;
-                    product.Selected |= value;
-                }
-                ApplyRules(e.RowIndex);
+                product.Critical = !product.Critical;
+                product.Selected |= product.Critical;
             }
+            ApplyRules(row);
+        }
+
+        private void dataGridViewPackages_CellClick(object sender, DataGridViewCellEventArgs e)
+        {
+            // A check box cell raises this for space as well as for the mouse.
+            Toggle(e.RowIndex, e.ColumnIndex);
         }
 
         public void updateCountLabel(String str)
