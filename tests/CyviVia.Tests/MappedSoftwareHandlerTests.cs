@@ -1,9 +1,6 @@
 using System;
-using System.Diagnostics;
-using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -26,7 +23,6 @@ namespace CyviVia.Tests
     public class MappedSoftwareHandlerTests
     {
         const string Exe = "CustomizeMappedSoftwareHandler.exe";
-        const string CoreKey = @"Software\Wow6432Node\Intel\CyviVia\LDWM";
 
         static string Request(string showClientUI)
         {
@@ -35,33 +31,12 @@ namespace CyviVia.Tests
                 "<Customize_Mapped_Software><timeout>300</timeout></Customize_Mapped_Software></request>";
         }
 
-        static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
-
-        static Process StartCore(int port)
-        {
-            var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CoreServer.exe") + "\" " + port)
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-            };
-            Process core = Process.Start(psi);
-            Assert.Contains("listening", core.StandardOutput.ReadLine());
-            return core;
-        }
-
         /// <summary>PackageID -> (Selected, Critical) as the core now holds them.</summary>
-        static string CoreSelection(int port)
+        static string CoreSelection(StandInCore core)
         {
             var request = new XmlDocument();
             request.LoadXml("<GetAllMappedSoftware xmlns=\"http://tempuri.org/\"><computerIdn>1</computerIdn><taskIdn>2</taskIdn></GetAllMappedSoftware>");
-            XmlDocument body = new Webservices().MakeSoapRequest(request, "http://127.0.0.1:" + port + "/CyviVia/ManagementSuite/Core/ProvisioningWebService/WebService.asmx", "GetAllMappedSoftware");
+            XmlDocument body = new Webservices().MakeSoapRequest(request, "http://" + core.Address + "/CyviVia/ManagementSuite/Core/ProvisioningWebService/WebService.asmx", "GetAllMappedSoftware");
             return string.Join(" ", XElement.Parse(body.DocumentElement.InnerText).Elements("Product")
                 .Select(p => (string)p.Element("PackageID") + ":" + (string)p.Element("Selected") + "/" + (string)p.Element("Critical")));
         }
@@ -110,47 +85,29 @@ namespace CyviVia.Tests
         [Fact]
         public async Task TheUsersChoiceInTheDialogReachesTheCore()
         {
-            int port = FreePort();
             using (var env = new TestEnv())
-            using (Process core = StartCore(port))
+            using (var core = new StandInCore(env))
             {
-                try
-                {
-                    env.SetMachineValue(CoreKey, "CoreServer", "127.0.0.1:" + port);
-                    // Acrobat Reader off; 7-Zip on and made critical; OK.
-                    Task typing = TypeIntoDialog("Down", "space", "Down", "space", "Right", "Right", "space", "Tab", "Return");
-                    var (_, output) = env.Run(Exe, stdin: Request("True"));
-                    await typing;
-                    Assert.Contains("<status>SUCCESS</status>", output);
-                    Assert.Equal("11:true/true 12:false/false 13:true/true", CoreSelection(port));
-                }
-                finally
-                {
-                    core.Kill();
-                }
+                // Acrobat Reader off; 7-Zip on and made critical; OK.
+                Task typing = TypeIntoDialog("Down", "space", "Down", "space", "Right", "Right", "space", "Tab", "Return");
+                var (_, output) = env.Run(Exe, stdin: Request("True"));
+                await typing;
+                Assert.Contains("<status>SUCCESS</status>", output);
+                Assert.Equal("11:true/true 12:false/false 13:true/true", CoreSelection(core));
             }
         }
 
         [Fact]
         public async Task CancelLeavesTheCoreUntouched()
         {
-            int port = FreePort();
             using (var env = new TestEnv())
-            using (Process core = StartCore(port))
+            using (var core = new StandInCore(env))
             {
-                try
-                {
-                    env.SetMachineValue(CoreKey, "CoreServer", "127.0.0.1:" + port);
-                    Task typing = TypeIntoDialog("Down", "space", "Escape");
-                    var (_, output) = env.Run(Exe, stdin: Request("True"));
-                    await typing;
-                    Assert.Contains("<status>SUCCESS</status>", output);
-                    Assert.Equal("11:true/true 12:true/false 13:false/false", CoreSelection(port));
-                }
-                finally
-                {
-                    core.Kill();
-                }
+                Task typing = TypeIntoDialog("Down", "space", "Escape");
+                var (_, output) = env.Run(Exe, stdin: Request("True"));
+                await typing;
+                Assert.Contains("<status>SUCCESS</status>", output);
+                Assert.Equal("11:true/true 12:true/false 13:false/false", CoreSelection(core));
             }
         }
 
@@ -160,7 +117,7 @@ namespace CyviVia.Tests
             using (var env = new TestEnv())
             {
                 // No core listens there: any call to it would fail the action.
-                env.SetMachineValue(CoreKey, "CoreServer", "127.0.0.1:" + FreePort());
+                env.SetMachineValue(StandInCore.CoreKey, "CoreServer", "127.0.0.1:" + StandInCore.FreePort());
                 var (_, output) = env.Run(Exe, stdin: Request("False"));
                 Assert.Contains("<status>SUCCESS</status>", output);
             }
@@ -175,11 +132,11 @@ namespace CyviVia.Tests
         [InlineData("<GetAllMappedSoftwareResponse xmlns=\"http://tempuri.org/\"><GetAllMappedSoftwareResult /></GetAllMappedSoftwareResponse>")] // no Products
         public void ACoreThatGivesNoProductsFailsTheAction(string reply)
         {
-            int port = FreePort();
+            int port = StandInCore.FreePort();
             using (var env = new TestEnv())
             using (var listener = new HttpListener())
             {
-                env.SetMachineValue(CoreKey, "CoreServer", "127.0.0.1:" + port);
+                env.SetMachineValue(StandInCore.CoreKey, "CoreServer", "127.0.0.1:" + port);
                 if (reply != null)
                 {
                     listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
