@@ -87,7 +87,7 @@ namespace CyviVia.Provisioning.TargetServer.CustomizeMapSoftwareHandler
             return new ArrayList(_products);
         }
 
-        private void ApplyRules(int row)
+        private void ShowProduct(int row)
         {
             Product product = _products[row];
             dataGridViewPackages.Rows[row].Cells[ColumnSelected.Index].Value = product.Selected;
@@ -116,7 +116,7 @@ namespace CyviVia.Provisioning.TargetServer.CustomizeMapSoftwareHandler
                 product.Critical = !product.Critical;
                 product.Selected |= product.Critical;
             }
-            ApplyRules(row);
+            ShowProduct(row);
         }
 
         private void dataGridViewPackages_CellClick(object sender, DataGridViewCellEventArgs e)
@@ -125,7 +125,7 @@ namespace CyviVia.Provisioning.TargetServer.CustomizeMapSoftwareHandler
             Toggle(e.RowIndex, e.ColumnIndex);
         }
 
-        public void updateCountLabel(String str)
+        private void updateCountLabel(String str)
         {
             this.CountLabel.Text = str;
         }
