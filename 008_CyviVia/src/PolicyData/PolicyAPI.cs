@@ -355,7 +355,7 @@ namespace PolicyData
 
             // Create a delegate for base64 encoding paths
             Func<string, string> GetBase64EncodedPathOrRemote = data =>
-                    (!data.StartsWith("http://") && !Path.IsPathRooted(data)) ? DecompressAndBase64Encode(data) : data;
+                    (data != null && !data.StartsWith("http://") && !Path.IsPathRooted(data)) ? DecompressAndBase64Encode(data) : data;
             PolicyPackageSummaryEx packageSummary = new PolicyPackageSummaryEx
             {
                 Title = GetStringOrEmpty(policy.PolicyInfo.PortalInfo.GetSetting("Title")),
@@ -726,7 +726,7 @@ namespace PolicyData
         {
             AvailablePolicies = null;
             return AvailablePolicies.GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public)
-                .ToDictionary(prop => prop.Name, prop => prop.GetValue(AvailablePolicies, null).ToString());
+                .Where(prop => prop.GetIndexParameters().Length == 0).ToDictionary(prop => prop.Name, prop => prop.GetValue(AvailablePolicies, null).ToString());
         }
 
         /// <summary>

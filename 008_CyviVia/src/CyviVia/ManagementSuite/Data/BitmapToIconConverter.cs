@@ -16,7 +16,7 @@ namespace CyviVia.ManagementSuite.Data
         public static bool Convert(string inputBitmapFile, string outputIconFile, int iSize, bool keepAspectRatio = false)
         {
             FileStream inputStream = File.OpenRead(inputBitmapFile);
-            FileStream outputStream = new FileStream(outputIconFile, FileMode.OpenOrCreate);
+            FileStream outputStream = new FileStream(outputIconFile, FileMode.Create);
             bool res = Convert(inputStream, outputStream, iSize, keepAspectRatio);
             inputStream.Close();
             outputStream.Close();
@@ -120,7 +120,7 @@ namespace CyviVia.ManagementSuite.Data
         {
             try
             {
-                using (FileStream writer = File.OpenWrite(outputIconFile))
+                using (FileStream writer = File.Create(outputIconFile))
                 {
                     //Load image and save it as icon.
 

@@ -188,15 +188,9 @@ namespace CyviVia.ManagementSuite.Data
 
         public void CopyTo(NameValuePair[] array, int arrayIndex)
         {
-            int index = 0;
-            int enumIndex = 0;
+            int index = arrayIndex;
             foreach (NameValuePair item in _settingsDictionary.Values)
             {
-                if (enumIndex++ < arrayIndex)
-                {
-                    continue;
-                }
-
                 array[index++] = item;
             }
         }
