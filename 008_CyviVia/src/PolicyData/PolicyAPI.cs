@@ -603,11 +603,11 @@ namespace PolicyData
         /// 	Returns the contents of a ClientPolicy file in dictionary format
         /// </summary>
         /// <returns></returns>
-        private List<Dictionary<string, string>> ToDictionaryList()
+        private List<Dictionary<string, string>> ToDictionaryList(List<ClientPolicy> policies = null)
         {
             try
             {
-                return (from p in GetNonRequiredPolicyObjects() select PackageSummaryDictionary(p)).ToList();
+                return (from p in policies ?? GetNonRequiredPolicyObjects() select PackageSummaryDictionary(p)).ToList();
             }
             catch (Win32Exception e)
             {
@@ -736,8 +736,8 @@ namespace PolicyData
         /// <returns></returns>
         public List<Dictionary<string, string>> GetPoliciesByTypeAsDictionaryList(PolicyItemType type)
         {
-            AvailablePolicies = null; GetNonRequiredPoliciesObjectsByType(type);
-            return ToDictionaryList();
+            AvailablePolicies = null;
+            return ToDictionaryList(GetNonRequiredPoliciesObjectsByType(type));
         }
 
         /// <summary> This method fills in the list of policies by type and returns an error code.  If PolicySync is currently running then a value of -1 will be
@@ -754,8 +754,7 @@ namespace PolicyData
             }
             _errorCode = 0;
             AvailablePolicies = null;
-            GetNonRequiredPoliciesObjectsByType(type);
-            policies = ToDictionaryList();
+            policies = ToDictionaryList(GetNonRequiredPoliciesObjectsByType(type));
             return _errorCode;
         }
 
