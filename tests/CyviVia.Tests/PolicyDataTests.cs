@@ -1,0 +1,405 @@
+using System;
+using System.Diagnostics;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Linq;
+using CyviVia.ManagementSuite.Data;
+using PolicyData;
+using Xunit;
+
+namespace CyviVia.Tests
+{
+    /// <summary>
+    /// The policy libraries (008). PolicyAPI runs in a child mono from a client folder the test lays
+    /// out (PolicyData beside libLclxclnt.so, WinClient Path pointing at it), with MONO_IOMAP=all
+    /// for the code's backslashed paths, the user's folder under the test folder (XDG_DATA_HOME,
+    /// which the Lclxclnt stand-in answers), and /usr/share (Mono's CommonApplicationData) overlaid
+    /// by the test's "share" folder in a private mount namespace, so whatever the code writes
+    /// there lands in the test folder.
+    /// </summary>
+    public class PolicyDataTests
+    {
+        const string Driver = @"using System; using System.IO; using System.Linq; using CyviVia.ManagementSuite.Data; using PolicyData;
+class Driver { static int Main(string[] args) {
+    string self = typeof(Driver).Assembly.Location, dir = Path.GetDirectoryName(self);
+    if (Path.GetFileName(self) != ""driver.exe"") {
+        // Copied as PolicySync.exe or vulscan.exe: note the call, answer the code in rc.
+        File.AppendAllText(Path.Combine(dir, ""ran.txt""), Path.GetFileName(self) + "" "" + string.Join("" "", args) + ""\n"");
+        return File.Exists(Path.Combine(dir, ""rc"")) ? int.Parse(File.ReadAllText(Path.Combine(dir, ""rc""))) : 0;
+    }
+    var api = new PolicyAPI();
+";
+
+        static string PolicyDir(TestEnv env) => Path.Combine(env.Dir, "local", "CyviVia", "Policies");
+
+        static string RunApi(TestEnv env, string statements)
+        {
+            string bin = AppDomain.CurrentDomain.BaseDirectory;
+            foreach (string f in new[] { "PolicyData.dll", "CyviVia.ManagementSuite.Data.dll", "libLclxclnt.so" })
+                File.Copy(Path.Combine(bin, f), Path.Combine(env.Dir, f), true);
+            Directory.CreateDirectory(Path.Combine(env.Dir, "share"));
+            Directory.CreateDirectory(Path.Combine(env.Dir, "work"));
+            env.SetMachineValue(@"SOFTWARE\CyviVia\ManagementSuite\WinClient", "Path", env.Dir);
+            File.WriteAllText(Path.Combine(env.Dir, "driver.cs"), Driver + statements + "\nreturn 0; } }");
+            Exec(env, "mcs", "-nologo -out:driver.exe -r:PolicyData.dll -r:CyviVia.ManagementSuite.Data.dll driver.cs");
+            File.Copy(Path.Combine(env.Dir, "driver.exe"), Path.Combine(env.Dir, "PolicySync.exe"), true);
+            File.Copy(Path.Combine(env.Dir, "driver.exe"), Path.Combine(env.Dir, "vulscan.exe"), true);
+            return Exec(env, "unshare", string.Format("-m sh -c \"mount -t overlay overlay -o lowerdir=/usr/share,upperdir={0}/share,workdir={0}/work /usr/share && exec mono driver.exe\"", env.Dir));
+        }
+
+        static string Exec(TestEnv env, string file, string args)
+        {
+            var psi = new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = env.Dir };
+            psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = env.RegistryDir;
+            psi.EnvironmentVariables["MONO_IOMAP"] = "all";
+            psi.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(env.Dir, "local");
+            using (var p = Process.Start(psi))
+            {
+                var err = p.StandardError.ReadToEndAsync();
+                string output = p.StandardOutput.ReadToEnd();
+                Assert.True(p.WaitForExit(120000), file + " did not exit");
+                Assert.True(p.ExitCode == 0, file + " failed: " + output + err.Result);
+                return output;
+            }
+        }
+
+        /// <summary>Writes CP.id.title._x.xml, and its .stat file when a status is given.</summary>
+        static string WritePolicy(string dir, int id, string title, PolicyItemType type, PolicyOperationMode mode, PolicyPeriodicInterval interval,
+            PolicyStatusInfo.InstStatus? status = null, double hoursSinceRun = 0, params string[] portal)
+        {
+            Directory.CreateDirectory(dir);
+            var policy = new ClientPolicy();
+            policy.PolicyInfo.ItemType = type;
+            policy.PolicyInfo.Mode = mode;
+            policy.PolicyInfo.Interval = interval;
+            policy.PolicyInfo.TaskIdn = id;
+            policy.PolicyInfo.TaskName = title;
+            policy.PolicyInfo.PortalInfo.AddSetting("Title", title);
+            for (int i = 0; i < portal.Length; i += 2)
+                policy.PolicyInfo.PortalInfo.AddSetting(portal[i], portal[i + 1]);
+            string path = Path.Combine(dir, string.Format("CP.{0}.{1}._x.xml", id, title));
+            Assert.True(PolicySerialization.ToFile(path, policy));
+            if (status != null)
+                WriteStatus(path, status.Value, hoursSinceRun);
+            return path;
+        }
+
+        static void WriteStatus(string policyPath, PolicyStatusInfo.InstStatus status, double hoursSinceRun, int returnCode = -1)
+        {
+            var s = PolicyStatusInfo.GetInstance();
+            s.Status = (int)status;
+            s.ReturnCode = returnCode;
+            s.LastRunTime = PolicyAPI.DateTimeToTimeT(DateTime.Now.AddHours(-hoursSinceRun));
+            Assert.True(s.ToStatusFile(policyPath));
+        }
+
+        /// <summary>What the stand-in programs noted, once they have noted that many calls (they may run detached).</summary>
+        static string Ran(TestEnv env, int calls)
+        {
+            string ran = Path.Combine(env.Dir, "ran.txt");
+            for (int i = 0; i < 100 && !(File.Exists(ran) && File.ReadAllLines(ran).Length >= calls); i++)
+                System.Threading.Thread.Sleep(100);
+            return File.Exists(ran) ? File.ReadAllText(ran) : "";
+        }
+
+        [Fact]
+        public void ListsThePortalPoliciesWithTheirLinksAndDetails()
+        {
+            using (var env = new TestEnv())
+            {
+                string dir = PolicyDir(env);
+                // Neither carries CategoryImage nor Logo: one such policy used to empty the whole list.
+                WritePolicy(dir, 1, "Seven", PolicyItemType.SWD, PolicyOperationMode.Optional, PolicyPeriodicInterval.Once);
+                string scan = WritePolicy(dir, 2, "Scan", PolicyItemType.Patch, PolicyOperationMode.Recommended, PolicyPeriodicInterval.Once,
+                    PolicyStatusInfo.InstStatus.SUCCESS, 1, "Description", "Looks for patches", "PrimaryDocumentFilePath", @"C:\docs\scan.pdf");
+                WritePolicy(dir, 3, "Portal", PolicyItemType.SWD, PolicyOperationMode.Optional, PolicyPeriodicInterval.Once, null, 0, "Type", "LINK");
+                string launchPad = Path.Combine(env.Dir, "local", "CyviVia", "ManagementSuite", "LaunchPad", "Web");
+                Directory.CreateDirectory(launchPad);
+                File.WriteAllText(Path.Combine(launchPad, "Portal.url"), "[InternetShortcut]\nURL=http://127.0.0.1/\n");
+
+                string output = RunApi(env, @"
+foreach (var d in api.GetPoliciesAsDictionaryList().OrderBy(d => d[""Title""]))
+    Console.WriteLine(""list "" + d[""Title""] + "" "" + d[""Status""] + "" "" + d[""Mode""] + "" "" + d[""DocumentFileType""] + "" "" + Path.GetFileName(d[""PolicyFile""]));
+foreach (var d in api.GetPoliciesByTypeAsDictionaryList(PolicyItemType.Patch))
+    Console.WriteLine(""patch "" + d[""Title""]);
+Console.WriteLine(""details "" + api.GetPolicyDetails(@""" + scan + @""")[""Description""]);
+Console.WriteLine(""count "" + api.GetAllPolicyObjectsAsDictionary()[""Count""]);");
+
+                Assert.Contains("list Portal 0 Optional  Portal.url", output);
+                Assert.Contains("list Scan 4 Recommended pdf CP.2.Scan._x.xml", output);
+                Assert.Contains("list Seven 0 Optional  CP.1.Seven._x.xml", output);
+                Assert.Equal(3, output.Split('\n').Count(l => l.StartsWith("list ")));
+                Assert.Contains("patch Scan\n", output);
+                Assert.Equal(1, output.Split('\n').Count(l => l.StartsWith("patch ")));
+                Assert.Contains("details Looks for patches", output);
+                Assert.Contains("count 3", output);
+            }
+        }
+
+        [Fact]
+        public void FilterPolicyOffersOnlyWhatThePortalMayRun()
+        {
+            using (var env = new TestEnv())
+            {
+                string dir = PolicyDir(env);
+                WritePolicy(dir, 1, "Required", PolicyItemType.SWD, PolicyOperationMode.Required, PolicyPeriodicInterval.Once);
+                WritePolicy(dir, 2, "Phone", PolicyItemType.SWD, PolicyOperationMode.Optional, PolicyPeriodicInterval.Once, null, 0, "TYPE", "iOS");
+                WritePolicy(dir, 3, "Kept", PolicyItemType.SWD, PolicyOperationMode.Optional, PolicyPeriodicInterval.Daily);
+                WritePolicy(dir, 4, "Once", PolicyItemType.SWD, PolicyOperationMode.Optional, PolicyPeriodicInterval.Once);
+                WritePolicy(dir, 5, "NeverRun", PolicyItemType.SWD, PolicyOperationMode.Optional, PolicyPeriodicInterval.Daily);
+                WritePolicy(dir, 6, "Due", PolicyItemType.SWD, PolicyOperationMode.Recommended, PolicyPeriodicInterval.Daily, PolicyStatusInfo.InstStatus.SUCCESS, 30);
+                WritePolicy(dir, 7, "NotDue", PolicyItemType.SWD, PolicyOperationMode.Recommended, PolicyPeriodicInterval.Daily, PolicyStatusInfo.InstStatus.SUCCESS, 2);
+                WritePolicy(dir, 8, "Boot", PolicyItemType.SWD, PolicyOperationMode.Optional, PolicyPeriodicInterval.OnBoot);
+                WritePolicy(dir, 9, "NoMode", PolicyItemType.SWD, PolicyOperationMode.Unknown, PolicyPeriodicInterval.Daily);
+                string path = Path.Combine(dir, "CP.3.Kept._x.xml");
+                var kept = ClientPolicy.FromFile(path);
+                kept.PolicyInfo.LeaveInPortal = true;
+                PolicySerialization.ToFile(path, kept);
+
+                string output = RunApi(env, @"Console.WriteLine(string.Join("","", api.GetNonRequiredPolicyObjects().Select(p => p.PolicyInfo.TaskName).OrderBy(t => t)));");
+
+                Assert.Equal("Boot,Due,Kept,NoMode,Once", output.Trim());
+            }
+        }
+
+        [Fact]
+        public void RunPolicyQueuesItAndStartsPolicySyncAndEnforceRunsTheQueue()
+        {
+            using (var env = new TestEnv())
+            {
+                string dir = PolicyDir(env);
+                string scan = WritePolicy(dir, 5, "Scan", PolicyItemType.Patch, PolicyOperationMode.Optional, PolicyPeriodicInterval.Once, PolicyStatusInfo.InstStatus.UNKNOWN);
+                string held = WritePolicy(dir, 6, "Held", PolicyItemType.SWD, PolicyOperationMode.Optional, PolicyPeriodicInterval.Once, PolicyStatusInfo.InstStatus.NOT_APPLICABLE);
+                // The history is only added to, so the client's Data\TaskHistory.xml is there already.
+                Directory.CreateDirectory(Path.Combine(env.Dir, "Data"));
+                PolicyTaskHistory.SaveHistory(Path.Combine(env.Dir, "Data", "TaskHistory.xml"), new PolicyTaskHistory());
+                File.WriteAllText(Path.Combine(env.Dir, "rc"), "3");
+                string runNow = Path.Combine(env.Dir, "share", "CyviVia", "Policies", "RunNow");
+
+                string output = RunApi(env, @"
+api.RunPolicy(@""" + scan + @""");
+api.RunPolicy(@""" + held + @""");
+Console.WriteLine(""queued "" + string.Join("","", Directory.GetFiles(""/usr/share/CyviVia/Policies/RunNow"").Select(Path.GetFileName).OrderBy(f => f)));
+Console.WriteLine(""status "" + PolicyStatusInfo.LoadFromFile(@""" + scan + @""").Status + "" "" + PolicyStatusInfo.LoadFromFile(@""" + held + @""").Status);
+File.Delete(""/usr/share/CyviVia/Policies/RunNow/2.CP.6.Held.dat"");
+api.EnforceRunablePolicies();");
+
+                Assert.Contains("queued 2.CP.5.Scan.dat,2.CP.6.Held.dat", output);
+                // WORKING, but a policy the agent found not applicable keeps its state.
+                Assert.Contains("status 1 11", output);
+                string ran = Ran(env, 3);
+                Assert.Equal(2, ran.Split('\n').Count(l => l == "PolicySync.exe /enforce"));
+                Assert.Contains("vulscan.exe /policyfile=" + scan + "\n", ran);
+                var status = PolicyStatusInfo.LoadFromFile(scan);
+                Assert.Equal((int)PolicyStatusInfo.InstStatus.COMPLETED, status.Status);
+                Assert.Equal(3, status.ReturnCode);
+                Assert.True(Math.Abs(PolicyAPI.DateTimeToTimeT(DateTime.Now) - status.LastRunTime) < 120);
+                Assert.Empty(Directory.GetFiles(runNow));
+                var entry = PolicyTaskHistory.LoadHistory(Path.Combine(env.Dir, "Data", "TaskHistory.xml")).TaskHistory.Single();
+                Assert.Equal(5, entry.TaskId);
+                Assert.Equal(3, entry.PackageReturnCode);
+            }
+        }
+
+        [Fact]
+        public void EnforceQueuesTheRecurringPoliciesThatAreDue()
+        {
+            using (var env = new TestEnv())
+            {
+                string dir = PolicyDir(env);
+                // The agent behavior gives required policies a one hour retry timeout instead of 24.
+                string vulscan = Path.Combine(env.Dir, "share", "vulscan");
+                Directory.CreateDirectory(vulscan);
+                File.WriteAllText(Path.Combine(vulscan, "defaults.txt"), "agentbehavior = server\n");
+                File.WriteAllText(Path.Combine(vulscan, "AgentBehavior_server.xml"),
+                    "<AgentBehavior><pairs><pair><name>RequiredPolicyRetryTimeoutHours</name><value>1</value></pair></pairs></AgentBehavior>");
+                var req = PolicyOperationMode.Required;
+                var rec = PolicyOperationMode.Recommended;
+                WritePolicy(dir, 1, "Waiting", PolicyItemType.Patch, req, PolicyPeriodicInterval.Once, PolicyStatusInfo.InstStatus.WAITING);
+                WritePolicy(dir, 2, "FailedLongAgo", PolicyItemType.Patch, req, PolicyPeriodicInterval.Once, PolicyStatusInfo.InstStatus.FAILED, 2);
+                WritePolicy(dir, 3, "FailedJustNow", PolicyItemType.Patch, req, PolicyPeriodicInterval.Once, PolicyStatusInfo.InstStatus.FAILED, 0.1);
+                WritePolicy(dir, 4, "Daily", PolicyItemType.Patch, rec, PolicyPeriodicInterval.Daily, PolicyStatusInfo.InstStatus.SUCCESS, 30);
+                WritePolicy(dir, 5, "NotApplicable", PolicyItemType.Patch, rec, PolicyPeriodicInterval.Daily, PolicyStatusInfo.InstStatus.NOT_APPLICABLE, 30);
+                WritePolicy(dir, 6, "Hourly", PolicyItemType.Patch, rec, PolicyPeriodicInterval.Hourly, PolicyStatusInfo.InstStatus.SUCCESS, 0.2);
+                WritePolicy(dir, 7, "Boot", PolicyItemType.Patch, rec, PolicyPeriodicInterval.OnBoot, PolicyStatusInfo.InstStatus.SUCCESS, 30);
+                string push = WritePolicy(dir, 8, "Push", PolicyItemType.Patch, req, PolicyPeriodicInterval.Daily, PolicyStatusInfo.InstStatus.PENDING, 0.1);
+                var p = ClientPolicy.FromFile(push);
+                p.PolicyInfo.PushTask = true;
+                PolicySerialization.ToFile(push, p);
+                foreach (int id in new[] { 2, 3 })
+                {
+                    string path = Directory.GetFiles(dir, "CP." + id + ".*.xml").Single();
+                    var policy = ClientPolicy.FromFile(path);
+                    policy.RunInfo.AddSetting("AgentBehavior", "server");
+                    PolicySerialization.ToFile(path, policy);
+                }
+
+                RunApi(env, "api.EnforceRunablePolicies();");
+
+                string ran = Ran(env, 4);
+                var names = ran.Split('\n').Where(l => l.Length > 0).Select(l => Path.GetFileName(l).Split('.')[2]).OrderBy(n => n);
+                Assert.Equal(new[] { "Daily", "FailedLongAgo", "Push", "Waiting" }, names);
+            }
+        }
+
+        [Fact]
+        public void RefreshTasksFromCoreRunsPolicySyncAndReportsItsExitCode()
+        {
+            using (var env = new TestEnv())
+            {
+                File.WriteAllText(Path.Combine(env.Dir, "rc"), "4");
+
+                string output = RunApi(env, "Console.WriteLine(api.RefreshTasksFromCoreEx() + \" \" + api.RefreshTasksFromCore());");
+
+                Assert.Equal("4 False", output.Trim());
+                Assert.Equal("PolicySync.exe \nPolicySync.exe \n", Ran(env, 2));
+            }
+        }
+
+        [Fact]
+        public void TaskHistoryIsGivenAsJsonKeepingOneEntryPerTaskAndPackage()
+        {
+            using (var env = new TestEnv())
+            {
+                Directory.CreateDirectory(Path.Combine(env.Dir, "Data"));
+                var history = new PolicyTaskHistory();
+                history.AddEntry(new PolicyTaskHistoryEntry { TaskId = 7, PackageName = "Seven", TaskStatus = 5 });
+                history.AddEntry(new PolicyTaskHistoryEntry { TaskId = 8, PackageName = "Eight", TaskStatus = 4 });
+                history.AddEntry(new PolicyTaskHistoryEntry { TaskId = 7, PackageName = "Seven", TaskStatus = 4, PackageReturnCode = 9 });
+                PolicyTaskHistory.SaveHistory(Path.Combine(env.Dir, "Data", "TaskHistory.xml"), history);
+
+                string output = RunApi(env, "Console.WriteLine(api.AllLocalTaskHistory()); Console.WriteLine(api.LocalTaskHistoryByTaskID(7)); Console.WriteLine(\"[\" + api.LocalTaskHistoryByTaskID(1) + \"]\");");
+
+                string[] lines = output.Trim().Split('\n');
+                Assert.StartsWith("{\"TaskHistory\":[{\"TaskName\":null,\"TaskId\":8,", lines[0]);
+                Assert.Contains("{\"TaskName\":null,\"TaskId\":7,\"TaskStatus\":4,", lines[0]);
+                Assert.StartsWith("{\"TaskName\":null,\"TaskId\":7,\"TaskStatus\":4,", lines[1]);
+                Assert.Contains("\"PackageName\":\"Seven\",\"PackageReturnCode\":9,", lines[1]);
+                Assert.Equal("[]", lines[2]);
+            }
+        }
+
+        [Fact]
+        public void AnEmbeddedLogoBecomesAnImageFileNamedByTheLogoUrl()
+        {
+            using (var env = new TestEnv())
+            {
+                string logo;
+                using (var bmp = new Bitmap(100, 50))
+                using (var ms = new MemoryStream())
+                {
+                    bmp.Save(ms, ImageFormat.Png);
+                    logo = DataCompression.CompressAndEncode(ms.ToArray());
+                }
+                string path = WritePolicy(PolicyDir(env), 1, "Seven", PolicyItemType.SWD, PolicyOperationMode.Optional, PolicyPeriodicInterval.Once, null, 0, "Logo", logo);
+
+                string output = RunApi(env, "Console.WriteLine(PolicyAPI.CheckPolicyForEmbeddedLogoAndConvertToURL(@\"" + path + "\") + \" \" + PolicyAPI.CheckPolicyForEmbeddedLogoAndConvertToURL(@\"" + path + "\"));");
+
+                Assert.Equal("True False", output.Trim());
+                var portal = ClientPolicy.FromFile(path).PolicyInfo.PortalInfo;
+                Assert.Equal("", portal.GetSetting("Logo"));
+                Assert.Equal(@"/usr/share\CyviVia\ManagementSuite\Images\Seven-Logo.Png", portal.GetSetting("LogoURL"));
+                // The image itself is not written here: libgdiplus does not map the backslashed path.
+                Assert.True(Directory.Exists(Path.Combine(env.Dir, "share", "CyviVia", "ManagementSuite", "Images")));
+            }
+        }
+
+        [Fact]
+        public void StatusFilesRoundTripAndCancelTurnsCancelingIntoCanceled()
+        {
+            using (var env = new TestEnv())
+            {
+                string policy = Path.Combine(env.Dir, "CP.12.Seven._ab.xml");
+                var status = PolicyStatusInfo.GetInstance();
+                status.Status = (int)PolicyStatusInfo.InstStatus.CANCELING;
+                status.DownloadPercentage = 40;
+                status.Result = "half";
+                Assert.True(status.ToStatusFile(policy));
+                Assert.True(File.Exists(Path.Combine(env.Dir, "CP.12.Seven.stat")));
+                Assert.Equal(status, PolicyStatusInfo.LoadFromFile(policy));
+
+                var api = new PolicyAPI();
+                Assert.Equal("40", api.PolicyStatusToDictionary(policy)["DownloadPercentage"]);
+                api.CancelPolicyDownload(policy);
+                Assert.Equal((int)PolicyStatusInfo.InstStatus.CANCELED, PolicyStatusInfo.LoadFromFile(policy).Status);
+
+                // A policy with no status yet shows as waiting, with no progress bar.
+                var fresh = api.PolicyStatusToDictionary(Path.Combine(env.Dir, "CP.13.New._ab.xml"));
+                Assert.Equal(((int)PolicyStatusInfo.InstStatus.WAITING).ToString(), fresh["Status"]);
+                Assert.Equal("-1", fresh["DownloadPercentage"]);
+
+                // A status file still named after the policy's hash is renamed to the plain name.
+                File.Move(Path.Combine(env.Dir, "CP.12.Seven.stat"), Path.Combine(env.Dir, "CP.12.Seven._ab.stat"));
+                Assert.Equal(Path.Combine(env.Dir, "CP.12.Seven.stat"), PolicyStatusInfo.GetStatusPath(policy));
+                Assert.True(File.Exists(Path.Combine(env.Dir, "CP.12.Seven.stat")));
+            }
+        }
+
+        [Fact]
+        public void ImagesCompressResizeAndConvertToIcons()
+        {
+            using (var env = new TestEnv())
+            {
+                byte[] data = Enumerable.Range(0, 3000).Select(i => (byte)(i % 7)).ToArray();
+                Assert.Equal(data, DataCompression.DecodeAndDecompress(DataCompression.CompressAndEncode(data)));
+                Assert.Equal("policy text ü", DataCompression.Decompress(DataCompression.Compress("policy text ü")));
+
+                string png = Path.Combine(env.Dir, "logo.png");
+                using (var bmp = new Bitmap(200, 100))
+                {
+                    bmp.SetPixel(5, 5, Color.Red);
+                    Assert.True(ImageTools.SaveImage(png, ImageTools.FromBase64String(ImageTools.ToBase64String(bmp))));
+                }
+                using (var loaded = ImageTools.LoadImage(png))
+                {
+                    Assert.Equal(ImageFormat.Png, ImageTools.GetImageFormat(loaded));
+                    Assert.Equal(new Size(80, 40), ImageTools.ResizeImageAndPreserveAspectRatio(loaded, new Size(80, 80)).Size);
+                    using (var back = DataCompression.ImageFromCompressedBase64String(DataCompression.ImageToCompressedBase64String(loaded)))
+                        Assert.Equal(Color.Red.ToArgb(), ((Bitmap)back).GetPixel(5, 5).ToArgb());
+                }
+
+                // Overwriting a larger file leaves nothing of it behind.
+                string ico = Path.Combine(env.Dir, "logo.ico");
+                File.WriteAllBytes(ico, new byte[100000]);
+                Assert.True(BitmapToIconConverter.Convert(png, ico, 32));
+                byte[] icon = File.ReadAllBytes(ico);
+                Assert.Equal(new byte[] { 0, 0, 1, 0, 1, 0, 32, 32 }, icon.Take(8));
+                Assert.Equal(22 + BitConverter.ToInt32(icon, 14), icon.Length);
+                File.WriteAllBytes(ico, new byte[100000]);
+                Assert.True(BitmapToIconConverter.ConvertXPCompatible(png, ico));
+                Assert.True(new FileInfo(ico).Length < 100000);
+            }
+        }
+
+        [Fact]
+        public void PolicyXmlRoundTripsWithItsSettings()
+        {
+            using (var env = new TestEnv())
+            {
+                string path = WritePolicy(env.Dir, 4, "Seven", PolicyItemType.SWD, PolicyOperationMode.Recommended, PolicyPeriodicInterval.Weekly, null, 0,
+                    "Description", "two\r\nlines", "Type", "LINK");
+                var policy = ClientPolicy.FromFile(path);
+                policy.RunInfo.FromCommandline("\"/a=x y\" -q");
+                Assert.True(PolicySerialization.ToFile(path, policy));
+                Assert.Contains("<p>", File.ReadAllText(path));
+
+                var back = ClientPolicy.FromString(File.ReadAllText(path));
+                Assert.Equal(PolicyOperationMode.Recommended, back.PolicyInfo.Mode);
+                Assert.Equal(24 * 7, back.PolicyInfo.IntervalHours);
+                Assert.Equal(4, back.PolicyInfo.TaskIdn);
+                Assert.True(back.PolicyInfo.IsLinkPolicy);
+                Assert.Equal("two\r\nlines", back.PolicyInfo.PortalInfo.GetSetting("description"));
+                Assert.Equal("x y", back.RunInfo.GetSetting("a"));
+                Assert.True(back.RunInfo.GetSettingBool("q"));
+                Assert.Null(ClientPolicy.FromString("<PolicyStatusInfo />"));
+
+                // CopyTo writes from the index it is given.
+                var copy = new NameValuePair[4];
+                back.PolicyInfo.PortalInfo.CopyTo(copy, 1);
+                Assert.Null(copy[0]);
+                Assert.Equal(new[] { "Title", "Description", "Type" }, copy.Skip(1).Select(p => p.Name));
+            }
+        }
+    }
+}
