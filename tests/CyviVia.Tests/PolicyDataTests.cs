@@ -14,9 +14,9 @@ namespace CyviVia.Tests
     /// The policy libraries (008). PolicyAPI runs in a child mono from a client folder the test lays
     /// out (PolicyData beside libLclxclnt.so, WinClient Path pointing at it), with MONO_IOMAP=all
     /// for the code's backslashed paths, the user's folder under the test folder (XDG_DATA_HOME,
-    /// which the Lclxclnt stand-in answers), and /usr/share (Mono's CommonApplicationData) overlaid
-    /// by the test's "share" folder in a private mount namespace, so whatever the code writes
-    /// there lands in the test folder.
+    /// which the Lclxclnt stand-in answers), and /usr overlaid by the test's "usr" folder in a
+    /// private mount namespace: what the code writes under /usr/share (Mono's CommonApplicationData),
+    /// or beside it where only part of a backslashed path is mapped, lands in the test folder.
     /// </summary>
     public class PolicyDataTests
     {
@@ -38,14 +38,14 @@ class Driver { static int Main(string[] args) {
             string bin = AppDomain.CurrentDomain.BaseDirectory;
             foreach (string f in new[] { "PolicyData.dll", "CyviVia.ManagementSuite.Data.dll", "libLclxclnt.so" })
                 File.Copy(Path.Combine(bin, f), Path.Combine(env.Dir, f), true);
-            Directory.CreateDirectory(Path.Combine(env.Dir, "share"));
+            Directory.CreateDirectory(Path.Combine(env.Dir, "usr"));
             Directory.CreateDirectory(Path.Combine(env.Dir, "work"));
             env.SetMachineValue(@"SOFTWARE\CyviVia\ManagementSuite\WinClient", "Path", env.Dir);
             File.WriteAllText(Path.Combine(env.Dir, "driver.cs"), Driver + statements + "\nreturn 0; } }");
             Exec(env, "mcs", "-nologo -out:driver.exe -r:PolicyData.dll -r:CyviVia.ManagementSuite.Data.dll driver.cs");
             File.Copy(Path.Combine(env.Dir, "driver.exe"), Path.Combine(env.Dir, "PolicySync.exe"), true);
             File.Copy(Path.Combine(env.Dir, "driver.exe"), Path.Combine(env.Dir, "vulscan.exe"), true);
-            return Exec(env, "unshare", string.Format("-m sh -c \"mount -t overlay overlay -o lowerdir=/usr/share,upperdir={0}/share,workdir={0}/work /usr/share && exec mono driver.exe\"", env.Dir));
+            return Exec(env, "unshare", string.Format("-m sh -c \"mount -t overlay overlay -o lowerdir=/usr,upperdir={0}/usr,workdir={0}/work /usr && exec mono driver.exe\"", env.Dir));
         }
 
         static string Exec(TestEnv env, string file, string args)
@@ -175,7 +175,7 @@ Console.WriteLine(""count "" + api.GetAllPolicyObjectsAsDictionary()[""Count""])
                 Directory.CreateDirectory(Path.Combine(env.Dir, "Data"));
                 PolicyTaskHistory.SaveHistory(Path.Combine(env.Dir, "Data", "TaskHistory.xml"), new PolicyTaskHistory());
                 File.WriteAllText(Path.Combine(env.Dir, "rc"), "3");
-                string runNow = Path.Combine(env.Dir, "share", "CyviVia", "Policies", "RunNow");
+                string runNow = Path.Combine(env.Dir, "usr", "share", "CyviVia", "Policies", "RunNow");
 
                 string output = RunApi(env, @"
 api.RunPolicy(@""" + scan + @""");
@@ -209,7 +209,7 @@ api.EnforceRunablePolicies();");
             {
                 string dir = PolicyDir(env);
                 // The agent behavior gives required policies a one hour retry timeout instead of 24.
-                string vulscan = Path.Combine(env.Dir, "share", "vulscan");
+                string vulscan = Path.Combine(env.Dir, "usr", "share", "vulscan");
                 Directory.CreateDirectory(vulscan);
                 File.WriteAllText(Path.Combine(vulscan, "defaults.txt"), "agentbehavior = server\n");
                 File.WriteAllText(Path.Combine(vulscan, "AgentBehavior_server.xml"),
@@ -300,8 +300,9 @@ api.EnforceRunablePolicies();");
                 var portal = ClientPolicy.FromFile(path).PolicyInfo.PortalInfo;
                 Assert.Equal("", portal.GetSetting("Logo"));
                 Assert.Equal(@"/usr/share\CyviVia\ManagementSuite\Images\Seven-Logo.Png", portal.GetSetting("LogoURL"));
-                // The image itself is not written here: libgdiplus does not map the backslashed path.
-                Assert.True(Directory.Exists(Path.Combine(env.Dir, "share", "CyviVia", "ManagementSuite", "Images")));
+                // libgdiplus takes the backslashed path as it is: a file in /usr of that name.
+                using (var img = Image.FromFile(Path.Combine(env.Dir, "usr", @"share\CyviVia\ManagementSuite\Images\Seven-Logo.Png")))
+                    Assert.Equal(new Size(80, 40), img.Size);
             }
         }
 
