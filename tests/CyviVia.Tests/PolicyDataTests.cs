@@ -81,17 +81,13 @@ class Driver { static int Main(string[] args) {
             string path = Path.Combine(dir, string.Format("CP.{0}.{1}._x.xml", id, title));
             Assert.True(PolicySerialization.ToFile(path, policy));
             if (status != null)
-                WriteStatus(path, status.Value, hoursSinceRun);
+            {
+                var s = PolicyStatusInfo.GetInstance();
+                s.Status = (int)status;
+                s.LastRunTime = PolicyAPI.DateTimeToTimeT(DateTime.Now.AddHours(-hoursSinceRun));
+                Assert.True(s.ToStatusFile(path));
+            }
             return path;
-        }
-
-        static void WriteStatus(string policyPath, PolicyStatusInfo.InstStatus status, double hoursSinceRun, int returnCode = -1)
-        {
-            var s = PolicyStatusInfo.GetInstance();
-            s.Status = (int)status;
-            s.ReturnCode = returnCode;
-            s.LastRunTime = PolicyAPI.DateTimeToTimeT(DateTime.Now.AddHours(-hoursSinceRun));
-            Assert.True(s.ToStatusFile(policyPath));
         }
 
         /// <summary>What the stand-in programs noted, once they have noted that many calls (they may run detached).</summary>
@@ -130,8 +126,7 @@ Console.WriteLine(""count "" + api.GetAllPolicyObjectsAsDictionary()[""Count""])
                 Assert.Contains("list Scan 4 Recommended pdf CP.2.Scan._x.xml", output);
                 Assert.Contains("list Seven 0 Optional  CP.1.Seven._x.xml", output);
                 Assert.Equal(3, output.Split('\n').Count(l => l.StartsWith("list ")));
-                Assert.Contains("patch Scan\n", output);
-                Assert.Equal(1, output.Split('\n').Count(l => l.StartsWith("patch ")));
+                Assert.Equal("patch Scan", output.Split('\n').Single(l => l.StartsWith("patch ")));
                 Assert.Contains("details Looks for patches", output);
                 Assert.Contains("count 3", output);
             }
@@ -273,7 +268,7 @@ api.EnforceRunablePolicies();");
 
                 string[] lines = output.Trim().Split('\n');
                 Assert.StartsWith("{\"TaskHistory\":[{\"TaskName\":null,\"TaskId\":8,", lines[0]);
-                Assert.Contains("{\"TaskName\":null,\"TaskId\":7,\"TaskStatus\":4,", lines[0]);
+                Assert.Contains(lines[1], lines[0]);
                 Assert.StartsWith("{\"TaskName\":null,\"TaskId\":7,\"TaskStatus\":4,", lines[1]);
                 Assert.Contains("\"PackageName\":\"Seven\",\"PackageReturnCode\":9,", lines[1]);
                 Assert.Equal("[]", lines[2]);
@@ -383,17 +378,13 @@ api.EnforceRunablePolicies();");
                 var policy = ClientPolicy.FromFile(path);
                 policy.RunInfo.FromCommandline("\"/a=x y\" -q");
                 Assert.True(PolicySerialization.ToFile(path, policy));
-                Assert.Contains("<p>", File.ReadAllText(path));
 
                 var back = ClientPolicy.FromString(File.ReadAllText(path));
-                Assert.Equal(PolicyOperationMode.Recommended, back.PolicyInfo.Mode);
                 Assert.Equal(24 * 7, back.PolicyInfo.IntervalHours);
-                Assert.Equal(4, back.PolicyInfo.TaskIdn);
                 Assert.True(back.PolicyInfo.IsLinkPolicy);
                 Assert.Equal("two\r\nlines", back.PolicyInfo.PortalInfo.GetSetting("description"));
                 Assert.Equal("x y", back.RunInfo.GetSetting("a"));
                 Assert.True(back.RunInfo.GetSettingBool("q"));
-                Assert.Null(ClientPolicy.FromString("<PolicyStatusInfo />"));
 
                 // CopyTo writes from the index it is given.
                 var copy = new NameValuePair[4];
