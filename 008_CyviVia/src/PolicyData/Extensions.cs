@@ -36,5 +36,19 @@ namespace PolicyData
                 action(item);
             }
         }
+
+        /// <summary>
+        /// Like ForEach, but stops at the first item for which the action returns false.
+        /// </summary>
+        public static void ForEachStoppable<T>(this IEnumerable<T> enumeration, Func<T, bool> action)
+        {
+            foreach (T item in enumeration)
+            {
+                if (!action(item))
+                {
+                    break;
+                }
+            }
+        }
     }
 }

@@ -1,0 +1,64 @@
+using System;
+using System.Linq;
+using CyviVia.ClientRollingLog;
+using CyviVia.ManagementSuite.Data;
+using PolicyData;
+
+namespace PolicySync
+{
+    class Program
+    {
+        /// <summary>
+        /// /enforce: scrub, then run the run-now and recurring queue. /logtype=TYPE [/taskid=N],
+        /// /logfile=NAME: print that log. /alllogs, /debuglogs: print a Base64 zip of the logs.
+        /// No argument: scrub (PolicyAPI.RefreshTasksFromCore waits for 0).
+        /// </summary>
+        static int Main(string[] args)
+        {
+            CRunInfo runInfo = new CRunInfo();
+            runInfo.FromCommandline(string.Join(" ", args.Select(a => a.Contains(" ") ? "\"" + a + "\"" : a)));
+            RollingLog.Log("PolicySync started with [{0}]", string.Join(" ", args));
+
+            LogFile logFile = LogFile.GetInstance();
+            if (runInfo.ContainsSetting("logtype") || runInfo.ContainsSetting("logfile"))
+            {
+                bool found = runInfo.ContainsSetting("logtype")
+                    ? logFile.SetPathByType(runInfo.GetSetting("logtype"), runInfo.GetSettingInt("taskid"))
+                    : logFile.SetPathByFileName(runInfo.GetSetting("logfile"));
+                if (!found)
+                {
+                    RollingLog.Log("PolicySync: no log found for [{0}]", string.Join(" ", args));
+                    return 1;
+                }
+                try
+                {
+                    Console.Write(logFile.ReadContent());
+                    return 0;
+                }
+                catch (Exception ex)
+                {
+                    RollingLog.Log("PolicySync: could not read log, exception was: [{0}]", ex.Message);
+                    return 1;
+                }
+            }
+            if (runInfo.ContainsSetting("alllogs"))
+            {
+                logFile.GetAndZipAllClientLogs();
+                return 0;
+            }
+            if (runInfo.ContainsSetting("debuglogs"))
+            {
+                logFile.GetAndZipAllDebugLogs();
+                return 0;
+            }
+
+            PolicyScrubber.Instance().ScrubPolicies();
+            if (runInfo.ContainsSetting("enforce"))
+            {
+                new PolicyAPI().EnforceRunablePolicies();
+            }
+            RollingLog.Log("PolicySync finished");
+            return 0;
+        }
+    }
+}
