@@ -63,24 +63,19 @@ namespace CyviVia.Tests
                 + "</Val></p></PortalInfo><ItemType>" + itemType + "</ItemType></PolicyInfo></ClientPolicy>");
 
         [Fact]
-        public void EnforceScrubsStuckPoliciesCleansUpAndRunsTheRunNowQueue()
+        public void EnforceScrubsDeletesInvalidPoliciesAndOrphanedImagesAndRunsTheRunNowQueue()
         {
-            // Statuses 1-3 are stuck unless one of the two return codes exempts them.
-            Stat(1, 1); Stat(2, 2); Stat(3, 3); Stat(4, 4); Stat(5, 3, 229392420); Stat(6, 2, 229638145);
-            File.WriteAllText(Path.Combine(Agent, "sendtaskstatus.exe"), "#!/bin/sh\necho \"$@\" >> " + Path.Combine(env.Dir, "sent.txt") + "\n");
-            Process.Start("chmod", "+x " + Path.Combine(Agent, "sendtaskstatus.exe")).WaitForExit();
+            Stat(1, 2);
             Policy("CP.7.App._a.xml", "SWD", "images/Kept.PNG");
             File.WriteAllText(Path.Combine(Policies, "CP.8.Bad._b.xml"), "not a policy");
             File.WriteAllText(Path.Combine(Images, "kept.png"), "");
             File.WriteAllText(Path.Combine(Images, "orphan.png"), "");
             File.WriteAllText(Path.Combine(Policies, "RunNow", "2.CP.7.App.dat"), "/usr/share/CyviVia/Policies/CP.7.App._a.xml");
 
-            var (exitCode, output) = Run("/enforce");
+            Assert.Equal(0, Run("/enforce").ExitCode);
 
-            Assert.Equal(0, exitCode);
-            Assert.Equal(new[] { 5, 5, 5, 4, 3, 2 }, Enumerable.Range(1, 6).Select(StatusOf));
-            Assert.Equal(new[] { "-coreandip=127.0.0.1 -taskid=1 -retcode=16386 -complete", "-coreandip=127.0.0.1 -taskid=2 -retcode=16386 -complete", "-coreandip=127.0.0.1 -taskid=3 -retcode=16386 -complete" },
-                File.ReadAllLines(Path.Combine(env.Dir, "sent.txt")).OrderBy(l => l));
+            Assert.Equal(5, StatusOf(1));
+            Assert.Contains("SendStatusUpdate: Got an exception", LogText);
             Assert.False(File.Exists(Path.Combine(Policies, "CP.8.Bad._b.xml")));
             Assert.Equal(new[] { "kept.png" }, Directory.GetFiles(Images).Select(Path.GetFileName));
             // The queued policy was started (marked working) and left the queue.
@@ -89,17 +84,19 @@ namespace CyviVia.Tests
         }
 
         [Fact]
-        public void WithoutArgumentsScrubsOnlyAndAMissingStatusProgramIsLogged()
+        public void WithoutArgumentsScrubsStatuses1To3UnlessExemptAndReportsThemButRunsNoQueue()
         {
-            Stat(1, 2);
+            Stat(1, 1); Stat(2, 2); Stat(3, 3); Stat(4, 4); Stat(5, 3, 229392420); Stat(6, 2, 229638145);
+            File.WriteAllText(Path.Combine(Agent, "sendtaskstatus.exe"), "#!/bin/sh\necho \"$@\" >> " + Path.Combine(env.Dir, "sent.txt") + "\n");
+            Process.Start("chmod", "+x " + Path.Combine(Agent, "sendtaskstatus.exe")).WaitForExit();
             File.WriteAllText(Path.Combine(Policies, "RunNow", "2.CP.7.App.dat"), "x");
 
-            var (exitCode, output) = Run("");
+            Assert.Equal(0, Run("").ExitCode);
 
-            Assert.Equal(0, exitCode);
-            Assert.Equal(5, StatusOf(1));
+            Assert.Equal(new[] { 5, 5, 5, 4, 3, 2 }, Enumerable.Range(1, 6).Select(StatusOf));
+            Assert.Equal(new[] { 1, 2, 3 }.Select(id => "-coreandip=127.0.0.1 -taskid=" + id + " -retcode=16386 -complete"),
+                File.ReadAllLines(Path.Combine(env.Dir, "sent.txt")).OrderBy(l => l));
             Assert.True(File.Exists(Path.Combine(Policies, "RunNow", "2.CP.7.App.dat")));
-            Assert.Contains("SendStatusUpdate: Got an exception", LogText);
         }
 
         [Fact]
