@@ -1,5 +1,4 @@
-using System;
-using Microsoft.Win32;
+using CyviVia.Provisioning.TargetServer.Common;
 
 namespace PolicySync
 {
@@ -11,21 +10,7 @@ namespace PolicySync
         /// </summary>
         public static string CoreName
         {
-            get
-            {
-                try
-                {
-                    string sSoftwareKey = string.Format(@"Software{0}Intel\CyviVia\LDWM", Environment.Is64BitProcess ? @"\Wow6432Node\" : @"\");
-                    using (RegistryKey key = Registry.LocalMachine.OpenSubKey(sSoftwareKey))
-                    {
-                        return (string)key.GetValue("CoreServer");
-                    }
-                }
-                catch (Exception)
-                {
-                    return null;
-                }
-            }
+            get { return CoreInfo.GetCoreName(); }
         }
     }
 }
