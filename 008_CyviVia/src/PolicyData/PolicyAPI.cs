@@ -156,7 +156,7 @@ namespace PolicyData
         /// </summary>
         /// <value></value>
         /// <returns> InstallDirectory</returns>
-        private string ClientInstallDir
+        public string ClientInstallDir
         {
             get
             {
