@@ -175,7 +175,7 @@ namespace CymeVia
             pkg.Pkg.ShowInstallingBar = Visibility.Visible;
             pkg.ShowCancelButton = Visibility.Hidden;
             pkg.Description = UIStrings.Installing;
-            // Leaves the status at SUCCESSFUL so the next SUCCESSFUL read is not taken as a new
+            // Leaves the status at INSTALLING so the next INSTALLING read is not taken as a new
             // download.
             this._curInstStatus = PolicyStatusInfo.InstStatus.INSTALLING;
             RollingLog.Log(" Installing {0}", pkg.Name);
@@ -299,8 +299,8 @@ namespace CymeVia
                         }
                     }
                     break;
-                // SUCCESSFUL is reported both after download and during install, so the step is
-                // chosen by the status already seen: RUNNING, then DOWNLOADING, then install.
+                // INSTALLING is reported both after download and during install, so the step is
+                // chosen by the status already seen: WORKING, then DOWNLOADING, then install.
                 case PolicyStatusInfo.InstStatus.INSTALLING:
                     {
                         if (this._curInstStatus == PolicyStatusInfo.InstStatus.WORKING)

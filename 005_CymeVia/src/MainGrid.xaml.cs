@@ -993,10 +993,10 @@ namespace CymeVia
             // If we hit an item, then launch it
             if (p != null)
             {
-                // For a Package item this installs the whole current selection, not only the item
-                // under the pointer. The last branch likewise runs LaunchOtherApps on the
-                // selection.
-                if (p.Type == Package.PackageType.Package)
+                // For a Package or Provisioning item this installs the whole current selection, not
+                // only the item under the pointer. The last branch likewise runs LaunchOtherApps on
+                // the selection.
+                if (p.Type == Package.PackageType.Package || p.Type == Package.PackageType.Provisioning)
                 {
                     this.LaunchPackageInstallation();
                 }

@@ -64,6 +64,7 @@ namespace CymeVia {
             get {
                 switch( Status ) {
                     case PolicyStatusInfo.InstStatus.SUCCESS:
+                    case PolicyStatusInfo.InstStatus.COMPLETED:
                         return UIStrings.Complete;
                     case PolicyStatusInfo.InstStatus.WORKING:
                         return UIStrings.Working;
@@ -152,10 +153,10 @@ namespace CymeVia {
             }
         }
         /// <summary>
-        /// Only the three finished states block a run. Any other status, None, InProgress and
-        /// Deferred among them, still counts as runnable.
+        /// Only the four finished states block a run. Any other status, UNKNOWN, WORKING and
+        /// DEFERED among them, still counts as runnable.
         /// </summary>
-        internal bool ShouldRun => Status != PolicyStatusInfo.InstStatus.SUCCESS && Status != PolicyStatusInfo.InstStatus.FAILED && Status != PolicyStatusInfo.InstStatus.CANCELED;
+        internal bool ShouldRun => Status != PolicyStatusInfo.InstStatus.SUCCESS && Status != PolicyStatusInfo.InstStatus.COMPLETED && Status != PolicyStatusInfo.InstStatus.FAILED && Status != PolicyStatusInfo.InstStatus.CANCELED;
         #endregion
         
         #region UI Related Properties
@@ -277,7 +278,7 @@ namespace CymeVia {
         public const int AppLaunchedValue = 100;
 
         /// <summary>
-        /// Any status other than None counts as installed, Failed included. With None, only a
+        /// Any status other than UNKNOWN counts as installed, FAILED included. With UNKNOWN, only a
         /// LastRun after 1970 does.
         /// </summary>
         internal bool IsInstalled => Status == PolicyStatusInfo.InstStatus.UNKNOWN ? LastRun.Year > 1970 : true;
