@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading;
 using CyviVia.ClientRollingLog;
 using CyviVia.ManagementSuite.Data;
 using PolicyData;
@@ -9,9 +10,10 @@ namespace PolicySync
     class Program
     {
         /// <summary>
-        /// /enforce: scrub, then run the run-now and recurring queue. /logtype=TYPE [/taskid=N],
-        /// /logfile=NAME: print that log. /alllogs, /debuglogs: print a Base64 zip of the logs.
-        /// No argument: scrub (PolicyAPI.RefreshTasksFromCore waits for 0).
+        /// /enforce: run the run-now and recurring queue (no scrub: PolicyAPI.RunPolicy has just marked
+        /// its policy working). /logtype=TYPE [/taskid=N], /logfile=NAME: print that log. /alllogs,
+        /// /debuglogs: print a Base64 zip of the logs. No argument: holding the sync mutex, scrub
+        /// (PolicyAPI.RefreshTasksFromCore waits for 0).
         /// </summary>
         static int Main(string[] args)
         {
@@ -52,10 +54,26 @@ namespace PolicySync
                 return 0;
             }
 
-            PolicyScrubber.Instance().ScrubPolicies();
             if (runInfo.ContainsSetting("enforce"))
             {
                 new PolicyAPI().EnforceRunablePolicies();
+            }
+            else
+            {
+                // The sync run holds the sync mutex that PolicyAPI's ...Ex calls look for (null if it could not be had).
+                Mutex syncMutex = PolicyAPI.GetNamedMutex(PolicyAPI.PolicySyncMutexName);
+                try
+                {
+                    PolicyScrubber.Instance().ScrubPolicies();
+                }
+                finally
+                {
+                    if (syncMutex != null)
+                    {
+                        syncMutex.ReleaseMutex();
+                        syncMutex.Dispose();
+                    }
+                }
             }
             RollingLog.Log("PolicySync finished");
             return 0;

@@ -22,13 +22,6 @@ namespace CyviVia.Tests
                 + "</realTimeLookup><variableIdn>9</variableIdn></Compare_Variable></request>";
         }
 
-        private static string Run(TestEnv env, string stdin)
-        {
-            var (exitCode, output) = env.Run(Exe, stdin: stdin);
-            Assert.Equal(0, exitCode);
-            return output;
-        }
-
         [Theory]
         [InlineData("EqualTo", "7", null, "7", "Variable Count - (7) = 7  = True")]
         [InlineData("Contains", "dow", null, "WINDOWS", "Variable Count - (WINDOWS) Contains dow  = True")]
@@ -40,7 +33,7 @@ namespace CyviVia.Tests
         {
             using (var env = new TestEnv())
             {
-                string output = Run(env, Request(operation, value1, value2, count));
+                string output = env.Answer(Exe, Request(operation, value1, value2, count));
                 bool holds = expected.EndsWith("True");
                 Assert.StartsWith("<?xml", output);
                 Assert.Contains(holds ? "<status>SUCCESS</status><session><variable name=\"Count\">" + count + "</variable></session>"
@@ -82,7 +75,7 @@ namespace CyviVia.Tests
             {
                 File.Delete(LogFile);
                 // No WinClient key and no ClientRollingLog.log4net in the current folder: logging stays off.
-                Assert.Contains("<status>SUCCESS</status>", Run(env, Request("GreaterThan", "5")));
+                Assert.Contains("<status>SUCCESS</status>", env.Answer(Exe, Request("GreaterThan", "5")));
                 Assert.False(File.Exists(LogFile));
             }
         }
@@ -94,12 +87,12 @@ namespace CyviVia.Tests
             {
                 // Without <handler> the action data is never parsed: the handler fails before comparing.
                 Assert.Equal("<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?><response><status>FAILED</status><error><code>5</code></error></response>",
-                    Run(env, Request("GreaterThan", "5", withHandler: false)));
+                    env.Answer(Exe, Request("GreaterThan", "5", withHandler: false)));
                 // Between without compareValue2, and a value that is not an integer.
                 Assert.Contains("<status>FAILED</status><error><code>5</code></error><execute><code>0</code><output>Variable Count - (7) &lt;&gt; 1  = False</output>",
-                    Run(env, Request("Between", "1")));
+                    env.Answer(Exe, Request("Between", "1")));
                 Assert.Contains("<status>FAILED</status><error><code>5</code></error><execute><code>0</code><output>Variable Count - (seven) &gt; 5  = False</output>",
-                    Run(env, Request("GreaterThan", "5", count: "seven")));
+                    env.Answer(Exe, Request("GreaterThan", "5", count: "seven")));
                 // Test mode with an operation it does not know prints the usage.
                 Assert.StartsWith("CompareVariableHandler [testvariable=value]", env.Run(Exe, "Count=7 Count Foo 5").Output);
             }
@@ -113,7 +106,7 @@ namespace CyviVia.Tests
             {
                 // The session says 7, the stand-in core's data says 42 for computer 1, task 2, action 3.
                 Assert.Contains("<status>SUCCESS</status><session><variable name=\"Count\">7</variable></session><execute><code>1</code><output>Variable Count - (42) &gt; 10  = True</output>",
-                    Run(env, Request("GreaterThan", "10", realTime: true)));
+                    env.Answer(Exe, Request("GreaterThan", "10", realTime: true)));
             }
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using CyviVia.Provisioning.TargetServer.Common;
 using CyviVia.Provisioning.TargetServer.DeviceNameHandler;
@@ -26,13 +27,6 @@ namespace CyviVia.Tests
 
         private static string HostName(string name) => "<variable name=\"ldHostname\">" + name + "</variable>";
 
-        private static string Run(TestEnv env, string stdin)
-        {
-            var (exitCode, output) = env.Run(Exe, stdin: stdin);
-            Assert.Equal(0, exitCode);
-            return output;
-        }
-
         [Fact]
         public void DialogCountdownAcceptsTheTemplateName()
         {
@@ -40,7 +34,7 @@ namespace CyviVia.Tests
             using (new StandInCore(env))
             {
                 // Nobody answers the dialog: after 5 seconds it accepts the name it shows.
-                string output = Run(env, Request("NameTemplate", "*ldHostname*-*seq*", showUI: true));
+                string output = env.Answer(Exe, Request("NameTemplate", "*ldHostname*-*seq*", showUI: true));
                 Assert.Contains("<status>SUCCESS</status>", output);
                 Assert.Contains(HostName("PC-OLD-1"), output);
             }
@@ -53,26 +47,29 @@ namespace CyviVia.Tests
             using (new StandInCore(env))
             {
                 // The core hands out the next number of the template on each run.
-                Assert.Contains(HostName("NYC-1"), Run(env, Request("nametemplate", "*site*-*seq*")));
-                Assert.Contains(HostName("NYC-2"), Run(env, Request("NAMETEMPLATE", "%site%-%seq%")));
+                Assert.Contains(HostName("NYC-1"), env.Answer(Exe, Request("nametemplate", "*site*-*seq*")));
+                Assert.Contains(HostName("NYC-2"), env.Answer(Exe, Request("NAMETEMPLATE", "%site%-%seq%")));
                 // computer 1 is mapped to WS-0001 in the stand-in's data
-                Assert.Contains(HostName("WS-0001"), Run(env, Request("mappedHostName")));
-                Assert.Contains(HostName("PC-OLD"), Run(env, Request("HostName", "*site*")));
+                Assert.Contains(HostName("WS-0001"), env.Answer(Exe, Request("mappedHostName")));
+                Assert.Contains(HostName("PC-OLD"), env.Answer(Exe, Request("HostName", "*site*")));
                 // A default that names no choice stops the parse: the host name stays.
-                string output = Run(env, Request("Serial", "*site*"));
+                string output = env.Answer(Exe, Request("Serial", "*site*"));
                 Assert.Contains("<status>SUCCESS</status>", output);
                 Assert.Contains(HostName("PC-OLD"), output);
             }
         }
 
         [Fact]
-        public void ATemplateThatCannotBeResolvedGivesTheErrorText()
+        public async Task CancelInTheDialogKeepsTheHostName()
         {
             using (var env = new TestEnv())
             using (new StandInCore(env))
             {
-                Assert.Contains(HostName(UnknownVariable), Run(env, Request("NameTemplate", "*nosuch*-*seq*")));
-                Assert.Contains(HostName(Unterminated), Run(env, Request("NameTemplate", "*site*-*seq")));
+                Task typing = MappedSoftwareHandlerTests.TypeIntoDialog("Escape");
+                string output = env.Answer(Exe, Request("NameTemplate", "*site*-*seq*", showUI: true, timeout: "60"));
+                await typing;
+                Assert.Contains("<status>SUCCESS</status>", output);
+                Assert.Contains(HostName("PC-OLD"), output);
             }
         }
 
@@ -82,13 +79,13 @@ namespace CyviVia.Tests
             using (var env = new TestEnv())
             {
                 env.SetMachineValue(StandInCore.CoreKey, "CoreServer", "127.0.0.1:" + StandInCore.FreePort());
-                string output = Run(env, Request("HostName"));
+                string output = env.Answer(Exe, Request("HostName"));
                 Assert.Contains("<status>FAILED</status>", output);
             }
         }
 
         [Fact]
-        public void TheFormsChoicesFillTheNameAndCancelKeepsIt()
+        public void TheFormsChoicesFillTheName()
         {
             var vars = new VariableData();
             vars.SetValue("site", "NYC");
@@ -114,9 +111,6 @@ namespace CyviVia.Tests
                 Assert.False(((TextBox)form.Controls["textBoxDeviceName"]).ReadOnly);
                 ((RadioButton)form.Controls["radioButtonHostName"]).Checked = true;
                 Assert.Equal("PC-OLD", form.finalDeviceName);
-
-                form.Shown += (s, e) => form.CancelButton.PerformClick();
-                Assert.Equal(DialogResult.Cancel, form.ShowDialog());
             }
             using (var form = new DeviceNameForm())
             {

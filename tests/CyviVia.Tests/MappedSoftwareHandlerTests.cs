@@ -51,7 +51,7 @@ namespace CyviVia.Tests
         [DllImport("libXtst.so.6")] static extern int XTestFakeKeyEvent(IntPtr display, uint keycode, bool press, UIntPtr delay);
 
         /// <summary>Waits for the dialog under the pointer (the screen's centre), then types the keys into it.</summary>
-        static Task TypeIntoDialog(params string[] keys)
+        internal static Task TypeIntoDialog(params string[] keys)
         {
             return Task.Run(() =>
             {

@@ -12,11 +12,10 @@ namespace CyviVia.Tests
 {
     /// <summary>
     /// The policy libraries (008). PolicyAPI runs in a child mono from a client folder the test lays
-    /// out (PolicyData beside libLclxclnt.so, WinClient Path pointing at it), with MONO_IOMAP=all
-    /// for the code's backslashed paths, the user's folder under the test folder (XDG_DATA_HOME,
-    /// which the Lclxclnt stand-in answers), and /usr overlaid by the test's "usr" folder in a
-    /// private mount namespace: what the code writes under /usr/share (Mono's CommonApplicationData),
-    /// or beside it where only part of a backslashed path is mapped, lands in the test folder.
+    /// out (PolicyData beside libLclxclnt.so and PolicySync.exe, WinClient Path pointing at it), with
+    /// MONO_IOMAP=all for the code's backslashed paths, the user's folder under the test folder
+    /// (XDG_DATA_HOME, which the Lclxclnt stand-in answers), and /usr overlaid by the test's "usr"
+    /// folder in a private mount namespace (TestEnv.RunOverlaid).
     /// </summary>
     public class PolicyDataTests
     {
@@ -24,7 +23,7 @@ namespace CyviVia.Tests
 class Driver { static int Main(string[] args) {
     string self = typeof(Driver).Assembly.Location, dir = Path.GetDirectoryName(self);
     if (Path.GetFileName(self) != ""driver.exe"") {
-        // Copied as PolicySync.exe or vulscan.exe: note the call, answer the code in rc.
+        // Copied as vulscan.exe: note the call, answer the code in rc.
         File.AppendAllText(Path.Combine(dir, ""ran.txt""), Path.GetFileName(self) + "" "" + string.Join("" "", args) + ""\n"");
         return File.Exists(Path.Combine(dir, ""rc"")) ? int.Parse(File.ReadAllText(Path.Combine(dir, ""rc""))) : 0;
     }
@@ -35,33 +34,23 @@ class Driver { static int Main(string[] args) {
 
         static string RunApi(TestEnv env, string statements)
         {
+            // The client folder: PolicyData, and the PolicySync.exe that 009 builds (what RunPolicy and
+            // RefreshTasksFromCore start) with what it loads.
             string bin = AppDomain.CurrentDomain.BaseDirectory;
-            foreach (string f in new[] { "PolicyData.dll", "CyviVia.ManagementSuite.Data.dll", "libLclxclnt.so" })
+            foreach (string f in new[] { "PolicyData.dll", "CyviVia.ManagementSuite.Data.dll", "libLclxclnt.so", "PolicySync.exe", "PolicySync.exe.config",
+                "ClientRollingLog.dll", "log4net.dll", "ICSharpCode.SharpZipLib.dll", "ProvisionHandlerLibrary.dll" })
                 File.Copy(Path.Combine(bin, f), Path.Combine(env.Dir, f), true);
-            Directory.CreateDirectory(Path.Combine(env.Dir, "usr"));
-            Directory.CreateDirectory(Path.Combine(env.Dir, "work"));
             env.SetMachineValue(@"SOFTWARE\CyviVia\ManagementSuite\WinClient", "Path", env.Dir);
+            env.SetMachineValue(@"Software\Wow6432Node\Intel\CyviVia\LDWM", "CoreServer", "127.0.0.1");
+            // What PolicySync's scrub runs to tell the core that a task failed: it notes the call.
+            File.WriteAllText(Path.Combine(env.Dir, "sendtaskstatus.exe"), "#!/bin/sh\necho sendtaskstatus.exe \"$@\" >> " + Path.Combine(env.Dir, "ran.txt") + "\n");
+            Process.Start("chmod", "+x " + Path.Combine(env.Dir, "sendtaskstatus.exe")).WaitForExit();
             File.WriteAllText(Path.Combine(env.Dir, "driver.cs"), Driver + statements + "\nreturn 0; } }");
-            Exec(env, "mcs", "-nologo -out:driver.exe -r:PolicyData.dll -r:CyviVia.ManagementSuite.Data.dll driver.cs");
-            File.Copy(Path.Combine(env.Dir, "driver.exe"), Path.Combine(env.Dir, "PolicySync.exe"), true);
+            Assert.Equal(0, env.Exec("mcs", "-nologo -out:driver.exe -r:PolicyData.dll -r:CyviVia.ManagementSuite.Data.dll driver.cs").ExitCode);
             File.Copy(Path.Combine(env.Dir, "driver.exe"), Path.Combine(env.Dir, "vulscan.exe"), true);
-            return Exec(env, "unshare", string.Format("-m sh -c \"mount -t overlay overlay -o lowerdir=/usr,upperdir={0}/usr,workdir={0}/work /usr && exec mono driver.exe\"", env.Dir));
-        }
-
-        static string Exec(TestEnv env, string file, string args)
-        {
-            var psi = new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = env.Dir };
-            psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = env.RegistryDir;
-            psi.EnvironmentVariables["MONO_IOMAP"] = "all";
-            psi.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(env.Dir, "local");
-            using (var p = Process.Start(psi))
-            {
-                var err = p.StandardError.ReadToEndAsync();
-                string output = p.StandardOutput.ReadToEnd();
-                Assert.True(p.WaitForExit(120000), file + " did not exit");
-                Assert.True(p.ExitCode == 0, file + " failed: " + output + err.Result);
-                return output;
-            }
+            var (exitCode, output) = env.RunOverlaid(Path.Combine(env.Dir, "driver.exe"));
+            Assert.True(exitCode == 0, "driver failed: " + output);
+            return output;
         }
 
         /// <summary>Writes CP.id.title._x.xml, and its .stat file when a status is given.</summary>
@@ -159,7 +148,7 @@ Console.WriteLine(""count "" + api.GetAllPolicyObjectsAsDictionary()[""Count""])
         }
 
         [Fact]
-        public void RunPolicyQueuesItAndStartsPolicySyncAndEnforceRunsTheQueue()
+        public void RunPolicyQueuesItAndPolicySyncRunsItToItsFinalStatusWithoutScrubbingIt()
         {
             using (var env = new TestEnv())
             {
@@ -170,27 +159,30 @@ Console.WriteLine(""count "" + api.GetAllPolicyObjectsAsDictionary()[""Count""])
                 Directory.CreateDirectory(Path.Combine(env.Dir, "Data"));
                 PolicyTaskHistory.SaveHistory(Path.Combine(env.Dir, "Data", "TaskHistory.xml"), new PolicyTaskHistory());
                 File.WriteAllText(Path.Combine(env.Dir, "rc"), "3");
-                string runNow = Path.Combine(env.Dir, "usr", "share", "CyviVia", "Policies", "RunNow");
 
+                // PolicySync /enforce runs detached: each status of the policy is noted until the queue is empty.
                 string output = RunApi(env, @"
+Func<bool> queued = () => Directory.EnumerateFiles(""/usr/share/CyviVia/Policies/RunNow"").Any();
+var seen = new System.Collections.Generic.List<int>();
 api.RunPolicy(@""" + scan + @""");
+for (int i = 0; i < 600 && (queued() || seen.Count == 0 || seen.Last() != (int)PolicyStatusInfo.InstStatus.COMPLETED); i++) {
+    seen.Add(PolicyStatusInfo.LoadFromFile(@""" + scan + @""").Status); System.Threading.Thread.Sleep(50); }
+Console.WriteLine(""seen "" + string.Join("","", seen.Distinct()));
 api.RunPolicy(@""" + held + @""");
-Console.WriteLine(""queued "" + string.Join("","", Directory.GetFiles(""/usr/share/CyviVia/Policies/RunNow"").Select(Path.GetFileName).OrderBy(f => f)));
-Console.WriteLine(""status "" + PolicyStatusInfo.LoadFromFile(@""" + scan + @""").Status + "" "" + PolicyStatusInfo.LoadFromFile(@""" + held + @""").Status);
-File.Delete(""/usr/share/CyviVia/Policies/RunNow/2.CP.6.Held.dat"");
-api.EnforceRunablePolicies();");
+Console.WriteLine(""held "" + PolicyStatusInfo.LoadFromFile(@""" + held + @""").Status);
+for (int i = 0; i < 600 && queued(); i++) System.Threading.Thread.Sleep(50);");
 
-                Assert.Contains("queued 2.CP.5.Scan.dat,2.CP.6.Held.dat", output);
-                // WORKING, but a policy the agent found not applicable keeps its state.
-                Assert.Contains("status 1 11", output);
-                string ran = Ran(env, 3);
-                Assert.Equal(2, ran.Split('\n').Count(l => l == "PolicySync.exe /enforce"));
-                Assert.Contains("vulscan.exe /policyfile=" + scan + "\n", ran);
+                // WORKING until vulscan's code comes back; never failed (5) by a scrub, nor reported so.
+                string[] seen = output.Split('\n').Single(l => l.StartsWith("seen ")).Substring(5).Split(',');
+                Assert.DoesNotContain("5", seen);
+                Assert.Equal(((int)PolicyStatusInfo.InstStatus.COMPLETED).ToString(), seen.Last());
+                Assert.Equal("vulscan.exe /policyfile=" + scan + "\n", File.ReadAllText(Path.Combine(env.Dir, "ran.txt")));
+                // A policy the agent found not applicable keeps its state.
+                Assert.Contains("held 11", output);
                 var status = PolicyStatusInfo.LoadFromFile(scan);
-                Assert.Equal((int)PolicyStatusInfo.InstStatus.COMPLETED, status.Status);
                 Assert.Equal(3, status.ReturnCode);
                 Assert.True(Math.Abs(PolicyAPI.DateTimeToTimeT(DateTime.Now) - status.LastRunTime) < 120);
-                Assert.Empty(Directory.GetFiles(runNow));
+                Assert.Empty(Directory.GetFiles(Path.Combine(env.Dir, "usr", "share", "CyviVia", "Policies", "RunNow")));
                 var entry = PolicyTaskHistory.LoadHistory(Path.Combine(env.Dir, "Data", "TaskHistory.xml")).TaskHistory.Single();
                 Assert.Equal(5, entry.TaskId);
                 Assert.Equal(3, entry.PackageReturnCode);
@@ -239,16 +231,16 @@ api.EnforceRunablePolicies();");
         }
 
         [Fact]
-        public void RefreshTasksFromCoreRunsPolicySyncAndReportsItsExitCode()
+        public void RefreshTasksFromCoreRunsPolicySyncsScrubAndReportsItsExitCode()
         {
             using (var env = new TestEnv())
             {
-                File.WriteAllText(Path.Combine(env.Dir, "rc"), "4");
+                WritePolicy(PolicyDir(env), 9, "Stuck", PolicyItemType.Patch, PolicyOperationMode.Optional, PolicyPeriodicInterval.Once, PolicyStatusInfo.InstStatus.DOWNLOADING);
 
                 string output = RunApi(env, "Console.WriteLine(api.RefreshTasksFromCoreEx() + \" \" + api.RefreshTasksFromCore());");
 
-                Assert.Equal("4 False", output.Trim());
-                Assert.Equal("PolicySync.exe \nPolicySync.exe \n", Ran(env, 2));
+                Assert.Equal("0 True", output.Trim());
+                Assert.Equal("sendtaskstatus.exe -coreandip=127.0.0.1 -taskid=9 -retcode=16386 -complete\n", File.ReadAllText(Path.Combine(env.Dir, "ran.txt")));
             }
         }
 

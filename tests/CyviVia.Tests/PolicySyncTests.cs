@@ -10,14 +10,13 @@ namespace CyviVia.Tests
 {
     /// <summary>
     /// PolicySync.exe run from its start under mono. Mono's all-users application data folder is
-    /// /usr/share: each run gets its own mount namespace (unshare -rm) where an overlay puts the
-    /// test's Share folder over it, so what the program reads and writes there stays in the test.
+    /// /usr/share: each run gets its own mount namespace where an overlay puts the test's usr folder
+    /// over /usr (TestEnv.RunOverlaid), so what the program reads and writes there stays in the test.
     /// </summary>
     public sealed class PolicySyncTests : IDisposable
     {
         readonly TestEnv env = new TestEnv();
-        string Share => Path.Combine(env.Dir, "share");
-        string Work => Path.Combine(env.Dir, "work");
+        string Share => Path.Combine(env.Dir, "usr", "share");
         string Agent => Path.Combine(env.Dir, "agent");
         string Policies => Path.Combine(Share, "CyviVia", "Policies");
         string Images => Path.Combine(Share, "CyviVia", "ManagementSuite", "Images");
@@ -25,33 +24,14 @@ namespace CyviVia.Tests
 
         public PolicySyncTests()
         {
-            foreach (string dir in new[] { Work, Path.Combine(Policies, "RunNow"), Images, Path.Combine(Agent, "Data"), Path.Combine(Share, "CyviVia", "Log") })
+            foreach (string dir in new[] { Path.Combine(Policies, "RunNow"), Images, Path.Combine(Agent, "Data"), Path.Combine(Share, "CyviVia", "Log") })
                 Directory.CreateDirectory(dir);
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ClientRollingLog.log4net"), Path.Combine(Agent, "ClientRollingLog.log4net"));
             env.SetMachineValue(@"SOFTWARE\CyviVia\ManagementSuite\WinClient", "Path", Agent);
             env.SetMachineValue(@"Software\Wow6432Node\Intel\CyviVia\LDWM", "CoreServer", "127.0.0.1");
         }
 
-        (int ExitCode, string Output) Run(string args)
-        {
-            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PolicySync.exe");
-            var psi = new ProcessStartInfo("unshare", "-rm sh -c \"mount -t overlay overlay -o lowerdir=/usr/share,upperdir=$0,workdir=$1 /usr/share && exec mono $2 $3\" "
-                + Share + " " + Work + " " + exe + " \"" + args + "\"")
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                WorkingDirectory = env.Dir,
-            };
-            psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = env.RegistryDir;
-            psi.EnvironmentVariables["MONO_IOMAP"] = "all";
-            psi.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(env.Dir, "user");
-            using (var p = Process.Start(psi))
-            {
-                string output = p.StandardOutput.ReadToEnd();
-                Assert.True(p.WaitForExit(60000));
-                return (p.ExitCode, output);
-            }
-        }
+        (int ExitCode, string Output) Run(string args) => env.RunOverlaid(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PolicySync.exe"), args);
 
         void Stat(int taskId, int status, int returnCode = -1) =>
             File.WriteAllText(Path.Combine(Policies, "CP." + taskId + ".T.stat"), "<PolicyStatusInfo><Status>" + status + "</Status><ReturnCode>" + returnCode + "</ReturnCode></PolicyStatusInfo>");
@@ -63,32 +43,31 @@ namespace CyviVia.Tests
                 + "</Val></p></PortalInfo><ItemType>" + itemType + "</ItemType></PolicyInfo></ClientPolicy>");
 
         [Fact]
-        public void EnforceScrubsDeletesInvalidPoliciesAndOrphanedImagesAndRunsTheRunNowQueue()
+        public void EnforceRunsTheRunNowQueueAndScrubsNothing()
         {
             Stat(1, 2);
             Policy("CP.7.App._a.xml", "SWD", "images/Kept.PNG");
-            File.WriteAllText(Path.Combine(Policies, "CP.8.Bad._b.xml"), "not a policy");
-            File.WriteAllText(Path.Combine(Images, "kept.png"), "");
-            File.WriteAllText(Path.Combine(Images, "orphan.png"), "");
             File.WriteAllText(Path.Combine(Policies, "RunNow", "2.CP.7.App.dat"), "/usr/share/CyviVia/Policies/CP.7.App._a.xml");
 
             Assert.Equal(0, Run("/enforce").ExitCode);
 
-            Assert.Equal(5, StatusOf(1));
-            Assert.Contains("SendStatusUpdate: Got an exception", LogText);
-            Assert.False(File.Exists(Path.Combine(Policies, "CP.8.Bad._b.xml")));
-            Assert.Equal(new[] { "kept.png" }, Directory.GetFiles(Images).Select(Path.GetFileName));
+            // A task still working is not taken for a stuck one.
+            Assert.Equal(2, StatusOf(1));
             // The queued policy was started (marked working) and left the queue.
             Assert.Empty(Directory.GetFiles(Path.Combine(Policies, "RunNow")));
             Assert.Contains("<Status>1</Status>", File.ReadAllText(Path.Combine(Policies, "CP.7.App.stat")));
         }
 
         [Fact]
-        public void WithoutArgumentsScrubsStatuses1To3UnlessExemptAndReportsThemButRunsNoQueue()
+        public void WithoutArgumentsScrubsStatuses1To3UnlessExemptAndDeletesInvalidPoliciesAndOrphanedImagesButRunsNoQueue()
         {
             Stat(1, 1); Stat(2, 2); Stat(3, 3); Stat(4, 4); Stat(5, 3, 229392420); Stat(6, 2, 229638145);
             File.WriteAllText(Path.Combine(Agent, "sendtaskstatus.exe"), "#!/bin/sh\necho \"$@\" >> " + Path.Combine(env.Dir, "sent.txt") + "\n");
             Process.Start("chmod", "+x " + Path.Combine(Agent, "sendtaskstatus.exe")).WaitForExit();
+            Policy("CP.7.App._a.xml", "SWD", "images/Kept.PNG");
+            File.WriteAllText(Path.Combine(Policies, "CP.8.Bad._b.xml"), "not a policy");
+            File.WriteAllText(Path.Combine(Images, "kept.png"), "");
+            File.WriteAllText(Path.Combine(Images, "orphan.png"), "");
             File.WriteAllText(Path.Combine(Policies, "RunNow", "2.CP.7.App.dat"), "x");
 
             Assert.Equal(0, Run("").ExitCode);
@@ -96,6 +75,8 @@ namespace CyviVia.Tests
             Assert.Equal(new[] { 5, 5, 5, 4, 3, 2 }, Enumerable.Range(1, 6).Select(StatusOf));
             Assert.Equal(new[] { 1, 2, 3 }.Select(id => "-coreandip=127.0.0.1 -taskid=" + id + " -retcode=16386 -complete"),
                 File.ReadAllLines(Path.Combine(env.Dir, "sent.txt")).OrderBy(l => l));
+            Assert.False(File.Exists(Path.Combine(Policies, "CP.8.Bad._b.xml")));
+            Assert.Equal(new[] { "kept.png" }, Directory.GetFiles(Images).Select(Path.GetFileName));
             Assert.True(File.Exists(Path.Combine(Policies, "RunNow", "2.CP.7.App.dat")));
         }
 
@@ -147,11 +128,6 @@ namespace CyviVia.Tests
                 return zip.Cast<ZipEntry>().Select(e => e.Name).OrderBy(n => n, StringComparer.Ordinal).ToArray();
         }
 
-        public void Dispose()
-        {
-            // overlayfs leaves an empty, unreadable work/work folder: remove it before the tree.
-            try { Directory.Delete(Path.Combine(Work, "work")); } catch (IOException) { }
-            env.Dispose();
-        }
+        public void Dispose() => env.Dispose();
     }
 }

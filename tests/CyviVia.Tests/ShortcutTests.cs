@@ -43,6 +43,7 @@ namespace CyviVia.Tests
             using (var env = new TestEnv())
             {
                 env.Run(Exe);
+                Assert.True(File.Exists(Path.Combine(GroupFolder(env), Lnk)));
                 Assert.Equal(0, env.Run(Exe, "uninstall").ExitCode);
                 Assert.False(Directory.Exists(GroupFolder(env)));
             }
