@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
@@ -43,8 +42,7 @@ class Driver { static int Main(string[] args) {
             env.SetMachineValue(@"SOFTWARE\CyviVia\ManagementSuite\WinClient", "Path", env.Dir);
             env.SetMachineValue(@"Software\Wow6432Node\Intel\CyviVia\LDWM", "CoreServer", "127.0.0.1");
             // What PolicySync's scrub runs to tell the core that a task failed: it notes the call.
-            File.WriteAllText(Path.Combine(env.Dir, "sendtaskstatus.exe"), "#!/bin/sh\necho sendtaskstatus.exe \"$@\" >> " + Path.Combine(env.Dir, "ran.txt") + "\n");
-            Process.Start("chmod", "+x " + Path.Combine(env.Dir, "sendtaskstatus.exe")).WaitForExit();
+            TestEnv.WriteNotingSendTaskStatus(env.Dir, Path.Combine(env.Dir, "ran.txt"), "sendtaskstatus.exe ");
             File.WriteAllText(Path.Combine(env.Dir, "driver.cs"), Driver + statements + "\nreturn 0; } }");
             Assert.Equal(0, env.Exec("mcs", "-nologo -out:driver.exe -r:PolicyData.dll -r:CyviVia.ManagementSuite.Data.dll driver.cs").ExitCode);
             File.Copy(Path.Combine(env.Dir, "driver.exe"), Path.Combine(env.Dir, "vulscan.exe"), true);

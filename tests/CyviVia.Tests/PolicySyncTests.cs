@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
@@ -62,8 +61,7 @@ namespace CyviVia.Tests
         public void WithoutArgumentsScrubsStatuses1To3UnlessExemptAndDeletesInvalidPoliciesAndOrphanedImagesButRunsNoQueue()
         {
             Stat(1, 1); Stat(2, 2); Stat(3, 3); Stat(4, 4); Stat(5, 3, 229392420); Stat(6, 2, 229638145);
-            File.WriteAllText(Path.Combine(Agent, "sendtaskstatus.exe"), "#!/bin/sh\necho \"$@\" >> " + Path.Combine(env.Dir, "sent.txt") + "\n");
-            Process.Start("chmod", "+x " + Path.Combine(Agent, "sendtaskstatus.exe")).WaitForExit();
+            TestEnv.WriteNotingSendTaskStatus(Agent, Path.Combine(env.Dir, "sent.txt"));
             Policy("CP.7.App._a.xml", "SWD", "images/Kept.PNG");
             File.WriteAllText(Path.Combine(Policies, "CP.8.Bad._b.xml"), "not a policy");
             File.WriteAllText(Path.Combine(Images, "kept.png"), "");

@@ -31,6 +31,14 @@ namespace CyviVia.Tests
             File.WriteAllText(file, values + "<value name=\"" + SecurityElement.Escape(name) + "\" type=\"string\">" + SecurityElement.Escape(value) + "</value>\n</values>\n");
         }
 
+        /// <summary>Writes a sendtaskstatus.exe into that folder: a script noting each call, with that prefix, in the notes file.</summary>
+        public static void WriteNotingSendTaskStatus(string folder, string notesFile, string prefix = "")
+        {
+            string script = Path.Combine(folder, "sendtaskstatus.exe");
+            File.WriteAllText(script, "#!/bin/sh\necho " + prefix + "\"$@\" >> " + notesFile + "\n");
+            Process.Start("chmod", "+x " + script).WaitForExit();
+        }
+
         /// <summary>Runs a program of the test output folder under mono and waits for it.</summary>
         public (int ExitCode, string Output) Run(string exeName, string args = "", string stdin = null, int timeoutMs = 60000)
         {
