@@ -324,6 +324,7 @@ namespace CymeVia
                     this.FinishInstall(pkg, FinalState.INST_DEFERRED);
                     break;
                 case PolicyStatusInfo.InstStatus.SUCCESS:
+                case PolicyStatusInfo.InstStatus.COMPLETED:
                     this.FinishInstall(pkg, FinalState.INST_SUCCESS);
                     break;
                 case PolicyStatusInfo.InstStatus.FAILED:
@@ -404,6 +405,7 @@ namespace CymeVia
                 switch ((PolicyStatusInfo.InstStatus)this._policyApi.PolicyStatusLoadFromFile(pkg.Pkg.PolicyPath).Status)
                 {
                     case PolicyStatusInfo.InstStatus.SUCCESS:
+                    case PolicyStatusInfo.InstStatus.COMPLETED:
                     case PolicyStatusInfo.InstStatus.CANCELED:
                     case PolicyStatusInfo.InstStatus.DEFERED:
                         {

@@ -430,12 +430,13 @@ namespace CymeVia
                             PolicyStatusInfo portalStatusInfo = PolicyStatusInfo.LoadFromFile(policy.AssociatedPolicyFile);
 
                             // A one-time policy with no status file gets one written and is still
-                            // shown. It is hidden only once its status is run-success.
+                            // shown. It is hidden only once its status is SUCCESS or COMPLETED.
                             if (portalStatusInfo == null)
                             {
                                 PolicyStatusInfo.GetInstance().ToStatusFile(policy.AssociatedPolicyFile);
                             }
-                            else if (portalStatusInfo.Status == (uint)PolicyStatusInfo.InstStatus.SUCCESS)
+                            else if (portalStatusInfo.Status == (uint)PolicyStatusInfo.InstStatus.SUCCESS
+                                || portalStatusInfo.Status == (uint)PolicyStatusInfo.InstStatus.COMPLETED)
                             {
                                 return; // The one time policy has completed and we aren't supposed to leave it in the portal.
                             }
