@@ -107,7 +107,9 @@ foreach (var d in api.GetPoliciesAsDictionaryList().OrderBy(d => d[""Title""]))
 foreach (var d in api.GetPoliciesByTypeAsDictionaryList(PolicyItemType.Patch))
     Console.WriteLine(""patch "" + d[""Title""]);
 Console.WriteLine(""details "" + api.GetPolicyDetails(@""" + scan + @""")[""Description""]);
-Console.WriteLine(""count "" + api.GetAllPolicyObjectsAsDictionary()[""Count""]);");
+Console.WriteLine(""count "" + api.GetAllPolicyObjectsAsDictionary()[""Count""]);
+foreach (var p in api.GetNonRequiredPolicyObjects())
+    Console.WriteLine(""file "" + Path.GetFileName(p.AssociatedPolicyFile) + "" "" + Path.GetFileName(p.PolicyInfo.PortalInfo.GetSetting(""AssociatedPolicyFile"")));");
 
                 Assert.Contains("list Portal 0 Optional  Portal.url", output);
                 Assert.Contains("list Scan 4 Recommended pdf CP.2.Scan._x.xml", output);
@@ -116,6 +118,7 @@ Console.WriteLine(""count "" + api.GetAllPolicyObjectsAsDictionary()[""Count""])
                 Assert.Equal("patch Scan", output.Split('\n').Single(l => l.StartsWith("patch ")));
                 Assert.Contains("details Looks for patches", output);
                 Assert.Contains("count 3", output);
+                Assert.Contains("file Portal.url CP.3.Portal._x.xml", output);
             }
         }
 

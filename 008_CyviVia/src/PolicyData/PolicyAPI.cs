@@ -422,6 +422,7 @@ namespace PolicyData
                 }
                 else                     // We dont want to add link polices here, we'll merge when this all gets returned
                 {
+                    pol.PolicyInfo.PortalInfo.AddSetting("AssociatedPolicyFile", policyFile);
                     add(pol);
                     policy = null;
                 }
