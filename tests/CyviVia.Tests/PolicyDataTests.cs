@@ -156,6 +156,9 @@ foreach (var p in api.GetNonRequiredPolicyObjects())
                 string dir = PolicyDir(env);
                 string scan = WritePolicy(dir, 5, "Scan", PolicyItemType.Patch, PolicyOperationMode.Optional, PolicyPeriodicInterval.Once, PolicyStatusInfo.InstStatus.UNKNOWN);
                 string held = WritePolicy(dir, 6, "Held", PolicyItemType.SWD, PolicyOperationMode.Optional, PolicyPeriodicInterval.Once, PolicyStatusInfo.InstStatus.NOT_APPLICABLE);
+                // A policy file named without the "._" hash marker is queued as well.
+                string plain = Path.Combine(dir, "CP.7.177984b5bc7.xml");
+                File.Move(WritePolicy(dir, 7, "Plain", PolicyItemType.SWD, PolicyOperationMode.Optional, PolicyPeriodicInterval.Once), plain);
                 // The history is only added to, so the client's Data\TaskHistory.xml is there already.
                 Directory.CreateDirectory(Path.Combine(env.Dir, "Data"));
                 PolicyTaskHistory.SaveHistory(Path.Combine(env.Dir, "Data", "TaskHistory.xml"), new PolicyTaskHistory());
@@ -171,6 +174,7 @@ for (int i = 0; i < 600 && (queued() || seen.Count == 0 || seen.Last() != (int)P
 Console.WriteLine(""seen "" + string.Join("","", seen.Distinct()));
 api.RunPolicy(@""" + held + @""");
 Console.WriteLine(""held "" + PolicyStatusInfo.LoadFromFile(@""" + held + @""").Status);
+Console.WriteLine(""plain "" + api.RunPolicy(@""" + plain + @"""));
 for (int i = 0; i < 600 && queued(); i++) System.Threading.Thread.Sleep(50);");
 
                 // WORKING until vulscan's code comes back; never failed (5) by a scrub, nor reported so.
@@ -180,6 +184,7 @@ for (int i = 0; i < 600 && queued(); i++) System.Threading.Thread.Sleep(50);");
                 Assert.Equal("vulscan.exe /policyfile=" + scan + "\n", File.ReadAllText(Path.Combine(env.Dir, "ran.txt")));
                 // A policy the agent found not applicable keeps its state.
                 Assert.Contains("held 11", output);
+                Assert.Contains("plain True", output);
                 var status = PolicyStatusInfo.LoadFromFile(scan);
                 Assert.Equal(3, status.ReturnCode);
                 Assert.True(Math.Abs(PolicyAPI.DateTimeToTimeT(DateTime.Now) - status.LastRunTime) < 120);

@@ -23,8 +23,9 @@ namespace PolicyData
             {
                 return new JavaScriptSerializer().Serialize(obj);
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                new RollingLog().Log("ToJSON: serialization failed, exception was: [{0}]", e.Message);
                 return string.Empty;
             }
         }

@@ -1307,7 +1307,7 @@ namespace PolicyData
                 if (ShouldEnforceRunablePolicies())
                 {
                     // We need help for now to worry about cancel.
-                    var asm = ClientInstallDir + "\\PolicySync.exe /enforce";
+                    var asm = "\"" + ClientInstallDir + "\\PolicySync.exe\" /enforce";
                     ExecuteWithElevatedRightNoWait(asm);
                 }
             }
@@ -1349,7 +1349,7 @@ namespace PolicyData
         {
             try
             {
-                var asm = ClientInstallDir + "\\PolicySync.exe";
+                var asm = "\"" + ClientInstallDir + "\\PolicySync.exe\"";
                 _errorCode = ExecuteWithElevatedRight(asm);
                 return _errorCode == 0;
             }
@@ -1563,7 +1563,7 @@ namespace PolicyData
             Func<string, string> RunNowFileName = polPath =>
             {
                 var fn = Path.GetFileNameWithoutExtension(polPath);
-                return fn.Substring(0, fn.LastIndexOf("._"));
+                return fn.LastIndexOf("._") < 0 ? fn : fn.Substring(0, fn.LastIndexOf("._"));
             };
             Action<string, int> write = (policyPath, priority) =>
             {
