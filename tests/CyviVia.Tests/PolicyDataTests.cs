@@ -362,6 +362,32 @@ for (int i = 0; i < 600 && queued(); i++) System.Threading.Thread.Sleep(50);");
         }
 
         [Fact]
+        public void FailedImageSavesAndSerializationsGiveFalse()
+        {
+            using (var env = new TestEnv())
+            {
+                // What the serializer cannot write leaves the file as it was.
+                string path = Path.Combine(env.Dir, "CP.4.Seven._x.xml");
+                File.WriteAllText(path, "<ClientPolicy />");
+                Assert.False(PolicySerialization.ToFile(path, new System.Collections.Hashtable()));
+                Assert.Equal("<ClientPolicy />", File.ReadAllText(path));
+
+                // A PNG and a JPEG saved into a missing folder, in a child mono for its registry: first
+                // with no setup path for the fallback folder, then with one that lacks that folder.
+                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CyviVia.ManagementSuite.Data.dll"), Path.Combine(env.Dir, "CyviVia.ManagementSuite.Data.dll"));
+                File.WriteAllText(Path.Combine(env.Dir, "save.cs"), @"using System; using System.Drawing; using System.Drawing.Imaging; using System.IO; using CyviVia.ManagementSuite.Data;
+class Save { static void Main() {
+    var bmp = new Bitmap(8, 8); var jpg = new MemoryStream(); bmp.Save(jpg, ImageFormat.Jpeg);
+    Console.Write(ImageTools.SaveImage(Path.Combine(""none"", ""a.png""), bmp) + "" "" + ImageTools.SaveImage(Path.Combine(""none"", ""a.jpg""), Image.FromStream(jpg)));
+} }");
+                Assert.Equal(0, env.Exec("mcs", "-nologo -r:System.Drawing.dll -r:CyviVia.ManagementSuite.Data.dll save.cs").ExitCode);
+                Assert.Equal("False False", env.Exec("mono", "save.exe").Output);
+                env.SetMachineValue(@"SOFTWARE\CyviVia\ManagementSuite\Setup", "LdmainPath", env.Dir);
+                Assert.Equal("False False", env.Exec("mono", "save.exe").Output);
+            }
+        }
+
+        [Fact]
         public void PolicyXmlRoundTripsWithItsSettings()
         {
             using (var env = new TestEnv())

@@ -15,12 +15,14 @@ namespace CyviVia.ManagementSuite.Data
          */
         public static bool Convert(string inputBitmapFile, string outputIconFile, int iSize, bool keepAspectRatio = false)
         {
-            FileStream inputStream = File.OpenRead(inputBitmapFile);
-            FileStream outputStream = new FileStream(outputIconFile, FileMode.Create);
-            bool res = Convert(inputStream, outputStream, iSize, keepAspectRatio);
-            inputStream.Close();
-            outputStream.Close();
-            return res;
+            using (FileStream inputStream = File.OpenRead(inputBitmapFile))
+            using (FileStream outputStream = new FileStream(outputIconFile, FileMode.Create))
+            {
+                bool res = Convert(inputStream, outputStream, iSize, keepAspectRatio);
+                inputStream.Close();
+                outputStream.Close();
+                return res;
+            }
         }
 
         /// <summary>
@@ -56,6 +58,7 @@ namespace CyviVia.ManagementSuite.Data
             }
 
 			Bitmap bmp = new Bitmap(bmpOrig, new Size(newWidth, newHeight));
+            bmpOrig.Dispose();
 
 			if (bmp == null)
             {
@@ -69,6 +72,7 @@ namespace CyviVia.ManagementSuite.Data
             //  png stream required byt Vista)
             MemoryStream pngStream = new MemoryStream();
             bmp.Save(pngStream, ImageFormat.Png);
+            bmp.Dispose();
 
             BinaryWriter outfile = new BinaryWriter(oStream);
             if (oStream != null && outfile != null)
@@ -124,13 +128,15 @@ namespace CyviVia.ManagementSuite.Data
                 {
                     //Load image and save it as icon.
 
-                    FileStream inputStream = File.OpenRead(inputBitmapFile);
-                    Bitmap image = (Bitmap)System.Drawing.Image.FromStream(inputStream);
-                    Icon.FromHandle(image.GetHicon()).Save(writer);
+                    using (FileStream inputStream = File.OpenRead(inputBitmapFile))
+                    {
+                        Bitmap image = (Bitmap)System.Drawing.Image.FromStream(inputStream);
+                        Icon.FromHandle(image.GetHicon()).Save(writer);
 
-                    writer.Close();
-                    image.Dispose();
-                    inputStream.Close();
+                        writer.Close();
+                        image.Dispose();
+                        inputStream.Close();
+                    }
                 }
                 return true;
             }

@@ -125,10 +125,12 @@ namespace CyviVia.ManagementSuite.Data
                 // Align to the beginning of the stream so that we can use it.
                 ms.Position = 0;
 
-                // Read out the decompressed string
+                // Read out the decompressed string; one Read may return fewer bytes than asked.
                 using (var zip = new GZipStream(ms, CompressionMode.Decompress))
                 {
-                    zip.Read(destination, 0, destination.Length);
+                    int read = 0, count;
+                    while (read < destination.Length && (count = zip.Read(destination, read, destination.Length - read)) > 0)
+                        read += count;
                 }
 
                 return System.Text.Encoding.UTF8.GetString(destination);

@@ -111,13 +111,15 @@ namespace CyviVia.ManagementSuite.Data
                 }
             }
 
-            using (MemoryStream ms = new MemoryStream())
+            // GDI+ reads the returned image from ms for as long as the image lives, so ms stays open.
+            MemoryStream ms = new MemoryStream();
+            using (destImage)
             {
                 // Re-encoding in the source format gives the returned image that RawFormat instead
                 // of MemoryBmp, which GetImageFormat and SaveImage look at.
                 destImage.Save(ms, image.RawFormat);
-                return System.Drawing.Image.FromStream(ms);
             }
+            return System.Drawing.Image.FromStream(ms);
         }
 
         public static Image ResizeImage(Image image, Size size)
@@ -244,8 +246,9 @@ namespace CyviVia.ManagementSuite.Data
             catch (Exception ex)
             {
                 // GDI+ reports failures such as an unwritable path as "A generic error occurred in
-                // GDI+", so this text routes them to the fallback. Other exceptions give false.
-                if (ex.Message.Contains("GDI+"))
+                // GDI+", so this text routes them to the fallback. Other exceptions, or no setup
+                // path for the fallback, give false.
+                if (ex.Message.Contains("GDI+") && CoreSetupPath != null)
                 {
                     // The part after the last backslash, or the whole path when there is none.
                     string fileName = imagePath.Substring(imagePath.LastIndexOf("\\")+1);
@@ -312,14 +315,13 @@ namespace CyviVia.ManagementSuite.Data
             myEncoderParameter = new EncoderParameter(myEncoder, 100L);
             myEncoderParameters.Param[0] = myEncoderParameter;
 
-            // Encode the jpeg
-            using (var stream = new MemoryStream())
+            // Encode the jpeg. The returned image reads from stream for as long as it lives, so
+            // stream stays open.
+            var stream = new MemoryStream();
+            using (Bitmap b = new Bitmap(img))
             {
-                using (Bitmap b = new Bitmap(img))
-                {
-                    b.Save(stream, jpgEncoder, myEncoderParameters);
-                    return Image.FromStream(stream);
-                }
+                b.Save(stream, jpgEncoder, myEncoderParameters);
+                return Image.FromStream(stream);
             }
         }
 
@@ -343,7 +345,7 @@ namespace CyviVia.ManagementSuite.Data
                 //Save the Image with same quality as the original image. JPEG gets compressed.
                 if (ImageFormat.Jpeg == GetImageFormat(img))
                 {
-                    SaveJpeg(imagePath, img);
+                    return SaveJpeg(imagePath, img);
                 }
                 else
                 {
@@ -358,7 +360,8 @@ namespace CyviVia.ManagementSuite.Data
             {
                 // On a GDI+ failure the image goes to the fallback SWDPolicyImages folder. It also
                 // goes to its HighRes subfolder unless a file with that name is already there.
-                if (ex.Message.Contains("GDI+"))
+                // Without the setup path there is no fallback folder, and the result is false.
+                if (ex.Message.Contains("GDI+") && CoreSetupPath != null)
                 {
                     string fileName = imagePath.Substring(imagePath.LastIndexOf("\\") + 1);
                     string imageDir = Path.Combine(CoreSetupPath, "CyviVia" + "\\" + "files" + "\\" + "SWDPolicyImages");
@@ -368,12 +371,14 @@ namespace CyviVia.ManagementSuite.Data
                         sSaveAs = Path.Combine(imageDir, fileName);
                         if (ImageFormat.Jpeg == GetImageFormat(img))
                         {
-                            SaveJpeg(sSaveAs, img);
+                            if (!SaveJpeg(sSaveAs, img))
+                                return false;
                             //High Res High quality image
                             sSaveAs = Path.Combine(imageDir, "HighRes", fileName);
                             if (!System.IO.File.Exists(sSaveAs))
                             {
-                                SaveJpeg(sSaveAs, img);
+                                if (!SaveJpeg(sSaveAs, img))
+                                    return false;
                             }
                         }
                         else
@@ -475,11 +480,9 @@ namespace CyviVia.ManagementSuite.Data
 
             try
             {
-                using (var stream = new MemoryStream(imageBytes))
-                {
-                    // An empty array or undecodable data throws inside, so the result is null.
-                    return Image.FromStream(stream, true);
-                }
+                // An empty array or undecodable data throws inside, so the result is null. The
+                // image reads from the stream for as long as it lives, so the stream stays open.
+                return Image.FromStream(new MemoryStream(imageBytes), true);
             }
             catch (Exception)
             {
@@ -531,10 +534,8 @@ namespace CyviVia.ManagementSuite.Data
             {
                 Image img = null;
 
-                using (var stream = new MemoryStream(Convert.FromBase64String(encodedImage)))
-                {
-                    img = Image.FromStream(stream);
-                }
+                // The image reads from the stream for as long as it lives, so the stream stays open.
+                img = Image.FromStream(new MemoryStream(Convert.FromBase64String(encodedImage)));
 
                 return img;
             }
@@ -552,11 +553,9 @@ namespace CyviVia.ManagementSuite.Data
         /// <returns></returns>
         private static Image ByteArrayToImage(byte[] imageBytes)
         {
-            // Throws on null or bad data. GetImageFromImageURL catches this.
-            using (var stream = new MemoryStream(imageBytes))
-            {
-                return Image.FromStream(stream);
-            }
+            // Throws on null or bad data. GetImageFromImageURL catches this. The image reads from
+            // the stream for as long as it lives, so the stream stays open.
+            return Image.FromStream(new MemoryStream(imageBytes));
         }
 
 

@@ -200,7 +200,7 @@ namespace CyviVia.ManagementSuite.Data
             Hashtable h = new Hashtable();
             foreach (NameValuePair item in this)
             {
-                h[item.Name] = item.Val.ToString();
+                h[item.Name] = item.Val;
             }
 
             return h;

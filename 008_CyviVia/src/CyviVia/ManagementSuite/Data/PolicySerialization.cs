@@ -28,18 +28,22 @@ namespace CyviVia.ManagementSuite.Data
         }
 
         /// <summary>
-        /// Any failure returns false. If ToString fails it returns an empty string, which is still
-        /// written as an empty file and reported as true.
+        /// Any failure returns false. If ToString fails it returns an empty string, and the file
+        /// is left as it was.
         /// </summary>
         private static Boolean DoToFile<T>(String path, T data, System.Text.Encoding endoding)
         {
             try
             {
                 string outString = ToString<T>(data);
-                StreamWriter w = new StreamWriter(path, false, endoding);
-                w.Write(outString);
-                w.Flush();
-                w.Close();
+                if (outString.Length == 0)
+                    return false;
+                using (StreamWriter w = new StreamWriter(path, false, endoding))
+                {
+                    w.Write(outString);
+                    w.Flush();
+                    w.Close();
+                }
 
                 return true;
             }

@@ -106,7 +106,8 @@ namespace CyviVia.ManagementSuite.Data
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            // Built from fields that Equals compares, so equal objects give equal codes.
+            return TaskIdn ^ (Status << 16) ^ LastRunTime.GetHashCode();
         }
 
         /// <summary>
@@ -141,10 +142,12 @@ namespace CyviVia.ManagementSuite.Data
                 string statuspath = GetStatusPath(path);
                 string text = ToString();
                 // Without an encoding argument, StreamWriter writes UTF-8 with no byte order mark.
-                StreamWriter w = new StreamWriter(statuspath, false); // intentionally left UTF-8
-                w.Write(text);
-                w.Flush();
-                w.Close();
+                using (StreamWriter w = new StreamWriter(statuspath, false)) // intentionally left UTF-8
+                {
+                    w.Write(text);
+                    w.Flush();
+                    w.Close();
+                }
 
                 return true;
             }
