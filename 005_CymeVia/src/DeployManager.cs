@@ -66,6 +66,10 @@ namespace CymeVia
         public DeployManager()
         {
             this._updateTimer = new DispatcherTimer();
+            // The handlers are attached once here, so a second Start adds no second poll or tick.
+            this._updateTimer.Tick += _updateTimer_Tick;
+            this._installStatusPoller.DoWork += InstallStatusPoller_DoWork;
+            this._installStatusPoller.RunWorkerCompleted += InstallStatusPoller_RunWorkerCompleted;
             this._listedPackages = new Hashtable();
             this._curWorkingPackageIndex = -1;
             this._managedPkgCount = 0;
@@ -111,7 +115,8 @@ namespace CymeVia
             for (; i < 10; i++)
             {
                 Thread.Sleep(500);
-                if(_policyApi.PolicyStatusLoadFromFile(pkg.Pkg.PolicyPath).Status == (int)PolicyStatusInfo.InstStatus.CANCELED)
+                PolicyStatusInfo status = _policyApi.PolicyStatusLoadFromFile(pkg.Pkg.PolicyPath);
+                if(status != null && status.Status == (int)PolicyStatusInfo.InstStatus.CANCELED)
                 {
                     RollingLog.Log("StopInstallOne: stop OK for {0} ", pkg.Name);
                     return true;
@@ -378,13 +383,9 @@ namespace CymeVia
             {
                 this._curWorkingPackageIndex = 0;
                 InstallOne();
-                this._updateTimer.Tick += _updateTimer_Tick;
                 this._updateTimer.Interval = new TimeSpan(0, 0, 0, 0, 1000);
                 this._updateTimer.Start();
             }
-            // These handlers are attached on every call, so repeated calls attach them again.
-            this._installStatusPoller.DoWork += InstallStatusPoller_DoWork;
-            this._installStatusPoller.RunWorkerCompleted += InstallStatusPoller_RunWorkerCompleted;
 
             LaunchpadList.Refresh();
         }
@@ -440,13 +441,10 @@ namespace CymeVia
         internal void RemoveFromInstallList(DeployPackage pkg)
         {
             DeployPackage curPkg = CurrentWorkingPackage; 
-            if (curPkg == null)
-            {
-                return;
-            }
             // Cancelling the package being worked on must stop its policy first; if that fails the
-            // package stays queued.
-            if (curPkg.ID == pkg.ID)
+            // package stays queued. Any other package, or one with no run going, just leaves the
+            // list.
+            if (curPkg != null && curPkg.ID == pkg.ID)
             {
                 if (!StopInstallOne(pkg))
                 {
@@ -461,9 +459,14 @@ namespace CymeVia
             pkg.Pkg.ShowPendingBar = Visibility.Hidden;
             pkg.Pkg.ShowInstallingBar = Visibility.Hidden;
 
+            // A package removed from before the one being worked on moves that one down a place.
+            if (curPkg != null && curPkg.ID != pkg.ID && CurrentWorkingPackage != curPkg)
+            {
+                _curWorkingPackageIndex--;
+            }
             // After removal the next package has moved into the same index, so the index is not
             // advanced.
-            if (curPkg.ID == pkg.ID)
+            if (curPkg != null && curPkg.ID == pkg.ID)
             {
                 //install next one
                 if (_curWorkingPackageIndex < DeployPackages.Count)

@@ -57,8 +57,9 @@ namespace CymeVia {
             addFunc(screen1);
             addFunc(screen2);
 
-            // An out-of-range starting index shows nothing until the user navigates.
-            iCurrentScreen = currentScreen;
+            // The slot index becomes that slot's place among the shots kept; a slot without an
+            // image shows nothing until the user navigates.
+            iCurrentScreen = _screenShots.IndexOf(new[] { screen0, screen1, screen2 }.ElementAtOrDefault(currentScreen));
             screenShotPackageTitle.Text = title;
             ShowImageAtIndex();
         }

@@ -546,7 +546,7 @@ namespace CymeVia
             {
                 ListViewItem container = (ItemContainerGenerator.ContainerFromItem(SelectedItem) as ListViewItem);
                 HitTestResult result = VisualTreeHelper.HitTest(this, pt);
-                ListViewItem listviewItem = FindParent<ListViewItem>(result.VisualHit);
+                ListViewItem listviewItem = result == null ? null : FindParent<ListViewItem>(result.VisualHit);
                 if (listviewItem == null)
                     return execPackage;
                 execPackage = listviewItem.Content as Package;

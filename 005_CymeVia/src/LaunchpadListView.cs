@@ -474,7 +474,7 @@ namespace CymeVia
 				DependencyObject container = this.ItemContainerGenerator.ContainerFromItem(SelectedItem);
 
 				HitTestResult result = VisualTreeHelper.HitTest(this, pt);
-				ListViewItem row = FindParent<ListViewItem>(result.VisualHit);
+				ListViewItem row = result == null ? null : FindParent<ListViewItem>(result.VisualHit);
 
 				if (row == null)
 				{

@@ -119,9 +119,8 @@ namespace CymeVia
 		}
 		
 		/// <summary>
-		/// The copy overwrites any file already at the new location, and the old file is deleted
-		/// only after the copy succeeds. Exceptions are not caught here, so they surface from the
-		/// constructor.
+		/// The copy keeps any file already at the new location, and the old file is deleted only
+		/// after the copy succeeds. A failure is logged, so the store still builds.
 		/// </summary>
 		private void UpgradeFavoritesFileLocationIfNecessary()
 		{
@@ -131,8 +130,18 @@ namespace CymeVia
 			}
 			
 			RollingLog.Log("The favorites file needs to be moved to the new location in ProgramData, moving file...");
-			File.Copy(LocalStoreFullPath, LocalStoreProgramDataFullPath, true);
-			File.Delete(LocalStoreFullPath);
+			try
+			{
+				if (!File.Exists(LocalStoreProgramDataFullPath))
+				{
+					File.Copy(LocalStoreFullPath, LocalStoreProgramDataFullPath);
+				}
+				File.Delete(LocalStoreFullPath);
+			}
+			catch (Exception ex)
+			{
+				RollingLog.Log("Got an exception moving the favorites file, exception was: [" + ex.Message + "]");
+			}
 		}
 		
 		private LocalFavorites()

@@ -139,8 +139,10 @@ namespace CymeVia
                 if (String.IsNullOrEmpty(imagePath) == false)
                     m_strBackground = processPath + "\\" + imagePath;
 
-                //auto open search
-                m_bAutoOpenSearch = Convert.ToBoolean(dict.FirstOrDefault(o => o.Key.ContainsIgnoreCase("AutoOpenSearch")).Value);
+                //auto open search, left at its default when the key is not given
+                string autoOpenSearch = dict.FirstOrDefault(o => o.Key.ContainsIgnoreCase("AutoOpenSearch")).Value;
+                if (String.IsNullOrEmpty(autoOpenSearch) == false)
+                    m_bAutoOpenSearch = Convert.ToBoolean(autoOpenSearch);
 
                 //default viewtype
                 m_strDefaultViewType = dict.FirstOrDefault(o => o.Key.ContainsIgnoreCase("DefaultViewType")).Value;
@@ -311,9 +313,10 @@ namespace CymeVia
             // A missing Apps, Docs or Links value throws on ToString. All three then come back
             // true and the method returns false. CreateSubKey creates the portal key if it is
             // absent.
+            RegistryKey pmKey = null;
             try
             {
-                RegistryKey pmKey = Registry.CurrentUser.CreateSubKey(_portalRegKey);
+                pmKey = Registry.CurrentUser.CreateSubKey(_portalRegKey);
                 string strApps = pmKey.GetValue("Apps").ToString();
                 bApps = Convert.ToBoolean(strApps);
 
@@ -322,7 +325,6 @@ namespace CymeVia
 
                 strApps = pmKey.GetValue("Links").ToString();
                 bLinks = Convert.ToBoolean(strApps);
-                pmKey.Close();
                 return true;
             }
             catch (Exception)
@@ -332,6 +334,11 @@ namespace CymeVia
                 bLinks = true;
                 RollingLog.Log("GetTypeFromCfg: config does not contain types, view all");
                 return false;
+            }
+            finally
+            {
+                if (pmKey != null)
+                    pmKey.Close();
             }
         }
 
@@ -932,14 +939,23 @@ namespace CymeVia
                 pkgList = this.LaunchpadListView.GetSelectedApps();
 
             PolicyAPI api = new PolicyAPI();
-            // Packages are queued for status polling before being run. Each is marked Running at
-            // once, so the list shows that state before the first poll.
-            this.currentSelectedAppPackages.AddRange(pkgList);
+            // Each package is queued for status polling once its policy runs, and marked Running at
+            // once, so the list shows that state before the first poll. A failed run is shown and
+            // logged, and the next package goes on.
             foreach (Package pkg in pkgList)
             {
-                api.RunPolicy(pkg.PolicyPath);
-                pkg.Status = PolicyStatusInfo.InstStatus.WORKING;
-                bRefresh = true;
+                try
+                {
+                    api.RunPolicy(pkg.PolicyPath);
+                    this.currentSelectedAppPackages.Add(pkg);
+                    pkg.Status = PolicyStatusInfo.InstStatus.WORKING;
+                    bRefresh = true;
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show(ex.Message);
+                    RollingLog.Log("LaunchOtherApps: exception - {0}", ex.Message);
+                }
             }
 
             if(currentSelectedAppPackages.Count > 0)
@@ -1520,8 +1536,9 @@ namespace CymeVia
                 try
                 {
                     RegistryKey pmKey = Registry.CurrentUser.CreateSubKey(_portalRegKey);
-                    vWName = pmKey.GetValue(_viewRegName).ToString();
+                    object savedName = pmKey.GetValue(_viewRegName);
                     pmKey.Close();
+                    vWName = savedName.ToString();
                     if (vWName != null && vWName.Length > 0)
                     {
                         return vWName;
@@ -1534,8 +1551,9 @@ namespace CymeVia
                     try
                     {
                         RegistryKey pmKey = Registry.CurrentUser.CreateSubKey(_portalRegKey);
-                        vWName = pmKey.GetValue(_defViewRegName).ToString();
+                        object defaultName = pmKey.GetValue(_defViewRegName);
                         pmKey.Close();
+                        vWName = defaultName.ToString();
                         if (vWName != null && vWName.Length > 0)
                         {
                             return vWName;

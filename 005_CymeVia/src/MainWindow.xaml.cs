@@ -69,8 +69,9 @@ namespace CymeVia
                     RegistryKey rk = Registry.CurrentUser.CreateSubKey(_portalRegKey);
                     // GetValue returns null for a missing value, so ToString throws. That is how
                     // control reaches the default-view lookup.
-                    var viewName = rk.GetValue(_viewRegName).ToString();
+                    var savedName = rk.GetValue(_viewRegName);
                     rk.Close();
+                    var viewName = savedName.ToString();
                     // A present but empty value returns "DetailsView" without trying the default
                     // value.
                     if (viewName != null && viewName.Length > 0) return viewName;
@@ -83,8 +84,9 @@ namespace CymeVia
                 try
                 {
                     RegistryKey rk = Registry.CurrentUser.CreateSubKey(_portalRegKey);
-                    var viewName = rk.GetValue(_defViewRegName).ToString();
+                    var defaultName = rk.GetValue(_defViewRegName);
                     rk.Close();
+                    var viewName = defaultName.ToString();
                     if (viewName != null && viewName.Length > 0) return viewName;
                     return "DetailsView";
                 }
@@ -161,10 +163,10 @@ namespace CymeVia
                 // File.Exists rejects, so no background is set.
                 m_strBackground = path + @"\" + backgroundFilename;
 
-                // A missing key passes null, which Convert.ToBoolean turns into false and so
-                // collapses the search panel. Text other than true/false throws, which keeps the
-                // default of true.
-                m_bAutoOpenSearch = Convert.ToBoolean(jsonoutput.FirstOrDefault(o => o.Key == "AutoOpenSearch").Value);
+                // A missing key keeps the default of true. Text other than true/false throws,
+                // which keeps it too.
+                String autoOpenSearch = jsonoutput.FirstOrDefault(o => o.Key == "AutoOpenSearch").Value;
+                if (!autoOpenSearch.IsNullOrEmpty()) m_bAutoOpenSearch = Convert.ToBoolean(autoOpenSearch);
             }
             catch (Exception ex)
             {
@@ -340,9 +342,10 @@ namespace CymeVia
         /// </summary>
         bool GetTypeFromCfg(ref bool bApps, ref bool bDocs, ref bool bLinks)
         {
+            RegistryKey rk = null;
             try
             {
-                RegistryKey rk = Registry.CurrentUser.CreateSubKey(_portalRegKey);
+                rk = Registry.CurrentUser.CreateSubKey(_portalRegKey);
                 String aKey = rk.GetValue("Apps").ToString();
                 bApps = Convert.ToBoolean(aKey);
 
@@ -351,7 +354,6 @@ namespace CymeVia
 
                 aKey = rk.GetValue("Links").ToString();
                 bLinks = Convert.ToBoolean(aKey);
-                rk.Close();
             }
             catch (Exception)
             {
@@ -362,6 +364,10 @@ namespace CymeVia
                 bLinks = true;
                 RollingLog.Log("GetTypeFromCfg: config does not contain types, view all");
                 return false;
+            }
+            finally
+            {
+                if (rk != null) rk.Close();
             }
 
             return true;
@@ -477,11 +483,14 @@ namespace CymeVia
         {
             SelectViewType(CurrentView);
             
-            _viewType = ViewType.All;
+            // The saved (or upgraded) view type, All when none was saved.
+            _viewType = GetSavedViewType();
+            if (_viewType == ViewType.Unknown) _viewType = ViewType.All;
 
-            // Index 0 is the "All" item. That item reacts to MouseLeftButtonUp, not Selected, so
-            // this selection does not run its handler; UpdateViews is called explicitly below.
-            listBoxSelection.SelectedIndex = 0;
+            // listBoxSelection lists the view types in enum order from All, which is index 0. That
+            // item reacts to MouseLeftButtonUp, not Selected, so its handler does not run;
+            // UpdateViews is called explicitly below.
+            listBoxSelection.SelectedIndex = (int)_viewType - 1;
 
             UpdateViews();
 
@@ -949,14 +958,22 @@ namespace CymeVia
             }
 
             PolicyAPI policy = new PolicyAPI();
-            // Packages are tracked before their policies run. Status is set to Running locally
-            // until polling reports otherwise.
-            currentSelectedAppPackages.AddRange(packages);
+            // A package is tracked once its policy runs. Status is set to Running locally until
+            // polling reports otherwise. A failed run is shown and logged, and the rest go on.
             foreach (Package package in packages)
             {
-                policy.RunPolicy(package.PolicyPath);
-                package.Status = PolicyStatusInfo.InstStatus.Running;
-				needRefresh = true;
+                try
+                {
+                    policy.RunPolicy(package.PolicyPath);
+                    currentSelectedAppPackages.Add(package);
+                    package.Status = PolicyStatusInfo.InstStatus.Running;
+                    needRefresh = true;
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show(ex.Message);
+                    RollingLog.Log("LaunchOtherApps: exception - {0}", ex.Message);
+                }
             }
 
             if (currentSelectedAppPackages.Count > 0)

@@ -181,6 +181,7 @@ namespace CymeVia {
             set {
                 _IsFavorite = value;
                 NotifyPropertyChanged( "IsFavorite" );
+                NotifyPropertyChanged( "IsFavoriteVisible" );
             }
         }
         private bool _IsFavorite;
@@ -347,6 +348,9 @@ namespace CymeVia {
                 using( var logotmp = new Bitmap( LogoImage ) ) {
                     LogoStreamData = new MemoryStream();
                     i.BeginInit();
+                    // Decoded at EndInit, so the image no longer needs the stream the next call
+                    // disposes.
+                    i.CacheOption = BitmapCacheOption.OnLoad;
                     // If saving in the logo's own format throws, BMP is used so an image is still
                     // produced.
                     try {
@@ -369,8 +373,7 @@ namespace CymeVia {
 
             } else if( ImagePath != null && ImagePath.Length > 0 ) {
                 // OnLoad reads the whole file at load, and DelayCreation defers decoding until
-                // first use. Setup errors are swallowed and the BitmapImage is still returned, so
-                // a non-empty ImagePath never reaches the type fallbacks.
+                // first use. A setup error gives null, so the getters use the type fallbacks.
                 var i = new BitmapImage();
                 try {
                     i.BeginInit();
@@ -379,7 +382,7 @@ namespace CymeVia {
                     // ImagePath must be an absolute path or URI; a relative one throws here.
                     i.UriSource = new Uri( ImagePath, UriKind.Absolute );
                     i.EndInit();
-                } catch { }
+                } catch { return null; }
                 return i;
             } else
                 return null;

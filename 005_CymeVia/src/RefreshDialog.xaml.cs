@@ -93,9 +93,11 @@ namespace CymeVia
 
         private void OnWaitForFinish()
         {
-            // go ahead and close out refresh dialog
+            // go ahead and close out refresh dialog, unless the user closed it already
             lock (this)
             {
+                if (!IsVisible)
+                    return;
                 DialogResult = true;
                 Close();
             }
@@ -104,11 +106,11 @@ namespace CymeVia
         private void Worker_RunWorkCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             // BackgroundWorker raises this on the UI thread, so the controls can be touched
-            // directly.
-            if (e.Cancelled)
+            // directly. A failure thrown by the work shows as one that set Cancel.
+            if (e.Cancelled || e.Error != null)
             {
                 ErrorPanel.Visibility = Visibility.Visible;
-                ErrorTextBox.Text = ErrorMessage;
+                ErrorTextBox.Text = e.Error != null ? UIStrings.FailedLoadPackages : ErrorMessage;
                 return;
             }
 

@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Globalization;
 using System.Linq;
 using System.Reflection;
@@ -10,7 +12,8 @@ namespace CyviVia.Tests
 {
     /// <summary>
     /// 005's classes that load without WPF: Category's order and CategoryCollection, which gathers
-    /// the launchpad's categories while the catalogue loads (the rest of 005 names WPF types).
+    /// the launchpad's categories while the catalogue loads, and LocalFavorites' move of the
+    /// favourites file (the rest of 005 names WPF types).
     /// </summary>
     public class CymeViaTests
     {
@@ -62,6 +65,41 @@ namespace CyviVia.Tests
             CategoryCollection.Clear();
             CategoryCollection.Sort();
             Assert.Empty(CategoryNames());
+        }
+
+        [Fact]
+        public void FavoritesMoveKeepsTheFileAlreadyInTheNewPlace()
+        {
+            using (var env = new TestEnv())
+            {
+                // The old file in the client's Data folder and the current one in the user's
+                // application data, named as LocalFavorites names them.
+                string client = Path.Combine(env.Dir, "client");
+                string oldFile = client + "\\Data\\EndUserWorkspaceFavorites.json";
+                string newFile = Path.Combine(env.Dir, "CyviVia\\PortalManager") + "\\EndUserWorkspaceFavorites.json";
+                Directory.CreateDirectory(Path.GetDirectoryName(oldFile));
+                Directory.CreateDirectory(Path.GetDirectoryName(newFile));
+                File.WriteAllText(oldFile, "[{\"Name\":\"Stale\",\"Path\":\"CP.1.xml\"}]");
+                File.WriteAllText(newFile, "[{\"Name\":\"Current\",\"Path\":\"CP.2.xml\"}]");
+                env.SetMachineValue(@"SOFTWARE\cyvivia\managementsuite\WinClient", "Path", client);
+
+                // Mono fixes its registry store on first use in a domain, so the store is built in a fresh one.
+                Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", env.RegistryDir);
+                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", env.Dir);
+                AppDomain domain = AppDomain.CreateDomain("Favorites", null, AppDomain.CurrentDomain.SetupInformation);
+                try
+                {
+                    domain.DoCallBack(() => LocalFavorites.Instance());
+                }
+                finally
+                {
+                    AppDomain.Unload(domain);
+                    Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", null);
+                    Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
+                }
+                Assert.Contains("Current", File.ReadAllText(newFile));
+                Assert.False(File.Exists(oldFile));
+            }
         }
     }
 }
