@@ -38,7 +38,7 @@ namespace IxneVo
 
         public ApplicationHost(double height, double width, HostParams Params, bool LaunchApp)
         {
-            // With LaunchApp false no program is started, and the host wraps a null window.
+            // With LaunchApp false no program is started, and the host wraps an empty window.
             bLaunchApp = LaunchApp;
             hostHeight = (int)height;
             hostWidth = (int)width;
@@ -100,9 +100,9 @@ namespace IxneVo
         {
             // WM_CLOSE lets the program shut down normally. SendMessage blocks until the window
             // has handled it, and the process is killed only if it has not exited within five
-            // seconds.
+            // seconds. A host that embeds no program has nothing to close.
             PinvokeDefs.SendMessage(hwndApplication, 0x0010, IntPtr.Zero, IntPtr.Zero); // WM_CLOSE
-            if (!appProcess.WaitForExit(5000))
+            if (appProcess != null && !appProcess.WaitForExit(5000))
             {
                 appProcess.Kill();
             }
@@ -145,7 +145,13 @@ namespace IxneVo
                 PinvokeDefs.SetFocus(hwndApplication);
             }
 
-            // With no program window this wraps a null handle.
+            // With no program window an empty child window (WS_CHILD | WS_VISIBLE) stands in, since
+            // the host needs a valid handle.
+            if (hwndApplication == IntPtr.Zero)
+            {
+                hwndHost = PinvokeDefs.CreateWindowEx(0, "static", "", 0x50000000, 0, 0, hostWidth, hostHeight, hwndParent.Handle, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
+                return new HandleRef(this, hwndHost);
+            }
             return new HandleRef(this, hwndApplication);
         }
 
@@ -227,6 +233,10 @@ namespace IxneVo
                     }
                     if (app.MainWindowHandle == IntPtr.Zero)
                     {
+                        // A program that showed no window in time cannot be embedded or closed
+                        // through the host, so it is ended here.
+                        if (!app.HasExited) app.Kill();
+                        app.Dispose();
                         return IntPtr.Zero;
                     }
                     else

@@ -93,23 +93,28 @@ namespace IxneVo
         public void ShowWindow()
         {
             // The wait cursor covers the plugin's OnLoad call; the previous cursor is put back
-            // afterwards.
+            // afterwards, also when OnLoad throws.
             Cursor prevCursor = Mouse.OverrideCursor;
             Mouse.OverrideCursor = Cursors.Wait;
-
-            if (_hostType == HostType.AppHost)
+            try
             {
-                AppHost.Visibility = System.Windows.Visibility.Visible;
-                AppHost.Focus();
+                if (_hostType == HostType.AppHost)
+                {
+                    AppHost.Visibility = System.Windows.Visibility.Visible;
+                    AppHost.Focus();
+                }
+                else if (_hostType == HostType.LibHost)
+                {
+                    // OnLoad runs on every show, before the panel becomes visible.
+                    LibHost.CallDLLOnLoad();
+                    LibHost.Visibility = System.Windows.Visibility.Visible;
+                    LibHost.Focus();
+                }
             }
-            else if (_hostType == HostType.LibHost)
+            finally
             {
-                // OnLoad runs on every show, before the panel becomes visible.
-                LibHost.CallDLLOnLoad();
-                LibHost.Visibility = System.Windows.Visibility.Visible;
-                LibHost.Focus();
+                Mouse.OverrideCursor = prevCursor;
             }
-            Mouse.OverrideCursor = prevCursor;
         }
 
         public void HideWindow()

@@ -88,6 +88,9 @@ namespace IxneVo
 
             Type t = plugin.GetType(myParams.ClassName);
             UIElement temp = null;
+            // A class the library does not hold leaves the host empty too.
+            if (null == t)
+                return;
 
             // A public constructor taking one string receives the JSON settings; otherwise the
             // parameterless constructor is used.

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Security.Principal;
 using System.Windows;
 using System.Windows.Controls;
@@ -19,6 +20,9 @@ namespace rcuser
     }
     public partial class RCFloater : Window
     {
+        [DllImport("user32.dll")]
+        private static extern bool DestroyIcon(IntPtr hIcon);
+
         public bool Test;
         public bool TerminateSession;
 
@@ -54,6 +58,7 @@ namespace rcuser
             this.Top = workingArea.Bottom - this.Height;
 
             IntPtr Hicon = Properties.Resources.quamenia_logo.GetHicon();
+            DestroyIcon(Hicon);
             System.Drawing.Bitmap bitmapImage = Properties.Resources.logo;
             MemoryStream ms = new MemoryStream();
             bitmapImage.Save(ms, System.Drawing.Imaging.ImageFormat.Bmp);
@@ -79,6 +84,7 @@ namespace rcuser
             this.Top = workingArea.Bottom - this.Height;
 
             IntPtr Hicon = Properties.Resources.quamenia_logo.GetHicon();
+            DestroyIcon(Hicon);
             System.Drawing.Bitmap bitmapImage = Properties.Resources.logo;
             MemoryStream ms = new MemoryStream();
             bitmapImage.Save(ms, System.Drawing.Imaging.ImageFormat.Bmp);

@@ -187,10 +187,14 @@ public class Rc_Gui_Ipc
                 //Get the length of the message first.
                 //The length sent is an integer and will not 
                 //be more then 4bytes in .Net.
-                bytesRec = m_Socket.Receive(bytes, 4, SocketFlags.None);
+                // A message may arrive in pieces, so each part is read until it is complete or
+                // the service closes the socket.
+                int n;
+                bytesRec = 0;
+                while (bytesRec < 4 && (n = m_Socket.Receive(bytes, bytesRec, 4 - bytesRec, SocketFlags.None)) > 0) bytesRec += n;
                 // The length prefix is a little-endian Int32 counting the message bytes; one extra
-                // byte is read past it, so a prefix of 20 reads 21 bytes. A short read of either
-                // part leaves the message empty and the bytes already taken are not put back.
+                // byte is read past it, so a prefix of 20 reads 21 bytes. A socket closed before
+                // either part is complete leaves the message empty.
                 if (bytesRec > 0)
                 {
                     int msgLen = 0;
@@ -201,12 +205,13 @@ public class Rc_Gui_Ipc
                         //In .NET an int has a 4byte range.
                         msgLen = BitConverter.ToInt32(hdr, 0) + 1;
                     }
-                    // The buffer holds 1024 bytes, so a prefix of 1023 or more makes the second
-                    // Receive throw, which ends up in Shutdown; a negative prefix gives msgLen of
-                    // zero or less and nothing more is read.
+                    // A message longer than the buffer gets a buffer of its own size; a negative
+                    // prefix gives msgLen of zero or less and nothing more is read.
                     if (msgLen > 0)
                     {
-                        bytesRec = m_Socket.Receive(bytes, msgLen, SocketFlags.None);
+                        if (msgLen > bytes.Length) bytes = new Byte[msgLen];
+                        bytesRec = 0;
+                        while (bytesRec < msgLen && (n = m_Socket.Receive(bytes, bytesRec, msgLen - bytesRec, SocketFlags.None)) > 0) bytesRec += n;
                         if (bytesRec == msgLen)
                         {
                             strMsg = Encoding.UTF8.GetString(bytes, 0, msgLen);
@@ -722,10 +727,10 @@ public class Rc_Gui_Ipc
     {
         try
         {
-            // The prefix is the character count while the body is ASCII bytes, so the two agree
-            // only for ASCII text; any non-ASCII character becomes a single replacement byte.
-            Byte[] len = BitConverter.GetBytes(Message.Length);
-            Byte[] msg = System.Text.Encoding.ASCII.GetBytes(Message);
+            // The body is the UTF-8 text the XML declaration names, and the prefix counts its
+            // bytes, as the service's own prefix does.
+            Byte[] msg = System.Text.Encoding.UTF8.GetBytes(Message);
+            Byte[] len = BitConverter.GetBytes(msg.Length);
             Byte[] payload = new Byte[len.Length + msg.Length];
             Buffer.BlockCopy(len, 0, payload, 0, len.Length);
             Buffer.BlockCopy(msg, 0, payload, len.Length, msg.Length);
