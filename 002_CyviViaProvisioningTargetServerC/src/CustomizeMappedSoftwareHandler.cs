@@ -127,8 +127,9 @@ namespace CyviVia.Provisioning.TargetServer.CustomizeMapSoftwareHandler
         public override void parseActionData()
         {
             XmlNode actionXml = actionXMLNode.ChildNodes[0];
-            // Convert.ToInt32 throws on non-numeric text.
-            timeout = Convert.ToInt32(actionXMLNode["timeout"].InnerText);
+            // The timeout sits in the action element itself or in its params element, the first
+            // child. Convert.ToInt32 throws on non-numeric text.
+            timeout = Convert.ToInt32((actionXMLNode["timeout"] ?? actionXml["timeout"]).InnerText);
         }
 
         /// <summary>

@@ -82,12 +82,11 @@ namespace CyviVia.Provisioning.TargetServer.CustomizeMapSoftwareHandler
                     if ((Args[i] == "-taskid" || Args[i] == "/taskid"))
                     {
                         // A flag given as the last argument is ignored. A value starting with - or
-                        // / fails the parse. Non-numeric text makes Convert.ToInt32 throw, and
-                        // nothing here catches it.
+                        // /, or one that is not a number, fails the parse.
                         if (++i < Args.Count())
                         {
-                            if (!Args[i].StartsWith("-") && !Args[i].StartsWith("/"))
-                                taskid = Convert.ToInt32(Args[i]);
+                            if (!Args[i].StartsWith("-") && !Args[i].StartsWith("/") && int.TryParse(Args[i], out int value))
+                                taskid = value;
                             else
                                 return false;
                         }
@@ -96,9 +95,9 @@ namespace CyviVia.Provisioning.TargetServer.CustomizeMapSoftwareHandler
                     {
                         if (++i < Args.Count())
                         {
-                            if (!Args[i].StartsWith("-") && !Args[i].StartsWith("/"))
+                            if (!Args[i].StartsWith("-") && !Args[i].StartsWith("/") && int.TryParse(Args[i], out int value))
                             {
-                                computerid = Convert.ToInt32(Args[i]);
+                                computerid = value;
                             }
                             else
                             {

@@ -47,7 +47,7 @@ namespace CyviVia.Provisioning.TargetServer.DeviceNameHandler
                 if (null != myHandler)
                 {
                     int Sequence = myHandler.GetDeviceNamingSequence(Template);
-                    // The server call returns -1 when its response can't be parsed, so the
+                    // The server call returns -1 when its response is empty or can't be parsed, so the
                     // sequence never goes below 0.
                     if (Sequence < 0)
                         Sequence = 0;

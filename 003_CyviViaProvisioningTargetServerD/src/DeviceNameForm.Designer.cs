@@ -19,6 +19,10 @@ namespace CyviVia.Provisioning.TargetServer.DeviceNameHandler
             {
                 components.Dispose();
             }
+            if (disposing)
+            {
+                timeoutTimer.Dispose();
+            }
             base.Dispose(disposing);
         }
 

@@ -209,6 +209,7 @@ namespace CyviVia.Provisioning.TargetServer.DeviceNameHandler
             // on the sixth tick.
             if (_countdown <= 0)
             {
+                timeoutTimer.Enabled = false;
                 this.DialogResult = DialogResult.OK;
                 this.Close();
             }

@@ -96,6 +96,7 @@ namespace CyviVia.Provisioning.TargetServer.DeviceNameHandler
                     string resolvedName = myResolver.resolveTemplate( form.finalDeviceName);
                     RollingLog.Log("Updating LDHostName variable with {0}", resolvedName);
                     sessionData.SetValue("ldHostname", resolvedName);
+                    form.Dispose();
                     return;
                 }
 
@@ -123,6 +124,7 @@ namespace CyviVia.Provisioning.TargetServer.DeviceNameHandler
                     RollingLog.Log("User cancelled, nothing to do.  Keeping last state of ldhostname.");
                 } 
             }
+            form.Dispose();
         }
 
         public override void parseActionData()
@@ -232,12 +234,11 @@ namespace CyviVia.Provisioning.TargetServer.DeviceNameHandler
             }
             //read the returned information into a dataset
             DataSet outputDataSet = new DataSet();
-            // With no parsed body, the data set has no tables, and the Tables[0] lookup below
-            // throws to the caller.
+            // With no parsed body, the data set has no tables: no mapped name and no templates.
             XmlNodeReader wsReader = new XmlNodeReader(wsResponseXML);
             outputDataSet.ReadXml(wsReader);
             //inspect the returned dataset to get the calculated mapped name and all valid template values
-            MappedDeviceName = outputDataSet.Tables[0].Rows[0]["MappedDeviceName"].ToString();
+            MappedDeviceName = outputDataSet.Tables.Count == 0 ? String.Empty : outputDataSet.Tables[0].Rows[0]["MappedDeviceName"].ToString();
             DataTable result;
             // With three tables the template values are in table 2; with two, in table 1. In both
             // cases the first column is the display member.
@@ -260,8 +261,8 @@ namespace CyviVia.Provisioning.TargetServer.DeviceNameHandler
         }
 
         /// <summary>
-        /// Returns the server's sequence for the template, or -1 when the response body can't be
-        /// parsed.
+        /// Returns the server's sequence for the template, or -1 when the response is empty or its
+        /// body can't be parsed.
         /// </summary>
         public int GetDeviceNamingSequence(String NameTemplate)
         {
@@ -293,6 +294,7 @@ namespace CyviVia.Provisioning.TargetServer.DeviceNameHandler
             if (string.IsNullOrEmpty(sResponse))
             {
                 RollingLog.Log("GetDeviceNamingSequence - Error for response XML");
+                return (-1);
             }
             else
             {

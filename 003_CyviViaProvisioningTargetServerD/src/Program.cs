@@ -34,8 +34,10 @@ namespace CyviVia.Provisioning.TargetServer.DeviceNameHandler
                     deviceNameHandler.doAction();
                 }
             }
-            catch (System.Exception)
+            catch (System.Exception exc)
             {
+                RollingLog.Log("StartForm: exception - {0}", exc.ToString());
+                Environment.ExitCode = 1;
                 // After a failure the message loop is ended and the whole application is shut down
                 // after a 2-second pause.
                 Application.ExitThread();

@@ -74,13 +74,25 @@ namespace CyviVia.Tests
         }
 
         [Fact]
-        public void WithoutACoreTheHandlerFails()
+        public void WithoutACoreTheDefaultChoiceIsStillResolved()
         {
             using (var env = new TestEnv())
             {
                 env.SetMachineValue(StandInCore.CoreKey, "CoreServer", "127.0.0.1:" + StandInCore.FreePort());
-                string output = env.Answer(Exe, Request("HostName"));
-                Assert.Contains("<status>FAILED</status>", output);
+                Assert.Contains(HostName("PC-OLD"), env.Answer(Exe, Request("HostName")));
+                // no number from the core: the sequence is 0
+                Assert.Contains(HostName("NYC-0"), env.Answer(Exe, Request("NameTemplate", "*site*-*seq*")));
+            }
+        }
+
+        [Fact]
+        public void AFailedRunFromTheCommandLineEndsWithANonZeroCode()
+        {
+            using (var env = new TestEnv())
+            using (new StandInCore(env))
+            {
+                // From the command line there is no request, so no session to put the name in.
+                Assert.Equal(1, env.Run(Exe, "-prompt").ExitCode);
             }
         }
 

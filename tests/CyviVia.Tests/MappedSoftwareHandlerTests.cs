@@ -112,6 +112,19 @@ namespace CyviVia.Tests
         }
 
         [Fact]
+        public void TheTimeoutInAParamsElementIsTheCountdown()
+        {
+            using (var env = new TestEnv())
+            using (var core = new StandInCore(env))
+            {
+                // Nobody answers: after 5 seconds (not 300) the dialog accepts the core's selection.
+                var (_, output) = env.Run(Exe, stdin: Request("True").Replace("<timeout>300</timeout>", "<params><timeout>5</timeout></params>"));
+                Assert.Contains("<status>SUCCESS</status>", output);
+                Assert.Equal("11:true/true 12:true/false 13:false/false", CoreSelection(core));
+            }
+        }
+
+        [Fact]
         public void WithoutClientUINothingIsAskedOrPosted()
         {
             using (var env = new TestEnv())
@@ -120,6 +133,9 @@ namespace CyviVia.Tests
                 env.SetMachineValue(StandInCore.CoreKey, "CoreServer", "127.0.0.1:" + StandInCore.FreePort());
                 var (_, output) = env.Run(Exe, stdin: Request("False"));
                 Assert.Contains("<status>SUCCESS</status>", output);
+                // From the command line an id that is no number is not taken, and the run goes on.
+                Assert.Equal(0, env.Run(Exe, "-taskid two").ExitCode);
+                Assert.Equal(0, env.Run(Exe, "-computerid one").ExitCode);
             }
         }
 
