@@ -116,7 +116,11 @@ namespace CyviVia.ClientRollingLog
                 XmlConfigurator.Configure(new FileInfo(configurationPath));
                 return true;
             }
-            catch (Exception) { return false; }
+            catch (Exception exLoad)
+            {
+                Trace.WriteLine(string.Format("LOGGING: Exception while loading {0} : {1}", configurationPath, exLoad.ToString()));
+                return false;
+            }
         }
     }
 }

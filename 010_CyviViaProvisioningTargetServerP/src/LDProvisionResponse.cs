@@ -29,9 +29,8 @@ namespace CyviVia.Provisioning.TargetServer.ProvisionHandlerLibrary
         /// </summary>
         public string ActionType { get; set; }
         /// <summary>
-        /// Each list adds at most one element to &lt;error&gt;, built from its last entry; for
-        /// example, the entries "a" and "b" give the single element
-        /// &lt;StrParas&gt;b&lt;/StrParas&gt;.
+        /// Each entry adds an element to &lt;error&gt;, in order; for example, the entries "a" and
+        /// "b" give &lt;StrParas&gt;a&lt;/StrParas&gt;&lt;StrParas&gt;b&lt;/StrParas&gt;.
         /// </summary>
         public ArrayList stringParameters = new ArrayList();
         public ArrayList intParameters = new ArrayList();
@@ -128,6 +127,7 @@ namespace CyviVia.Provisioning.TargetServer.ProvisionHandlerLibrary
                     {
                         errorParam = doc.CreateElement(String.Empty, "StrParas", String.Empty);
                         errorParam.InnerText = stringParameter;
+                        errorNode.AppendChild(errorParam);
                     }
 
                     if (errorParam != null)
@@ -136,12 +136,11 @@ namespace CyviVia.Provisioning.TargetServer.ProvisionHandlerLibrary
                         errorParam = null;
                     }
 
-                    // The foreach casts each entry to String, so a boxed int stored in
-                    // intParameters throws InvalidCastException when the XML is built.
-                    foreach (String intParameter in intParameters)
+                    foreach (object intParameter in intParameters)
                     {
                         errorParam = doc.CreateElement(String.Empty, "IntParas", String.Empty);
                         errorParam.InnerText = intParameter.ToString();
+                        errorNode.AppendChild(errorParam);
                     }
 
                     if (errorParam != null)
@@ -172,6 +171,7 @@ namespace CyviVia.Provisioning.TargetServer.ProvisionHandlerLibrary
                     {
                         errorParam = doc.CreateElement(String.Empty, "StrParas", String.Empty);
                         errorParam.InnerText = stringParameter;
+                        errorNode.AppendChild(errorParam);
                     }
 
                     if (errorParam != null)
@@ -180,10 +180,11 @@ namespace CyviVia.Provisioning.TargetServer.ProvisionHandlerLibrary
                         errorParam = null;
                     }
 
-                    foreach (String intParameter in intParameters)
+                    foreach (object intParameter in intParameters)
                     {
                         errorParam = doc.CreateElement(String.Empty, "IntParas", String.Empty);
                         errorParam.InnerText = intParameter.ToString();
+                        errorNode.AppendChild(errorParam);
                     }
 
                     if (errorParam != null)

@@ -66,8 +66,8 @@ namespace CyviVia.Provisioning.TargetServer.ProvisionHandlerLibrary
             try
             {
                 String xmlInputData = getInput();
-                // ParseInput logs its own exceptions and does not rethrow them, so a malformed
-                // request still reaches doAction with the fields left unset.
+                // ParseInput rethrows when the request itself cannot be read (malformed XML, no
+                // <request> or <handler>), so that is answered FAILED below without doAction.
                 ParseInput(xmlInputData);
 
                 //Set the _status of Provision to SUCCESS by default
@@ -103,8 +103,10 @@ namespace CyviVia.Provisioning.TargetServer.ProvisionHandlerLibrary
             }
             else
             {
-                StreamReader reader = new StreamReader(xmlInputDocPath);
-                strInput = reader.ReadToEnd();
+                using (StreamReader reader = new StreamReader(xmlInputDocPath))
+                {
+                    strInput = reader.ReadToEnd();
+                }
             }
 
             return strInput;
@@ -112,6 +114,9 @@ namespace CyviVia.Provisioning.TargetServer.ProvisionHandlerLibrary
 
         private void ParseInput(String input)
         {
+            // Set once the request's session and handler data are read. A handler's own
+            // parseActionData failure after that is only logged, and its defaults stay.
+            bool requestRead = false;
             try
             {
                 inputXMLDocument = new XmlDocument();
@@ -140,12 +145,17 @@ namespace CyviVia.Provisioning.TargetServer.ProvisionHandlerLibrary
                 // handleSessionData needs handlerData, so a request without <handler> throws here
                 // and parseActionData is skipped.
                 handleSessionData();
+                requestRead = true;
                 parseActionData();
             }
             catch (Exception e)
             {
-                // This is last stop, should be last resort caught exceptions
+                // A request that cannot be read is passed on for run() to answer FAILED.
                 RollingLog.Log("Exception when parsing input xml: {0}", (e.InnerException ?? e).ToString());
+                if (!requestRead)
+                {
+                    throw;
+                }
             }
         }
 

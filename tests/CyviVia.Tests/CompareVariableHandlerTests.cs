@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using CyviVia.Provisioning.TargetServer.ProvisionHandlerLibrary;
 using Xunit;
 
 namespace CyviVia.Tests
@@ -55,11 +56,14 @@ namespace CyviVia.Tests
                 {
                     Assert.Equal(0, env.Run(Exe, "Count=7 Count Between 1 10").ExitCode);
                     Assert.Equal(0, env.Run(Exe, "Count=7 Count > x").ExitCode);
+                    // Without test variables there is no session data: the failure is logged and the exit code says so.
+                    Assert.Equal(1, env.Run(Exe, "Count EqualTo 7").ExitCode);
                     string log = File.ReadAllText(LogFile);
                     Assert.Contains("Comparing variable Count (7) is between 1 and 10", log);
                     Assert.Contains("Comparison operation succeeded.", log);
                     Assert.Contains("Not able to convert x to an integer.", log);
                     Assert.Contains("Comparison operation failed.", log);
+                    Assert.Contains("Compare Variable Handler failed: System.NullReferenceException", log);
                 }
                 finally
                 {
@@ -107,6 +111,34 @@ namespace CyviVia.Tests
                 // The session says 7, the stand-in core's data says 42 for computer 1, task 2, action 3.
                 Assert.Contains("<status>SUCCESS</status><session><variable name=\"Count\">7</variable></session><execute><code>1</code><output>Variable Count - (42) &gt; 10  = True</output>",
                     env.Answer(Exe, Request("GreaterThan", "10", realTime: true)));
+            }
+        }
+
+        [Fact]
+        public void RealTimeLookupKeepsEscapedCharactersOfTheValue()
+        {
+            using (var env = new TestEnv())
+            {
+                string data = Path.Combine(env.Dir, "core.xml");
+                File.WriteAllText(data, "<CoreData><Variable>R&amp;D &lt;lab&gt;</Variable></CoreData>");
+                using (new StandInCore(env, data))
+                {
+                    Assert.Contains("<execute><code>1</code><output>Variable Count - (R&amp;D &lt;lab&gt;) Contains r&amp;d  = True</output>",
+                        env.Answer(Exe, Request("Contains", "r&amp;d", realTime: true)));
+                }
+            }
+        }
+
+        [Fact]
+        public void AFailedResponseCarriesItsIntegerParameter()
+        {
+            // The handler library's response, as run() writes it for FAILED and for a status without a name.
+            var response = new LDProvisionResponse();
+            response.intParameters.Add(42);
+            foreach (int status in new[] { ProvisionCodes.PROVISION_STATUS_FAILED, ProvisionCodes.PROVISION_STATUS_HELP })
+            {
+                response.Status(status);
+                Assert.EndsWith("<response><status>FAILED</status><error><code>5</code><IntParas>42</IntParas></error></response>", response.toXML(null));
             }
         }
 

@@ -4,6 +4,7 @@ using System.Net;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -120,6 +121,9 @@ namespace CyviVia.Tests
                 env.SetMachineValue(StandInCore.CoreKey, "CoreServer", "127.0.0.1:" + StandInCore.FreePort());
                 var (_, output) = env.Run(Exe, stdin: Request("False"));
                 Assert.Contains("<status>SUCCESS</status>", output);
+                // A request without its <handler> element is answered FAILED, not run.
+                output = env.Run(Exe, stdin: Regex.Replace(Request("False"), "<handler>.*</handler>", "")).Output;
+                Assert.Contains("<status>FAILED</status><error><code>5</code>", output);
             }
         }
 

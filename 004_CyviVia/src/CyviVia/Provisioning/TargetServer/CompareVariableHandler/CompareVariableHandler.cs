@@ -295,9 +295,8 @@ namespace CyviVia.Provisioning.TargetServer.CompareVariableHandler
                 }
             }
 
-            // Entity-escaped text is decoded before parsing, so escaped markup in the body is read
-            // as elements.
-            XDocument document = XDocument.Parse(WebUtility.HtmlDecode(response.OuterXml));
+            // Parsed as it came: Value gives the result's text with its entities (&amp;, &lt;) decoded once.
+            XDocument document = XDocument.Parse(response.OuterXml);
             XNamespace ns = "http://tempuri.org/";
             string tmpResult = string.Empty;
             try

@@ -52,6 +52,8 @@ namespace CyviVia.Provisioning.TargetServer.CompareVariableHandler
             }
             catch (Exception ex)
             {
+                CyviVia.ClientRollingLog.RollingLog.Log("Compare Variable Handler failed: {0}", ex.ToString());
+                Environment.ExitCode = 1;
                 // Ending the loop lets Application.Run return, so Main can still restore the
                 // wrapper DLL.
                 Application.ExitThread();
@@ -86,9 +88,9 @@ namespace CyviVia.Provisioning.TargetServer.CompareVariableHandler
                 {
                     if (Args[index].Contains("="))
                     {
-                        // "a=b=c" stores a with value b. A repeated name throws from Add.
+                        // "a=b=c" stores a with value b. A repeated name keeps its last value.
                         string[] equalSplit = Args[index].Split('=');
-                        testVariables.Add(equalSplit[0], equalSplit[1]);
+                        testVariables[equalSplit[0]] = equalSplit[1];
                     }
                     else
                     {
