@@ -4,6 +4,7 @@ using System.Net;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -136,6 +137,9 @@ namespace CyviVia.Tests
                 // From the command line an id that is no number is not taken, and the run goes on.
                 Assert.Equal(0, env.Run(Exe, "-taskid two").ExitCode);
                 Assert.Equal(0, env.Run(Exe, "-computerid one").ExitCode);
+                // A request without its <handler> element is answered FAILED, not run.
+                output = env.Run(Exe, stdin: Regex.Replace(Request("False"), "<handler>.*</handler>", "")).Output;
+                Assert.Contains("<status>FAILED</status><error><code>5</code>", output);
             }
         }
 
