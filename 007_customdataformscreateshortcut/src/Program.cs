@@ -85,9 +85,8 @@ namespace customdataformscreateshortcut
             // Delete the folder if we are in a group folder and it is empty
             if (System.IO.Directory.Exists(shortcutFolder) && shortcutFolder.Contains("Quamenia Management"))
             {
-                // Only files are counted, so a group folder holding only subfolders is still
-                // deleted and Directory.Delete throws because it is not empty.
-                if (System.IO.Directory.GetFiles(shortcutFolder).Count() == 0)
+                // Files and subfolders are counted, so a group folder holding only subfolders stays.
+                if (System.IO.Directory.GetFileSystemEntries(shortcutFolder).Count() == 0)
                 {
                     System.IO.Directory.Delete(shortcutFolder);
                 }
@@ -124,10 +123,8 @@ namespace customdataformscreateshortcut
                         break;
                     case "location":
                         // The value after "location" is matched case-sensitively, unlike the
-                        // option names, and an unknown value falls back to the program group. If
-                        // "location" is the last argument, args[i+1] throws
-                        // IndexOutOfRangeException.
-                        switch (args[i+1])
+                        // option names, and an unknown or missing value falls back to the program group.
+                        switch (i + 1 < args.Length ? args[i+1] : "")
                         {
                             case "InstallDesktopShortCut":
                                 shortcutFolder = System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonDesktopDirectory);

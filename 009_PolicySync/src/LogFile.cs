@@ -204,9 +204,11 @@ namespace PolicySync
         /// </summary>
         public string ReadContent()
         {
-            TextReader reader = File.OpenText(_path);
-            string content = reader.ReadToEnd();
-            return content;
+            using (TextReader reader = File.OpenText(_path))
+            {
+                string content = reader.ReadToEnd();
+                return content;
+            }
         }
 
         private IEnumerable<string> GetLogFilesRecursive(string dir)
@@ -220,15 +222,15 @@ namespace PolicySync
         }
 
         /// <summary>
-        /// An exception raised by the enumeration call is logged and gives an empty list, so one
-        /// bad folder does not stop collection from the others.
+        /// The list is read here, so an exception raised by the enumeration, also in a subfolder, is
+        /// logged and gives an empty list, so one bad folder does not stop collection from the others.
         /// </summary>
         private IEnumerable<string> GetFilesRecursive(string dir, string searchPattern)
         {
             try
             {
                 RollingLog.Log("Getting files recursively under '{0}'", Path.Combine(dir, searchPattern));
-                return Directory.EnumerateFiles(dir, searchPattern, SearchOption.AllDirectories);
+                return Directory.EnumerateFiles(dir, searchPattern, SearchOption.AllDirectories).ToList();
             }
             catch (Exception ex)
             {
@@ -269,10 +271,12 @@ namespace PolicySync
         /// </summary>
         internal void GetAndZipAllClientLogsInternal(List<string> logFilesToCopy, string extensionFilter = "log")
         {
+            string tempLogDir = null;
+            string dataFileName = null;
             try
             {
                 //copy log files to temporary directory
-                string tempLogDir = Path.Combine(SyncHandler.GetClientInstallDir, "Data\\TempLogsDir");
+                tempLogDir = Path.Combine(SyncHandler.GetClientInstallDir, "Data\\TempLogsDir");
                 if (!Directory.Exists(tempLogDir))
                     Directory.CreateDirectory(tempLogDir);
 
@@ -281,7 +285,7 @@ namespace PolicySync
                 });
 
                 //zip up temporary folder and write to stdout
-                string dataFileName = Path.Combine(Path.Combine(SyncHandler.GetClientInstallDir, "Data"), Guid.NewGuid().ToString() + ".zip");
+                dataFileName = Path.Combine(Path.Combine(SyncHandler.GetClientInstallDir, "Data"), Guid.NewGuid().ToString() + ".zip");
                 string fileExtensionRegEx = string.IsNullOrEmpty(extensionFilter) ? null : string.Format(".*\\.({0})$", extensionFilter.ToLower());
                 RollingLog.Log("Creating a zip file with file filter '{0}'...", string.IsNullOrEmpty(fileExtensionRegEx) ? "" : fileExtensionRegEx);
 
@@ -289,11 +293,6 @@ namespace PolicySync
                 // Not recursive, because the copies were flattened into the top level. The zip is
                 // written to Data, outside the temp dir, so it is not packed into itself.
                 fz.CreateZip(dataFileName, tempLogDir, false, fileExtensionRegEx);
-
-                // The temp dir is removed before the output is written, since the zip file already
-                // holds the data.
-                if (Directory.Exists(tempLogDir))
-                    Directory.Delete(tempLogDir, true);
 
                 //send to stdout
                 using (StreamWriter writer = new StreamWriter(Console.OpenStandardOutput()))
@@ -303,14 +302,20 @@ namespace PolicySync
                     writer.Write(Convert.ToBase64String(b));
                     writer.Close();
                 }
-
-                //cleanup zip
-                if (File.Exists(dataFileName))
-                    File.Delete(dataFileName);
             }
             catch (Exception ex)
             {
                 RollingLog.Log("GetAndZipAllClientLogsInternal: Got an exception trying to get all logs, exception was: [{0}]", ex.Message);
+            }
+            finally
+            {
+                // Also after a failed copy, zip or write, so no copies are left for the next run.
+                if (Directory.Exists(tempLogDir))
+                    Directory.Delete(tempLogDir, true);
+
+                //cleanup zip
+                if (File.Exists(dataFileName))
+                    File.Delete(dataFileName);
             }
         }
 

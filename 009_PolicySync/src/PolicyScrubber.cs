@@ -43,8 +43,8 @@ namespace PolicySync
             {
                 string sendTaskStatusExe = Path.Combine(SyncHandler.GetClientInstallDir, "sendtaskstatus.exe");
                 string sendTaskStatusArgs = string.Format("-coreandip={0} -taskid={1} -retcode={2} -complete", PolicyRequester.CoreName, iTaskId, 16386);
-                Process p = Process.Start(sendTaskStatusExe, sendTaskStatusArgs);
-                p.WaitForExit(/* 5 mins */1000 * 60 * 5);
+                using (Process p = Process.Start(sendTaskStatusExe, sendTaskStatusArgs))
+                    p.WaitForExit(/* 5 mins */1000 * 60 * 5);
             }
             catch (Exception ex)
             {

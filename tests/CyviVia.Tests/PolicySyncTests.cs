@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
@@ -118,6 +119,27 @@ namespace CyviVia.Tests
             Assert.Equal(new[] { "trace.txt" }, ZipEntries(Run("/debuglogs")));
             Assert.Empty(Directory.GetFiles(Path.Combine(Agent, "Data")).Where(f => f.EndsWith(".zip")));
         }
+
+        [Fact]
+        public void AllLogsSkipsAnUnreadableFolderAndAFailedRunLeavesNoCopiesBehind()
+        {
+            File.WriteAllText(Path.Combine(Agent, "Data", "sdclient.log"), "shared log");
+            string locked = Path.Combine(Share, "Quamenia", "Log", "locked"), held = Path.Combine(Share, "vulscan", "held.log");
+            Directory.CreateDirectory(locked);
+            Unreadable(locked);
+            Assert.Equal(new[] { "PolicySync.exe.log", "sdclient.log" }, ZipEntries(Run("/alllogs")));
+
+            Directory.CreateDirectory(Path.GetDirectoryName(held));
+            File.WriteAllText(held, "held");
+            Unreadable(held);
+            Assert.Equal((0, ""), Run("/alllogs"));
+            Assert.False(Directory.Exists(Path.Combine(Agent, "Data", "TempLogsDir")));
+            Process.Start("chmod", "644 " + held).WaitForExit();
+            Assert.Equal(new[] { "PolicySync.exe.log", "held.log", "sdclient.log" }, ZipEntries(Run("/alllogs")));
+        }
+
+        // Owned by a user that the run's namespace (unshare -r) does not map, so even its root may not read it.
+        static void Unreadable(string path) => Process.Start("sh", "-c \"chown 65534 '" + path + "' && chmod 000 '" + path + "'\"").WaitForExit();
 
         static string[] ZipEntries((int ExitCode, string Output) run)
         {

@@ -77,12 +77,12 @@ namespace CyviVia.Tests
         }
 
         [Fact]
-        public void LocationAsTheLastArgumentFailsWithoutAShortcut()
+        public void LocationAsTheLastArgumentCreatesTheShortcutInTheProgramGroup()
         {
             using (var env = new TestEnv())
             {
-                Assert.NotEqual(0, env.Run(Exe, "location").ExitCode);
-                Assert.False(Directory.Exists(GroupFolder(env)));
+                Assert.Equal(0, env.Run(Exe, "location").ExitCode);
+                Assert.True(File.Exists(Path.Combine(GroupFolder(env), Lnk)));
             }
         }
     }
