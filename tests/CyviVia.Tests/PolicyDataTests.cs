@@ -175,7 +175,8 @@ Console.WriteLine(""seen "" + string.Join("","", seen.Distinct()));
 api.RunPolicy(@""" + held + @""");
 Console.WriteLine(""held "" + PolicyStatusInfo.LoadFromFile(@""" + held + @""").Status);
 Console.WriteLine(""plain "" + api.RunPolicy(@""" + plain + @"""));
-for (int i = 0; i < 600 && queued(); i++) System.Threading.Thread.Sleep(50);");
+for (int i = 0; i < 600 && queued(); i++) System.Threading.Thread.Sleep(50);
+Console.WriteLine(""plain status "" + (PolicyStatusInfo.LoadFromFile(@""" + plain + @""") != null));");
 
                 // WORKING until vulscan's code comes back; never failed (5) by a scrub, nor reported so.
                 string[] seen = output.Split('\n').Single(l => l.StartsWith("seen ")).Substring(5).Split(',');
@@ -185,6 +186,8 @@ for (int i = 0; i < 600 && queued(); i++) System.Threading.Thread.Sleep(50);");
                 // A policy the agent found not applicable keeps its state.
                 Assert.Contains("held 11", output);
                 Assert.Contains("plain True", output);
+                // Its status is read from the file the run wrote, CP.7.177984b5bc7.stat.
+                Assert.Contains("plain status True", output);
                 var status = PolicyStatusInfo.LoadFromFile(scan);
                 Assert.Equal(3, status.ReturnCode);
                 Assert.True(Math.Abs(PolicyAPI.DateTimeToTimeT(DateTime.Now) - status.LastRunTime) < 120);

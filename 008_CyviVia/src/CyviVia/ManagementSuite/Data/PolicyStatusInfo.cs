@@ -201,7 +201,8 @@ namespace CyviVia.ManagementSuite.Data
 
         /// <summary>
         /// Cuts the file name at its last "._" and adds ".stat", so "CP.12.Name._ab" gives
-        /// "CP.12.Name.stat". Without "._" it appends ".stat" unless the path already ends with it.
+        /// "CP.12.Name.stat". Without "._" it puts ".stat" in place of the extension, as the run
+        /// writes it ("CP.12.177984b5bc7.xml" gives "CP.12.177984b5bc7.stat"); a .stat path stays.
         /// </summary>
         public static string StatusPath(string path)
         {
@@ -213,7 +214,7 @@ namespace CyviVia.ManagementSuite.Data
                 if (path.EndsWith(".stat"))
                     return path;
                 else
-                    return path + ".stat";
+                    return Path.ChangeExtension(path, ".stat");
             }
 
             var statFilename = policyFilename.Substring(0, idx);
