@@ -130,23 +130,11 @@ namespace CyviVia.Provisioning.TargetServer.ProvisionHandlerLibrary
                         errorNode.AppendChild(errorParam);
                     }
 
-                    if (errorParam != null)
-                    {
-                        errorNode.AppendChild(errorParam);
-                        errorParam = null;
-                    }
-
                     foreach (object intParameter in intParameters)
                     {
                         errorParam = doc.CreateElement(String.Empty, "IntParas", String.Empty);
                         errorParam.InnerText = intParameter.ToString();
                         errorNode.AppendChild(errorParam);
-                    }
-
-                    if (errorParam != null)
-                    {
-                        errorNode.AppendChild(errorParam);
-                        errorParam = null;
                     }
 
                     break;
@@ -174,23 +162,11 @@ namespace CyviVia.Provisioning.TargetServer.ProvisionHandlerLibrary
                         errorNode.AppendChild(errorParam);
                     }
 
-                    if (errorParam != null)
-                    {
-                        errorNode.AppendChild(errorParam);
-                        errorParam = null;
-                    }
-
                     foreach (object intParameter in intParameters)
                     {
                         errorParam = doc.CreateElement(String.Empty, "IntParas", String.Empty);
                         errorParam.InnerText = intParameter.ToString();
                         errorNode.AppendChild(errorParam);
-                    }
-
-                    if (errorParam != null)
-                    {
-                        errorNode.AppendChild(errorParam);
-                        errorParam = null;
                     }
 
                     break;
