@@ -48,8 +48,6 @@ namespace CyviVia.ClientRollingLog
             {
                 try
                 {
-                    string devInstallDir;
-
                     string managementSuiteKey = @"SOFTWARE\CyviVia\ManagementSuite\WinClient";
                     RegistryKey managementSuiteRegKey = Registry.LocalMachine.OpenSubKey(managementSuiteKey, false);
 
@@ -84,9 +82,7 @@ namespace CyviVia.ClientRollingLog
                     else
                     {
                         // Must be on dev, use the current directory
-                        devInstallDir = System.Environment.CurrentDirectory;
-
-                        return devInstallDir;
+                        return System.Environment.CurrentDirectory;
                     }                    
                 }
                 catch(Exception)
@@ -151,8 +147,7 @@ namespace CyviVia.ClientRollingLog
             // Frames are walked from the outermost caller inward, so the first module not matched
             // by the filter is the one nearest the thread's start, not the immediate caller of the
             // logger.
-            var st = new StackTrace();
-            var frames = st.GetFrames();
+            var frames = new StackTrace().GetFrames();
 
             // since we're tracing backwards as we call into LogForNet we should find callers before we find LogForNet
             for (int i = frames.Length - 1; i >= 0; i--)
@@ -172,11 +167,10 @@ namespace CyviVia.ClientRollingLog
 
             // Couldn't find the caller, fall back to entry assembly
 
-            var EntryAssembly = System.Reflection.Assembly.GetEntryAssembly();
             // Reached only when every frame's module matched the filter. GetEntryAssembly can
             // return null when there is no managed entry point, and the exception from
             // dereferencing it then propagates to Init's catch.
-            return Path.GetFileName(EntryAssembly.Location);
+            return Path.GetFileName(System.Reflection.Assembly.GetEntryAssembly().Location);
         }
 
         public static string GetModuleName()
