@@ -258,9 +258,9 @@ namespace CyviVia.Provisioning.TargetServer.CompareVariableHandler
             XmlElement tmpRootElement = tmpRequest.CreateElement("ResolveVariable");
             tmpRootElement.SetAttribute("xmlns", "http://tempuri.org/");
             tmpRequest.AppendChild(tmpRootElement);
-            XmlElement CoreAddressElem = tmpRequest.CreateElement("computerId");
-            CoreAddressElem.InnerXml = this.computerId.ToString();
-            tmpRootElement.AppendChild(CoreAddressElem);
+            XmlElement tmpComputerId = tmpRequest.CreateElement("computerId");
+            tmpComputerId.InnerXml = this.computerId.ToString();
+            tmpRootElement.AppendChild(tmpComputerId);
             XmlElement tmpTaskId = tmpRequest.CreateElement("taskId");
             tmpTaskId.InnerXml = this.ldTaskIdn.ToString();
             tmpRootElement.AppendChild(tmpTaskId);
