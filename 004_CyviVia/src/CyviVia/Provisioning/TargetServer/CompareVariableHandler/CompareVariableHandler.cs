@@ -339,7 +339,7 @@ namespace CyviVia.Provisioning.TargetServer.CompareVariableHandler
             if (compareSucceded == false)
             {
                 // The status is set only on failure.
-                this.response.Status(5);
+                this.response.Status(ProvisionCodes.PROVISION_STATUS_FAILED);
                 CyviVia.ClientRollingLog.RollingLog.Log("Comparison operation failed.");
             }
             else
