@@ -385,7 +385,7 @@ namespace CyviVia.Provisioning.TargetServer.CompareVariableHandler
             }
             catch (Exception)
             {
-                // Only Operators that need theA second value need to log this.
+                // Only operations that need a second value need to log this.
                 if (Operation == "Between")
                 {
                     CyviVia.ClientRollingLog.RollingLog.Log("Missing second comparison value for Between operation");
