@@ -258,9 +258,9 @@ namespace CyviVia.Provisioning.TargetServer.CompareVariableHandler
             XmlElement tmpRootElement = tmpRequest.CreateElement("ResolveVariable");
             tmpRootElement.SetAttribute("xmlns", "http://tempuri.org/");
             tmpRequest.AppendChild(tmpRootElement);
-            XmlElement CoreAddressElem = tmpRequest.CreateElement("computerId");
-            CoreAddressElem.InnerXml = this.computerId.ToString();
-            tmpRootElement.AppendChild(CoreAddressElem);
+            XmlElement tmpComputerId = tmpRequest.CreateElement("computerId");
+            tmpComputerId.InnerXml = this.computerId.ToString();
+            tmpRootElement.AppendChild(tmpComputerId);
             XmlElement tmpTaskId = tmpRequest.CreateElement("taskId");
             tmpTaskId.InnerXml = this.ldTaskIdn.ToString();
             tmpRootElement.AppendChild(tmpTaskId);
@@ -339,7 +339,7 @@ namespace CyviVia.Provisioning.TargetServer.CompareVariableHandler
             if (compareSucceded == false)
             {
                 // The status is set only on failure.
-                this.response.Status(5);
+                this.response.Status(ProvisionCodes.PROVISION_STATUS_FAILED);
                 CyviVia.ClientRollingLog.RollingLog.Log("Comparison operation failed.");
             }
             else
@@ -385,7 +385,7 @@ namespace CyviVia.Provisioning.TargetServer.CompareVariableHandler
             }
             catch (Exception)
             {
-                // Only Operators that need theA second value need to log this.
+                // Only operations that need a second value need to log this.
                 if (Operation == "Between")
                 {
                     CyviVia.ClientRollingLog.RollingLog.Log("Missing second comparison value for Between operation");
