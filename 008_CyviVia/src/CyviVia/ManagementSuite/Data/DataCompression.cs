@@ -32,14 +32,12 @@ namespace CyviVia.ManagementSuite.Data
         /// </summary>
         public static string CompressAndEncode(Byte[] source)
         {
-            Byte[] array = Compress(source);
-            return Convert.ToBase64String(array);
+            return Convert.ToBase64String(Compress(source));
         }
 
         public static Byte[] DecodeAndDecompress(string source)
         {
-            Byte[] array = Convert.FromBase64String(source);
-            return Decompress(array);
+            return Decompress(Convert.FromBase64String(source));
         }
 
         #region Explicit Byte[]

@@ -426,8 +426,7 @@ namespace CyviVia.ManagementSuite.Data
             {
                 // The file stays locked until the returned image is disposed. Passing true applies
                 // embedded color management. A missing or unreadable file gives null.
-                Image img = Image.FromFile(imagePath, true);
-                return img;
+                return Image.FromFile(imagePath, true);
             }
             catch (Exception e)
             {
@@ -532,12 +531,8 @@ namespace CyviVia.ManagementSuite.Data
 
             try
             {
-                Image img = null;
-
                 // The image reads from the stream for as long as it lives, so the stream stays open.
-                img = Image.FromStream(new MemoryStream(Convert.FromBase64String(encodedImage)));
-
-                return img;
+                return Image.FromStream(new MemoryStream(Convert.FromBase64String(encodedImage)));
             }
             catch (Exception)
             {

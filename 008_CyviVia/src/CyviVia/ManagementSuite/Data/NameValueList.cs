@@ -67,8 +67,7 @@ namespace CyviVia.ManagementSuite.Data
         {
             string key = name.ToLower();
             NameValuePair val;
-            bool b = _settingsDictionary.TryGetValue(key, out val);
-            if (!b)
+            if (!_settingsDictionary.TryGetValue(key, out val))
             {
                 return null;
             }
