@@ -31,14 +31,14 @@ namespace CyviVia.ManagementSuite.Data
         /// Any failure returns false. If ToString fails it returns an empty string, and the file
         /// is left as it was.
         /// </summary>
-        private static Boolean DoToFile<T>(String path, T data, System.Text.Encoding endoding)
+        private static Boolean DoToFile<T>(String path, T data, System.Text.Encoding encoding)
         {
             try
             {
                 string outString = ToString<T>(data);
                 if (outString.Length == 0)
                     return false;
-                using (StreamWriter w = new StreamWriter(path, false, endoding))
+                using (StreamWriter w = new StreamWriter(path, false, encoding))
                 {
                     w.Write(outString);
                     w.Flush();

@@ -206,7 +206,7 @@ namespace CyviVia.ManagementSuite.Data
         /// </summary>
         public static string StatusPath(string path)
         {
-            var diretoryPath = Path.GetDirectoryName(path);
+            var directoryPath = Path.GetDirectoryName(path);
             var policyFilename = Path.GetFileName(path);
             var idx = policyFilename.LastIndexOf("._");
             if (idx < 0)
@@ -220,7 +220,7 @@ namespace CyviVia.ManagementSuite.Data
             var statFilename = policyFilename.Substring(0, idx);
             statFilename += ".stat";
 
-            return Path.Combine(diretoryPath, statFilename);
+            return Path.Combine(directoryPath, statFilename);
         }
 
         //requires to have . in front of task number in policy name .CP.##.blah.blah
