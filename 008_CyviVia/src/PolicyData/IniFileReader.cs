@@ -30,11 +30,11 @@ namespace PolicyData
         {
             try
             {
-                StringBuilder builer = new StringBuilder(StringSize);
+                StringBuilder builder = new StringBuilder(StringSize);
                 // The empty default makes a missing file, section or key read as an empty string,
                 // the same as an empty value.
-                GetPrivateProfileString(section, key, string.Empty, builer, StringSize, fullFilePath);
-                return builer.ToString();
+                GetPrivateProfileString(section, key, string.Empty, builder, StringSize, fullFilePath);
+                return builder.ToString();
             }
             catch (Exception e)
             {

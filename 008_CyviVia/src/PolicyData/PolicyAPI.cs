@@ -978,14 +978,14 @@ namespace PolicyData
             {
                 var runnowPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData)
                         + @"\CyviVia\Policies\RunNow\";
-                string tmp = Directory.EnumerateFiles(runnowPath, "*.dat", SearchOption.TopDirectoryOnly)
+                string firstRunNowFile = Directory.EnumerateFiles(runnowPath, "*.dat", SearchOption.TopDirectoryOnly)
                         .OrderBy(f => f).First();
-                if (tmp != null && tmp.Length > 0)
+                if (firstRunNowFile != null && firstRunNowFile.Length > 0)
                 {
-                    string fname = Path.GetFileName(tmp);
+                    string fname = Path.GetFileName(firstRunNowFile);
                     if (fname[0] == '0')
                     { // Nothing to do here
-                        return tmp;
+                        return firstRunNowFile;
                     }
                     else if (fname[0] == '1')
                     {  // This one is marked managed therefore we need to do a sort order by task name
@@ -993,7 +993,7 @@ namespace PolicyData
                     }
                     else
                     {
-                        return tmp;
+                        return firstRunNowFile;
                     }
                 }
             }
@@ -1426,7 +1426,7 @@ namespace PolicyData
                 string linkName = p.PolicyInfo.PortalInfo.GetSetting("Title");
                 string linkFolder = p.PolicyInfo.PortalInfo.GetSetting("LinkFolder", string.Empty);
                 
-                Func<string, bool> PID = (path) => {
+                Func<string, bool> LinkExistsIn = (path) => {
                         if (!System.IO.Directory.Exists(path))
                         {
                             return false;
@@ -1442,10 +1442,10 @@ namespace PolicyData
                 string userLaunchPadDir = Path.Combine(localAppDataDir, @"CyviVia\ManagementSuite\LaunchPad");
                 string desktopDir = System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonDesktopDirectory);
                 string menuLaunchPadDir = Environment.GetFolderPath(System.Environment.SpecialFolder.CommonPrograms) + "\\" + linkFolder;
-                var l = PID(launchPadDir);  // common launch pad dir links
-                var u = PID(userLaunchPadDir); // user launch pad dir links
-                var d = PID(desktopDir); // desktop links
-                var c = PID(menuLaunchPadDir); // common menu links
+                var l = LinkExistsIn(launchPadDir);  // common launch pad dir links
+                var u = LinkExistsIn(userLaunchPadDir); // user launch pad dir links
+                var d = LinkExistsIn(desktopDir); // desktop links
+                var c = LinkExistsIn(menuLaunchPadDir); // common menu links
                 if (!(l || u || d || c))
                 {
                     logger.Log($"IsLinkPolicyAndFileSystemLinkDoesntExist: The link for policy: [{linkName}] was not found, making sure link gets installed...");
@@ -1570,8 +1570,8 @@ namespace PolicyData
                 string tmp = RunNowFileName(policyPath);
                 File.WriteAllText(string.Format("{0}\\{1}.{2}.dat", policyDir, priority,  tmp), policyPath);
             };
-            var nowList = Directory.EnumerateFiles(policyDir, "*." + RunNowFileName(policy) + ".dat", SearchOption.TopDirectoryOnly).Count();
-            if (nowList <= 0)
+            var queuedCount = Directory.EnumerateFiles(policyDir, "*." + RunNowFileName(policy) + ".dat", SearchOption.TopDirectoryOnly).Count();
+            if (queuedCount <= 0)
             {
                 write(policy, 2);
             }
@@ -1635,7 +1635,7 @@ namespace PolicyData
         /// Gets the mutex for guarding enforcing the policies
         /// </summary>
         /// <returns>the mutex handle</returns>
-        protected System.Threading.Mutex GetMutexForEnfoce()
+        protected System.Threading.Mutex GetMutexForEnforce()
         {
             return GetNamedMutex(_enforcePolicyMutex);
         }
@@ -1658,7 +1658,7 @@ namespace PolicyData
             int exitCode = 0;
             bool bReboot = false;
             string policyFilePath;
-            var mutx = GetMutexForEnfoce();
+            var mutx = GetMutexForEnforce();
             if (mutx == null)
             {
                 logger.Log("Fail get mutex");
@@ -1849,20 +1849,20 @@ namespace PolicyData
             {
                 try
                 {
-                    var tmp = Mutex.OpenExisting(mutexName);
-                    if (tmp != null)
+                    var existing = Mutex.OpenExisting(mutexName);
+                    if (existing != null)
                     {
-                        if (tmp.WaitOne(100))
+                        if (existing.WaitOne(100))
                         {
-                            tmp.ReleaseMutex();
-                            tmp.Dispose();
-                            tmp = null;
+                            existing.ReleaseMutex();
+                            existing.Dispose();
+                            existing = null;
                             return false;
                         }
                         else
                         {
-                            tmp.Dispose();
-                            tmp = null;
+                            existing.Dispose();
+                            existing = null;
                             Thread.Sleep(2000);
                             return true;
                         }
