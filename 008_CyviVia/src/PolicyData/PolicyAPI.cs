@@ -384,13 +384,12 @@ namespace PolicyData
             packageSummary.bRebootRequiredExists = GetStringBoolean(policy.PolicyInfo.PortalInfo.GetSetting("RebootExpected"));
             packageSummary.bEstInstallTimeExists = GetStringBoolean(policy.PolicyInfo.PortalInfo.GetSetting("EstInstallTime"));
             {
-                var ps = packageSummary;
-                var i = ps.DocumentFileType.LastIndexOf('.');
+                var i = packageSummary.DocumentFileType.LastIndexOf('.');
                 if (i < 0)
-                    ps.DocumentFileType = "";
+                    packageSummary.DocumentFileType = "";
                 else
-                    ps.DocumentFileType = ps.DocumentFileType.Substring(i + 1);
-            };
+                    packageSummary.DocumentFileType = packageSummary.DocumentFileType.Substring(i + 1);
+            }
             return packageSummary;
         }
 
@@ -1307,8 +1306,7 @@ namespace PolicyData
                 if (ShouldEnforceRunablePolicies())
                 {
                     // We need help for now to worry about cancel.
-                    var asm = "\"" + ClientInstallDir + "\\PolicySync.exe\" /enforce";
-                    ExecuteWithElevatedRightNoWait(asm);
+                    ExecuteWithElevatedRightNoWait("\"" + ClientInstallDir + "\\PolicySync.exe\" /enforce");
                 }
             }
             return true;
@@ -1349,8 +1347,7 @@ namespace PolicyData
         {
             try
             {
-                var asm = "\"" + ClientInstallDir + "\\PolicySync.exe\"";
-                _errorCode = ExecuteWithElevatedRight(asm);
+                _errorCode = ExecuteWithElevatedRight("\"" + ClientInstallDir + "\\PolicySync.exe\"");
                 return _errorCode == 0;
             }
             catch (Win32Exception e)
@@ -1567,8 +1564,7 @@ namespace PolicyData
             };
             Action<string, int> write = (policyPath, priority) =>
             {
-                string tmp = RunNowFileName(policyPath);
-                File.WriteAllText(string.Format("{0}\\{1}.{2}.dat", policyDir, priority,  tmp), policyPath);
+                File.WriteAllText(string.Format("{0}\\{1}.{2}.dat", policyDir, priority, RunNowFileName(policyPath)), policyPath);
             };
             var queuedCount = Directory.EnumerateFiles(policyDir, "*." + RunNowFileName(policy) + ".dat", SearchOption.TopDirectoryOnly).Count();
             if (queuedCount <= 0)
@@ -1812,8 +1808,7 @@ namespace PolicyData
                 MutexAccessRule rule = new MutexAccessRule(World, MutexRights.FullControl, AccessControlType.Allow);
                 mSec.AddAccessRule(rule);
                 bool mutexWasCreated = false;
-                Mutex m = null;
-                m = new Mutex(true, mutexName, out mutexWasCreated, mSec);
+                Mutex m = new Mutex(true, mutexName, out mutexWasCreated, mSec);
                 if (!mutexWasCreated)
                 {
                     m = null;
@@ -1822,8 +1817,7 @@ namespace PolicyData
             }
             catch (Exception exc)
             {
-                RollingLog _logger = new RollingLog();
-                _logger.Log($"GetNamedMutex: exception {exc.Message}");
+                new RollingLog().Log($"GetNamedMutex: exception {exc.Message}");
             }
             return null;
         }
