@@ -628,7 +628,7 @@ namespace PolicyData
         /// </summary>
         public PolicyAPI()
         {
-            _errorCode = 00;
+            _errorCode = 0;
         }
 
         #region "Public API Available to Client"
@@ -1161,7 +1161,7 @@ namespace PolicyData
                     var retval = exitCode & 0xffff;
                     var status = PolicyStatusInfo.GetInstance();
                     status.Status = (exitCode >= 0) ? (int)PolicyStatusInfo.InstStatus.COMPLETED : (int)PolicyStatusInfo.InstStatus.FAILED;
-                    status.ReturnCode = (int)retval;
+                    status.ReturnCode = retval;
                     UpdateStatusFileWithTime(status, policyFilePath);
                     AddPolicyTaskHistoryEntry(policy, status);
                 }
@@ -1391,7 +1391,7 @@ namespace PolicyData
                 StartInfo = new ProcessStartInfo()
                 {
                     FileName = ClientInstallDir + "\\" + "sdclient.exe",
-                    Arguments = arguments + "",
+                    Arguments = arguments,
                     Verb = "open"
                 }
             };
