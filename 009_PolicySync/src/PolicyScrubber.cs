@@ -99,13 +99,13 @@ namespace PolicySync
                 AddFiles(Path.Combine(PolicyAPI.LoginUserLocalAppDataDir, PolicyFolderSubPath), "*.stat", col => statFiles.AddRange(col));
                 // Only these status values count as still working. The two return codes on the
                 // next line exempt a policy even when its status is in this set.
-                var workingStatus = new int[] { 3, 1, 2 };
+                var workingStatus = new int[] { (int)PolicyStatusInfo.InstStatus.INSTALLING, (int)PolicyStatusInfo.InstStatus.WORKING, (int)PolicyStatusInfo.InstStatus.DOWNLOADING };
                 statFiles.ForEach(s => {
                     PolicyStatusInfo status = PolicyStatusInfo.LoadFromFile(s);
                     if (workingStatus.Contains(status.Status) && status.ReturnCode != 229392420 && status.ReturnCode != 229638145) {
                         RollingLog.Log("PolicyScrubber.ScrubPolicies: Policy [{0}] needs to be scrubbed, it's current status is [{1}], setting it to failed and sending task status to the core...", s, status.Status);
                         iScrubbedPoliciesCount++;
-                        status.Status = 5;
+                        status.Status = (int)PolicyStatusInfo.InstStatus.FAILED;
                         // The status file is rewritten before the task is reported, so it stays
                         // changed even if the report fails.
                         status.ToStatusFile(s);
