@@ -206,8 +206,7 @@ namespace PolicySync
         {
             using (TextReader reader = File.OpenText(_path))
             {
-                string content = reader.ReadToEnd();
-                return content;
+                return reader.ReadToEnd();
             }
         }
 
