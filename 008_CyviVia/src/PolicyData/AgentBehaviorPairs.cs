@@ -83,7 +83,7 @@ namespace PolicyData
             {
                 // The pair is found by an element whose text equals the name, and its value is the
                 // next sibling element, so the name element must come directly before its value.
-                var nameElem = PairsElement.Descendants().FirstOrDefault(ex => ex.Value == searchPairName);
+                var nameElem = PairsElement.Descendants().FirstOrDefault(element => element.Value == searchPairName);
 
                 if (nameElem == null)
                 {
