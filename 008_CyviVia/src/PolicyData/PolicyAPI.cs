@@ -384,13 +384,12 @@ namespace PolicyData
             packageSummary.bRebootRequiredExists = GetStringBoolean(policy.PolicyInfo.PortalInfo.GetSetting("RebootExpected"));
             packageSummary.bEstInstallTimeExists = GetStringBoolean(policy.PolicyInfo.PortalInfo.GetSetting("EstInstallTime"));
             {
-                var ps = packageSummary;
-                var i = ps.DocumentFileType.LastIndexOf('.');
+                var i = packageSummary.DocumentFileType.LastIndexOf('.');
                 if (i < 0)
-                    ps.DocumentFileType = "";
+                    packageSummary.DocumentFileType = "";
                 else
-                    ps.DocumentFileType = ps.DocumentFileType.Substring(i + 1);
-            };
+                    packageSummary.DocumentFileType = packageSummary.DocumentFileType.Substring(i + 1);
+            }
             return packageSummary;
         }
 
@@ -629,7 +628,7 @@ namespace PolicyData
         /// </summary>
         public PolicyAPI()
         {
-            _errorCode = 00;
+            _errorCode = 0;
         }
 
         #region "Public API Available to Client"
@@ -978,14 +977,14 @@ namespace PolicyData
             {
                 var runnowPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData)
                         + @"\CyviVia\Policies\RunNow\";
-                string tmp = Directory.EnumerateFiles(runnowPath, "*.dat", SearchOption.TopDirectoryOnly)
+                string firstRunNowFile = Directory.EnumerateFiles(runnowPath, "*.dat", SearchOption.TopDirectoryOnly)
                         .OrderBy(f => f).First();
-                if (tmp != null && tmp.Length > 0)
+                if (firstRunNowFile != null && firstRunNowFile.Length > 0)
                 {
-                    string fname = Path.GetFileName(tmp);
+                    string fname = Path.GetFileName(firstRunNowFile);
                     if (fname[0] == '0')
                     { // Nothing to do here
-                        return tmp;
+                        return firstRunNowFile;
                     }
                     else if (fname[0] == '1')
                     {  // This one is marked managed therefore we need to do a sort order by task name
@@ -993,7 +992,7 @@ namespace PolicyData
                     }
                     else
                     {
-                        return tmp;
+                        return firstRunNowFile;
                     }
                 }
             }
@@ -1162,7 +1161,7 @@ namespace PolicyData
                     var retval = exitCode & 0xffff;
                     var status = PolicyStatusInfo.GetInstance();
                     status.Status = (exitCode >= 0) ? (int)PolicyStatusInfo.InstStatus.COMPLETED : (int)PolicyStatusInfo.InstStatus.FAILED;
-                    status.ReturnCode = (int)retval;
+                    status.ReturnCode = retval;
                     UpdateStatusFileWithTime(status, policyFilePath);
                     AddPolicyTaskHistoryEntry(policy, status);
                 }
@@ -1307,8 +1306,7 @@ namespace PolicyData
                 if (ShouldEnforceRunablePolicies())
                 {
                     // We need help for now to worry about cancel.
-                    var asm = "\"" + ClientInstallDir + "\\PolicySync.exe\" /enforce";
-                    ExecuteWithElevatedRightNoWait(asm);
+                    ExecuteWithElevatedRightNoWait("\"" + ClientInstallDir + "\\PolicySync.exe\" /enforce");
                 }
             }
             return true;
@@ -1349,8 +1347,7 @@ namespace PolicyData
         {
             try
             {
-                var asm = "\"" + ClientInstallDir + "\\PolicySync.exe\"";
-                _errorCode = ExecuteWithElevatedRight(asm);
+                _errorCode = ExecuteWithElevatedRight("\"" + ClientInstallDir + "\\PolicySync.exe\"");
                 return _errorCode == 0;
             }
             catch (Win32Exception e)
@@ -1394,7 +1391,7 @@ namespace PolicyData
                 StartInfo = new ProcessStartInfo()
                 {
                     FileName = ClientInstallDir + "\\" + "sdclient.exe",
-                    Arguments = arguments + "",
+                    Arguments = arguments,
                     Verb = "open"
                 }
             };
@@ -1426,7 +1423,7 @@ namespace PolicyData
                 string linkName = p.PolicyInfo.PortalInfo.GetSetting("Title");
                 string linkFolder = p.PolicyInfo.PortalInfo.GetSetting("LinkFolder", string.Empty);
                 
-                Func<string, bool> PID = (path) => {
+                Func<string, bool> LinkExistsIn = (path) => {
                         if (!System.IO.Directory.Exists(path))
                         {
                             return false;
@@ -1442,10 +1439,10 @@ namespace PolicyData
                 string userLaunchPadDir = Path.Combine(localAppDataDir, @"CyviVia\ManagementSuite\LaunchPad");
                 string desktopDir = System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonDesktopDirectory);
                 string menuLaunchPadDir = Environment.GetFolderPath(System.Environment.SpecialFolder.CommonPrograms) + "\\" + linkFolder;
-                var l = PID(launchPadDir);  // common launch pad dir links
-                var u = PID(userLaunchPadDir); // user launch pad dir links
-                var d = PID(desktopDir); // desktop links
-                var c = PID(menuLaunchPadDir); // common menu links
+                var l = LinkExistsIn(launchPadDir);  // common launch pad dir links
+                var u = LinkExistsIn(userLaunchPadDir); // user launch pad dir links
+                var d = LinkExistsIn(desktopDir); // desktop links
+                var c = LinkExistsIn(menuLaunchPadDir); // common menu links
                 if (!(l || u || d || c))
                 {
                     logger.Log($"IsLinkPolicyAndFileSystemLinkDoesntExist: The link for policy: [{linkName}] was not found, making sure link gets installed...");
@@ -1567,11 +1564,10 @@ namespace PolicyData
             };
             Action<string, int> write = (policyPath, priority) =>
             {
-                string tmp = RunNowFileName(policyPath);
-                File.WriteAllText(string.Format("{0}\\{1}.{2}.dat", policyDir, priority,  tmp), policyPath);
+                File.WriteAllText(string.Format("{0}\\{1}.{2}.dat", policyDir, priority, RunNowFileName(policyPath)), policyPath);
             };
-            var nowList = Directory.EnumerateFiles(policyDir, "*." + RunNowFileName(policy) + ".dat", SearchOption.TopDirectoryOnly).Count();
-            if (nowList <= 0)
+            var queuedCount = Directory.EnumerateFiles(policyDir, "*." + RunNowFileName(policy) + ".dat", SearchOption.TopDirectoryOnly).Count();
+            if (queuedCount <= 0)
             {
                 write(policy, 2);
             }
@@ -1635,7 +1631,7 @@ namespace PolicyData
         /// Gets the mutex for guarding enforcing the policies
         /// </summary>
         /// <returns>the mutex handle</returns>
-        protected System.Threading.Mutex GetMutexForEnfoce()
+        protected System.Threading.Mutex GetMutexForEnforce()
         {
             return GetNamedMutex(_enforcePolicyMutex);
         }
@@ -1658,7 +1654,7 @@ namespace PolicyData
             int exitCode = 0;
             bool bReboot = false;
             string policyFilePath;
-            var mutx = GetMutexForEnfoce();
+            var mutx = GetMutexForEnforce();
             if (mutx == null)
             {
                 logger.Log("Fail get mutex");
@@ -1812,8 +1808,7 @@ namespace PolicyData
                 MutexAccessRule rule = new MutexAccessRule(World, MutexRights.FullControl, AccessControlType.Allow);
                 mSec.AddAccessRule(rule);
                 bool mutexWasCreated = false;
-                Mutex m = null;
-                m = new Mutex(true, mutexName, out mutexWasCreated, mSec);
+                Mutex m = new Mutex(true, mutexName, out mutexWasCreated, mSec);
                 if (!mutexWasCreated)
                 {
                     m = null;
@@ -1822,8 +1817,7 @@ namespace PolicyData
             }
             catch (Exception exc)
             {
-                RollingLog _logger = new RollingLog();
-                _logger.Log($"GetNamedMutex: exception {exc.Message}");
+                new RollingLog().Log($"GetNamedMutex: exception {exc.Message}");
             }
             return null;
         }
@@ -1849,20 +1843,20 @@ namespace PolicyData
             {
                 try
                 {
-                    var tmp = Mutex.OpenExisting(mutexName);
-                    if (tmp != null)
+                    var existing = Mutex.OpenExisting(mutexName);
+                    if (existing != null)
                     {
-                        if (tmp.WaitOne(100))
+                        if (existing.WaitOne(100))
                         {
-                            tmp.ReleaseMutex();
-                            tmp.Dispose();
-                            tmp = null;
+                            existing.ReleaseMutex();
+                            existing.Dispose();
+                            existing = null;
                             return false;
                         }
                         else
                         {
-                            tmp.Dispose();
-                            tmp = null;
+                            existing.Dispose();
+                            existing = null;
                             Thread.Sleep(2000);
                             return true;
                         }
