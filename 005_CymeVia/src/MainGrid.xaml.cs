@@ -382,21 +382,21 @@ namespace CymeVia
                     return;
 
                 RollingLog.Log("UpgradeSavedItems: Need to upgrade portal manager saved items...");
-                bool b1 = false;
-                bool b2 = false;
-                bool b3 = false;
-                GetTypeFromCfg(ref b1, ref b2, ref b3);
+                bool bApps = false;
+                bool bDocs = false;
+                bool bLinks = false;
+                GetTypeFromCfg(ref bApps, ref bDocs, ref bLinks);
                 // Example: Apps false, Docs true, Links true gives Documents. The first enabled
                 // type wins unless all three are set, and none set also gives All. InitView later
                 // replaces _viewType from the setup options, so the mapped value persists only in
                 // the registry.
-                if (b1 && b2 && b3)
+                if (bApps && bDocs && bLinks)
                     _viewType = ViewType.All;
-                else if (b1)
+                else if (bApps)
                     _viewType = ViewType.Applications;
-                else if (b2)
+                else if (bDocs)
                     _viewType = ViewType.Documents;
-                else if (b3)
+                else if (bLinks)
                     _viewType = ViewType.Links;
                 else
                     _viewType = ViewType.All;
