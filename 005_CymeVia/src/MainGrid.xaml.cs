@@ -1532,16 +1532,16 @@ namespace CymeVia
             // "DetailsView" without trying the default. Reading also creates the portal key.
             get
             {
-                string vWName;
+                string viewName;
                 try
                 {
                     RegistryKey pmKey = Registry.CurrentUser.CreateSubKey(_portalRegKey);
                     object savedName = pmKey.GetValue(_viewRegName);
                     pmKey.Close();
-                    vWName = savedName.ToString();
-                    if (vWName != null && vWName.Length > 0)
+                    viewName = savedName.ToString();
+                    if (viewName != null && viewName.Length > 0)
                     {
-                        return vWName;
+                        return viewName;
                     }
                     return "DetailsView";
                 }
@@ -1553,10 +1553,10 @@ namespace CymeVia
                         RegistryKey pmKey = Registry.CurrentUser.CreateSubKey(_portalRegKey);
                         object defaultName = pmKey.GetValue(_defViewRegName);
                         pmKey.Close();
-                        vWName = defaultName.ToString();
-                        if (vWName != null && vWName.Length > 0)
+                        viewName = defaultName.ToString();
+                        if (viewName != null && viewName.Length > 0)
                         {
-                            return vWName;
+                            return viewName;
                         }
                         return "DetailsView";
                     }
