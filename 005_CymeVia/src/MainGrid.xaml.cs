@@ -317,14 +317,14 @@ namespace CymeVia
             try
             {
                 pmKey = Registry.CurrentUser.CreateSubKey(_portalRegKey);
-                string strApps = pmKey.GetValue("Apps").ToString();
-                bApps = Convert.ToBoolean(strApps);
+                string strValue = pmKey.GetValue("Apps").ToString();
+                bApps = Convert.ToBoolean(strValue);
 
-                strApps = pmKey.GetValue("Docs").ToString();
-                bDocs = Convert.ToBoolean(strApps);
+                strValue = pmKey.GetValue("Docs").ToString();
+                bDocs = Convert.ToBoolean(strValue);
 
-                strApps = pmKey.GetValue("Links").ToString();
-                bLinks = Convert.ToBoolean(strApps);
+                strValue = pmKey.GetValue("Links").ToString();
+                bLinks = Convert.ToBoolean(strValue);
                 return true;
             }
             catch (Exception)
