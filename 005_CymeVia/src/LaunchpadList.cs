@@ -145,8 +145,7 @@ namespace CymeVia
         /// </summary>
         internal static void AddCategoryFilter(String category)
         {
-            int value = 0;
-            _categoryFilters[category] = value;
+            _categoryFilters[category] = 0;
         }
 
         internal static void RemoveCategoryFilter(String category)
