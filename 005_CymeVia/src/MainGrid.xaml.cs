@@ -1370,7 +1370,7 @@ namespace CymeVia
                 SetText(labelTags, textBlockTagsValue, p.Tags);
 
                 textBlockRebootRequiredValue.Text = p.RebootRequired;
-                textBlockSizeValue.Text = (Convert.ToInt64(p.TotalSize)).ToSize();
+                textBlockSizeValue.Text = p.TotalSize.ToSize();
 
                 // These are array indexes inside the SAD, all these images come from one PNG in the SAD
                 detailsViewImage0.Source = GetImageFromGDI(p.ScreenShotImage0);
