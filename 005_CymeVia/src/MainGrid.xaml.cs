@@ -1334,8 +1334,7 @@ namespace CymeVia
                     if (source == null)
                         return null;
 
-                    System.Windows.Media.Imaging.BitmapSource image = source.GetImageStream();
-                    return image != null ? image : null;
+                    return source.GetImageStream();
                 };
 
                 //helper method for declaring/collapsing header and text
