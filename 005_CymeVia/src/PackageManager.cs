@@ -156,8 +156,7 @@ namespace CymeVia
             }
             catch(Exception e1)
             {
-                string exceptionMessage = e1.ToString();
-                RollingLog.Log("LoadImage exception using ImageFromCompressedBase64String [{0}]",exceptionMessage);
+                RollingLog.Log("LoadImage exception using ImageFromCompressedBase64String [{0}]", e1.ToString());
             }
             
             return image;
