@@ -518,8 +518,7 @@ namespace CymeVia
         /// </summary>
         internal T FindParent<T>(DependencyObject from) where T : class
         {
-            T parent;
-            parent = default(T);
+            T parent = default(T);
 
             DependencyObject depParent = VisualTreeHelper.GetParent(from);
 

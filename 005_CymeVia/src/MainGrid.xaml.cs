@@ -370,8 +370,7 @@ namespace CymeVia
 
         private void UpgradeSavedItems()
         {
-            RegistryKey portalKey;
-            portalKey = null;
+            RegistryKey portalKey = null;
             try
             {
                 // See if we been upgraded
