@@ -317,14 +317,14 @@ namespace CymeVia
             try
             {
                 pmKey = Registry.CurrentUser.CreateSubKey(_portalRegKey);
-                string strApps = pmKey.GetValue("Apps").ToString();
-                bApps = Convert.ToBoolean(strApps);
+                string strValue = pmKey.GetValue("Apps").ToString();
+                bApps = Convert.ToBoolean(strValue);
 
-                strApps = pmKey.GetValue("Docs").ToString();
-                bDocs = Convert.ToBoolean(strApps);
+                strValue = pmKey.GetValue("Docs").ToString();
+                bDocs = Convert.ToBoolean(strValue);
 
-                strApps = pmKey.GetValue("Links").ToString();
-                bLinks = Convert.ToBoolean(strApps);
+                strValue = pmKey.GetValue("Links").ToString();
+                bLinks = Convert.ToBoolean(strValue);
                 return true;
             }
             catch (Exception)
@@ -370,8 +370,7 @@ namespace CymeVia
 
         private void UpgradeSavedItems()
         {
-            RegistryKey portalKey;
-            portalKey = null;
+            RegistryKey portalKey = null;
             try
             {
                 // See if we been upgraded
@@ -382,21 +381,21 @@ namespace CymeVia
                     return;
 
                 RollingLog.Log("UpgradeSavedItems: Need to upgrade portal manager saved items...");
-                bool b1 = false;
-                bool b2 = false;
-                bool b3 = false;
-                GetTypeFromCfg(ref b1, ref b2, ref b3);
+                bool bApps = false;
+                bool bDocs = false;
+                bool bLinks = false;
+                GetTypeFromCfg(ref bApps, ref bDocs, ref bLinks);
                 // Example: Apps false, Docs true, Links true gives Documents. The first enabled
                 // type wins unless all three are set, and none set also gives All. InitView later
                 // replaces _viewType from the setup options, so the mapped value persists only in
                 // the registry.
-                if (b1 && b2 && b3)
+                if (bApps && bDocs && bLinks)
                     _viewType = ViewType.All;
-                else if (b1)
+                else if (bApps)
                     _viewType = ViewType.Applications;
-                else if (b2)
+                else if (bDocs)
                     _viewType = ViewType.Documents;
-                else if (b3)
+                else if (bLinks)
                     _viewType = ViewType.Links;
                 else
                     _viewType = ViewType.All;
@@ -1334,8 +1333,7 @@ namespace CymeVia
                     if (source == null)
                         return null;
 
-                    System.Windows.Media.Imaging.BitmapSource image = source.GetImageStream();
-                    return image != null ? image : null;
+                    return source.GetImageStream();
                 };
 
                 //helper method for declaring/collapsing header and text
@@ -1370,7 +1368,7 @@ namespace CymeVia
                 SetText(labelTags, textBlockTagsValue, p.Tags);
 
                 textBlockRebootRequiredValue.Text = p.RebootRequired;
-                textBlockSizeValue.Text = (Convert.ToInt64(p.TotalSize)).ToSize();
+                textBlockSizeValue.Text = p.TotalSize.ToSize();
 
                 // These are array indexes inside the SAD, all these images come from one PNG in the SAD
                 detailsViewImage0.Source = GetImageFromGDI(p.ScreenShotImage0);
@@ -1532,16 +1530,16 @@ namespace CymeVia
             // "DetailsView" without trying the default. Reading also creates the portal key.
             get
             {
-                string vWName;
+                string viewName;
                 try
                 {
                     RegistryKey pmKey = Registry.CurrentUser.CreateSubKey(_portalRegKey);
                     object savedName = pmKey.GetValue(_viewRegName);
                     pmKey.Close();
-                    vWName = savedName.ToString();
-                    if (vWName != null && vWName.Length > 0)
+                    viewName = savedName.ToString();
+                    if (viewName != null && viewName.Length > 0)
                     {
-                        return vWName;
+                        return viewName;
                     }
                     return "DetailsView";
                 }
@@ -1553,10 +1551,10 @@ namespace CymeVia
                         RegistryKey pmKey = Registry.CurrentUser.CreateSubKey(_portalRegKey);
                         object defaultName = pmKey.GetValue(_defViewRegName);
                         pmKey.Close();
-                        vWName = defaultName.ToString();
-                        if (vWName != null && vWName.Length > 0)
+                        viewName = defaultName.ToString();
+                        if (viewName != null && viewName.Length > 0)
                         {
-                            return vWName;
+                            return viewName;
                         }
                         return "DetailsView";
                     }
