@@ -19,7 +19,7 @@ namespace CyviVia.Provisioning.TargetServer.ProvisionHandlerLibrary
         private string _errorFile;        // error file
         private int _errorLine;           // error line
         private bool _hasExecuteInfo;     // whether to include <execute> element in xml string
-        private int _commandExitCode;    // _exitCode returned by _execute
+        private int _commandExitCode;    // exit code returned by _execute
         private string _commandOutput;    // output returned by _execute
         public const string TAG_STATUS = "status";
         public const string TAG_SESSION = "session";

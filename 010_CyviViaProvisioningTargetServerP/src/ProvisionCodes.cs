@@ -5,7 +5,7 @@ namespace CyviVia.Provisioning.TargetServer.ProvisionHandlerLibrary
     /// </summary>
     public class ProvisionCodes
     {
-        // Handler response _status codes
+        // Handler response status codes
         public const int PROVISION_STATUS_SUCCESS = 0;      // Success
         /// <summary>
         /// HELP, USER_EXIT and MIGHT_REBOOT have no case in LDProvisionResponse.toXML, so they are
@@ -19,7 +19,7 @@ namespace CyviVia.Provisioning.TargetServer.ProvisionHandlerLibrary
         public const int PROVISION_STATUS_MIGHT_REBOOT = 6; // The computer might reboot
         public const int PROVISION_STATUS_SWD_WAITING = 7;  // waiting for software install
 
-        // Handler response _status string values
+        // Handler response status string values
         public const string STATUS_VALUE_SUCCESS = "SUCCESS";
         public const string STATUS_VALUE_REBOOTING = "REBOOTING";
         public const string STATUS_VALUE_NEED_REBOOT = "NEED_REBOOT";

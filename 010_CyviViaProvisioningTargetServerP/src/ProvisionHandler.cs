@@ -59,7 +59,7 @@ namespace CyviVia.Provisioning.TargetServer.ProvisionHandlerLibrary
 
         /// <summary>
         /// Handler's run procedure, do actions and send response.
-        /// Use xmlInputDocPath string if not empty, otherwise read from std _input.
+        /// Use xmlInputDocPath string if not empty, otherwise read from std input.
         /// </summary>
         public void run()
         {
@@ -70,7 +70,7 @@ namespace CyviVia.Provisioning.TargetServer.ProvisionHandlerLibrary
                 // <request> or <handler>), so that is answered FAILED below without doAction.
                 ParseInput(xmlInputData);
 
-                //Set the _status of Provision to SUCCESS by default
+                //Set the status of Provision to SUCCESS by default
                 response.Status(ProvisionCodes.PROVISION_STATUS_SUCCESS);
                 response.ActionType = actionType;
 
