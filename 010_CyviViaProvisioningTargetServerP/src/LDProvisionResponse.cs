@@ -71,8 +71,6 @@ namespace CyviVia.Provisioning.TargetServer.ProvisionHandlerLibrary
             XmlNode dcl = doc.CreateXmlDeclaration("1.0", "UTF-8", "yes");
             doc.AppendChild(dcl);
 
-            // root is always null here, because the document has only the declaration so far.
-            XmlNode root = doc.DocumentElement;
             XmlElement response = doc.CreateElement(String.Empty, "response", String.Empty);
             doc.AppendChild(response);
 
