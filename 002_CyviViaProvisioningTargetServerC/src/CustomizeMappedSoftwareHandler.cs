@@ -61,7 +61,7 @@ namespace CyviVia.Provisioning.TargetServer.CustomizeMapSoftwareHandler
             if(packages == null)
             {
                 RollingLog.Log("doAction: GetAllMappedSoftware() return null", new object[0]);
-                response.Status(5);
+                response.Status(ProvisionCodes.PROVISION_STATUS_FAILED);
                 return;
             }
 
@@ -70,7 +70,7 @@ namespace CyviVia.Provisioning.TargetServer.CustomizeMapSoftwareHandler
             if (packages.Products == null)
             {
                 RollingLog.Log("doAction: Recieved no software to display, verify that Install Mapped Software action is included in the template.", new object[0]);
-                response.Status(5);
+                response.Status(ProvisionCodes.PROVISION_STATUS_FAILED);
                 return;
             }
 
@@ -106,7 +106,7 @@ namespace CyviVia.Provisioning.TargetServer.CustomizeMapSoftwareHandler
                 if (!UpdateMappedSoftware(packageForm.GetProducts()))
                 {
                     RollingLog.Log("doAction: Failed to update data on core.", new object[0]);
-                    response.Status(5);
+                    response.Status(ProvisionCodes.PROVISION_STATUS_FAILED);
                     return;
                 }
             }
