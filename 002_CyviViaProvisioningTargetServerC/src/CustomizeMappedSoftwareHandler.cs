@@ -176,7 +176,7 @@ namespace CyviVia.Provisioning.TargetServer.CustomizeMapSoftwareHandler
             try
             {
                 // Fixed at 1, so the request always goes through the native wrapper.
-                int iUseSoapRequest = 1; //Use 1 for native interface call and 0 for Soap Call
+                int iUseNativeCall = 1; //Use 1 for native interface call and 0 for Soap Call
 
                 XmlDocument xResponse = new XmlDocument();
                 string sUrl = "http://" + CyviVia.Provisioning.TargetServer.Common.CoreInfo.GetCoreName() + "/CyviVia/ManagementSuite/Core/ProvisioningWebService/WebService.asmx";
@@ -194,7 +194,7 @@ namespace CyviVia.Provisioning.TargetServer.CustomizeMapSoftwareHandler
                 tidn.InnerXml = (ldTaskIdn).ToString();
                 xReqRoot.AppendChild(tidn);
 
-                if (iUseSoapRequest == 0)
+                if (iUseNativeCall == 0)
                 {
                     Webservices helper = new Webservices();
                     xResponse = helper.MakeSoapRequest(xRequest, sUrl, "GetAllMappedSoftware");
@@ -270,7 +270,7 @@ namespace CyviVia.Provisioning.TargetServer.CustomizeMapSoftwareHandler
             {
                 // True selects the native wrapper path. The SOAP branch runs only when this is
                 // false.
-                Boolean USE_SOAPREQ = true;
+                Boolean useNativeCall = true;
                 XmlDocument xResponse = new XmlDocument();
                 string sUrl = "http://" + CyviVia.Provisioning.TargetServer.Common.CoreInfo.GetCoreName() + "/CyviVia/ManagementSuite/Core/ProvisioningWebService/WebService.asmx";
 
@@ -320,7 +320,7 @@ namespace CyviVia.Provisioning.TargetServer.CustomizeMapSoftwareHandler
                     wrapper.AppendChild(_bol);
                 }
 
-                if (USE_SOAPREQ==false)
+                if (useNativeCall==false)
                 {
                     Webservices helper = new Webservices();
                     xResponse = helper.MakeSoapRequest(xRequest, sUrl, "UpdateMappedSoftware");
