@@ -220,11 +220,11 @@ namespace CyviVia.Provisioning.TargetServer.CustomizeMapSoftwareHandler
                         xmPostMessageBody.LoadXml(sPostMessage);
 
                         // Matches only a reply that uses the literal "soap" prefix. With no match,
-                        // nl2[0] is null and the catch below returns null.
-                        XmlNodeList nl2 = xmPostMessageBody.GetElementsByTagName("soap:Body");
+                        // bodyNodes[0] is null and the catch below returns null.
+                        XmlNodeList bodyNodes = xmPostMessageBody.GetElementsByTagName("soap:Body");
 
                         // The body's content must be a single root element for LoadXml to succeed.
-                        xResponse.LoadXml(nl2[0].InnerXml);
+                        xResponse.LoadXml(bodyNodes[0].InnerXml);
                     }
                     catch (Exception e)
                     {
@@ -303,21 +303,21 @@ namespace CyviVia.Provisioning.TargetServer.CustomizeMapSoftwareHandler
                     XmlElement wrapper = xRequest.CreateElement("UpdateProduct");
                     innerProduct.AppendChild(wrapper);
 
-                    XmlElement _id = xRequest.CreateElement("PackageID");
-                    _id.InnerXml = (product.PackageID).ToString();
-                    wrapper.AppendChild(_id);
+                    XmlElement packageId = xRequest.CreateElement("PackageID");
+                    packageId.InnerXml = (product.PackageID).ToString();
+                    wrapper.AppendChild(packageId);
 
                     // Writes lowercase "true"/"false", the xsd:boolean literals. bool.ToString()
                     // would give "True", which xsd:boolean does not accept.
-                    XmlElement _bol = xRequest.CreateElement("Critical");
+                    XmlElement critical = xRequest.CreateElement("Critical");
                     if (product.Critical)
                     {
-                        _bol.InnerXml = "true";
+                        critical.InnerXml = "true";
                     } else
                     {
-                        _bol.InnerXml = "false";
+                        critical.InnerXml = "false";
                     }
-                    wrapper.AppendChild(_bol);
+                    wrapper.AppendChild(critical);
                 }
 
                 if (useNativeCall==false)
@@ -343,9 +343,9 @@ namespace CyviVia.Provisioning.TargetServer.CustomizeMapSoftwareHandler
                         XmlDocument xmPostMessageBody = new XmlDocument();
                         xmPostMessageBody.LoadXml(sPostMessage);
 
-                        XmlNodeList nl2 = xmPostMessageBody.GetElementsByTagName("soap:Body");
+                        XmlNodeList bodyNodes = xmPostMessageBody.GetElementsByTagName("soap:Body");
 
-                        xResponse.LoadXml(nl2[0].InnerXml);
+                        xResponse.LoadXml(bodyNodes[0].InnerXml);
                     }
                     catch (Exception e)
                     {
@@ -359,12 +359,12 @@ namespace CyviVia.Provisioning.TargetServer.CustomizeMapSoftwareHandler
                 nsmgr.AddNamespace("ab", "http://tempuri.org/");
                 XmlNode xmlnode = xResponse.SelectSingleNode("//ab:UpdateMappedSoftwareResponse", nsmgr);
                 // If the result node is missing, this throws and the catch returns false.
-                String innerXml = xResponse.SelectSingleNode("//ab:UpdateMappedSoftwareResult", nsmgr).InnerText;
+                String resultText = xResponse.SelectSingleNode("//ab:UpdateMappedSoftwareResult", nsmgr).InnerText;
 
                 // A comparison with "Success" is case-sensitive.
-                if (innerXml!=System.String.Empty)
+                if (resultText!=System.String.Empty)
                 {
-                    if (innerXml != "Success")
+                    if (resultText != "Success")
                     {
                         return false;
                     }
