@@ -357,7 +357,6 @@ namespace CyviVia.Provisioning.TargetServer.CustomizeMapSoftwareHandler
 
                 XmlNamespaceManager nsmgr = new XmlNamespaceManager(xResponse.NameTable);
                 nsmgr.AddNamespace("ab", "http://tempuri.org/");
-                XmlNode xmlnode = xResponse.SelectSingleNode("//ab:UpdateMappedSoftwareResponse", nsmgr);
                 // If the result node is missing, this throws and the catch returns false.
                 String resultText = xResponse.SelectSingleNode("//ab:UpdateMappedSoftwareResult", nsmgr).InnerText;
 
