@@ -44,23 +44,23 @@ namespace CyviVia.Provisioning.TargetServer.CustomizeMapSoftwareHandler
         /// </summary>
         public override void doAction()
         {
-            RollingLog.Log("doAction: Starting Customize Mapped Software", new object[0]);
+            RollingLog.Log("doAction: Starting Customize Mapped Software");
             // Only the exact string "False" suppresses the UI. A null sessionData or any other
             // value still shows the dialog. This early return leaves the status unset.
             if (sessionData != null && sessionData.GetValue("_ShowClientUI") == "False")
             {
-                RollingLog.Log("doAction: No UI allowed, all done.", new object[0]);
+                RollingLog.Log("doAction: No UI allowed, all done.");
                 return;
             }
 
-            RollingLog.Log("doAction: Contacting core to get list of software. computerid: {0} taskid: {1}", new object[] { computerId, ldTaskIdn });
+            RollingLog.Log("doAction: Contacting core to get list of software. computerid: {0} taskid: {1}", computerId, ldTaskIdn);
             var packages = GetAllMappedSoftware();
 
             // Null covers every fetch failure: an empty reply, an unparseable body, a missing
             // response node or a deserialization error.
             if(packages == null)
             {
-                RollingLog.Log("doAction: GetAllMappedSoftware() return null", new object[0]);
+                RollingLog.Log("doAction: GetAllMappedSoftware() return null");
                 response.Status(ProvisionCodes.PROVISION_STATUS_FAILED);
                 return;
             }
@@ -69,7 +69,7 @@ namespace CyviVia.Provisioning.TargetServer.CustomizeMapSoftwareHandler
             // dialog.
             if (packages.Products == null)
             {
-                RollingLog.Log("doAction: Recieved no software to display, verify that Install Mapped Software action is included in the template.", new object[0]);
+                RollingLog.Log("doAction: Recieved no software to display, verify that Install Mapped Software action is included in the template.");
                 response.Status(ProvisionCodes.PROVISION_STATUS_FAILED);
                 return;
             }
@@ -98,21 +98,21 @@ namespace CyviVia.Provisioning.TargetServer.CustomizeMapSoftwareHandler
                 }
             }
             
-            RollingLog.Log("doAction: Spawning UI.", new object[0]);
+            RollingLog.Log("doAction: Spawning UI.");
             // Any result other than OK leaves the core untouched and the status unchanged.
             if (packageForm.ShowDialog() == DialogResult.OK)
             {
-                RollingLog.Log("doAction: User commited changes, update data on core.", new object[0]);
+                RollingLog.Log("doAction: User commited changes, update data on core.");
                 if (!UpdateMappedSoftware(packageForm.GetProducts()))
                 {
-                    RollingLog.Log("doAction: Failed to update data on core.", new object[0]);
+                    RollingLog.Log("doAction: Failed to update data on core.");
                     response.Status(ProvisionCodes.PROVISION_STATUS_FAILED);
                     return;
                 }
             }
             else
             {
-                RollingLog.Log("Changes cancelled or no input recieved, not updating core.", new object[0]);
+                RollingLog.Log("Changes cancelled or no input recieved, not updating core.");
             }
         }
 
@@ -148,7 +148,7 @@ namespace CyviVia.Provisioning.TargetServer.CustomizeMapSoftwareHandler
                 "<?xml version=\"1.0\" encoding=\"utf-8\"?>\r\n" +
                 "<soap12:Envelope xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:soap12=\"http://www.w3.org/2003/05/soap-envelope\">\r\n" +
                 "  <soap12:Body>\r\n" + sBodyXml + "\r\n  </soap12:Body>\r\n" +
-                "</soap12:Envelope>\r\n", new object[0]);
+                "</soap12:Envelope>\r\n");
             string sCoreName = CoreInfo.GetCoreName();
             try
             {
@@ -160,8 +160,7 @@ namespace CyviVia.Provisioning.TargetServer.CustomizeMapSoftwareHandler
             catch (Exception e)
             {
                 RollingLog.Log("{0} called CallProvisioningWebService - Exception calling ProxyhostLibWrapperUnmanaged: {1}",
-                    new object[]
-                    { sMethod, e.ToString() });
+                    sMethod, e.ToString());
             }
 
             return sRet;
@@ -209,8 +208,7 @@ namespace CyviVia.Provisioning.TargetServer.CustomizeMapSoftwareHandler
 
                     if (string.IsNullOrEmpty(sPostMessage))
                     {
-                        RollingLog.Log("GetAllMappedSoftware - Error for response XML",
-                            new object[0]);
+                        RollingLog.Log("GetAllMappedSoftware - Error for response XML");
                         return null;
                     }
 
@@ -228,8 +226,7 @@ namespace CyviVia.Provisioning.TargetServer.CustomizeMapSoftwareHandler
                     }
                     catch (Exception e)
                     {
-                        RollingLog.Log("GetAllMappedSoftware - Exception parsing response body: " + e.ToString(),
-                            new object[0]);
+                        RollingLog.Log("GetAllMappedSoftware - Exception parsing response body: " + e.ToString());
                         return null;
                     }
                 }
@@ -253,7 +250,7 @@ namespace CyviVia.Provisioning.TargetServer.CustomizeMapSoftwareHandler
             }
             catch(Exception e)
             {
-                RollingLog.Log("GetAllMappedSoftware: exception - {0}", new object[] { e.Message});
+                RollingLog.Log("GetAllMappedSoftware: exception - {0}", e.Message);
                 return null;
             }
         }
@@ -333,8 +330,7 @@ namespace CyviVia.Provisioning.TargetServer.CustomizeMapSoftwareHandler
 
                     if (string.IsNullOrEmpty(sPostMessage))
                     {
-                        RollingLog.Log("UpdateMappedSoftware - Error for response XML",
-                            new object[0]);
+                        RollingLog.Log("UpdateMappedSoftware - Error for response XML");
                         return false;
                     }
 
@@ -349,8 +345,7 @@ namespace CyviVia.Provisioning.TargetServer.CustomizeMapSoftwareHandler
                     }
                     catch (Exception e)
                     {
-                        RollingLog.Log("UpdateMappedSoftware - Exception parsing response body: " + e.ToString(),
-                            new object[0]);
+                        RollingLog.Log("UpdateMappedSoftware - Exception parsing response body: " + e.ToString());
                         return false;
                     }
                 }
@@ -375,7 +370,7 @@ namespace CyviVia.Provisioning.TargetServer.CustomizeMapSoftwareHandler
             }
             catch(Exception e)
             {
-                RollingLog.Log("UpdateMappedSoftware: exception - {0}", new object[] { e.Message });
+                RollingLog.Log("UpdateMappedSoftware: exception - {0}", e.Message);
                 return false;
             }
         }

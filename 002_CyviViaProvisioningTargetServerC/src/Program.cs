@@ -56,8 +56,7 @@ namespace CyviVia.Provisioning.TargetServer.CustomizeMapSoftwareHandler
             }
             catch (Exception exc)
             {
-                RollingLog.Log("StartForm: exception - {0}", new object[]
-                {exc.Message});
+                RollingLog.Log("StartForm: exception - {0}", exc.Message);
                 // Stops the loop. After a 2-second pause, Exit closes any remaining windows.
                 Application.ExitThread();
                 System.Threading.Thread.Sleep(2000);
@@ -117,8 +116,7 @@ namespace CyviVia.Provisioning.TargetServer.CustomizeMapSoftwareHandler
         static void Main(string[] args)
         {
             RollingLog.LogPath = ".\\";
-            RollingLog.Log("Starting Customize Mapped Software Handler"
-                , new object[0]);
+            RollingLog.Log("Starting Customize Mapped Software Handler");
 
             var PWLIsnative = false;
             // The out flag and the returned handle are passed back unchanged to
