@@ -118,10 +118,10 @@ namespace CyviVia.Provisioning.TargetServer.CustomizeMapSoftwareHandler
             RollingLog.LogPath = ".\\";
             RollingLog.Log("Starting Customize Mapped Software Handler");
 
-            var PWLIsnative = false;
-            // The out flag and the returned handle are passed back unchanged to
+            var bRenamedX86File = false;
+            // The out flag and the returned flag are passed back unchanged to
             // RestoreProxyhostLibWrapper after the loop ends.
-            var hProcess = CSharpHelper.RenameProxyhostLibWrapper("CustomizeMappedSoftwareHandler",out PWLIsnative);
+            var bRenamedProxyhostLib = CSharpHelper.RenameProxyhostLibWrapper("CustomizeMappedSoftwareHandler",out bRenamedX86File);
 
             useCommandLine = false;
             // The result is ignored. A false return only stops parsing early, and the run goes on.
@@ -138,7 +138,7 @@ namespace CyviVia.Provisioning.TargetServer.CustomizeMapSoftwareHandler
             Application.Run(context);
 
             // Reached only after Run returns. An exception escaping Main skips this restore.
-            CSharpHelper.RestoreProxyhostLibWrapper("CustomizeMappedSoftwareHandler", PWLIsnative, hProcess);
+            CSharpHelper.RestoreProxyhostLibWrapper("CustomizeMappedSoftwareHandler", bRenamedX86File, bRenamedProxyhostLib);
         }
     }
 }
