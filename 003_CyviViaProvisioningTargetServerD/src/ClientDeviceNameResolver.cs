@@ -46,12 +46,12 @@ namespace CyviVia.Provisioning.TargetServer.DeviceNameHandler
             {
                 if (null != myHandler)
                 {
-                    int Sequence = myHandler.GetDeviceNamingSequence(Template);
+                    int sequence = myHandler.GetDeviceNamingSequence(Template);
                     // The server call returns -1 when its response is empty or can't be parsed, so the
                     // sequence never goes below 0.
-                    if (Sequence < 0)
-                        Sequence = 0;
-                    return Sequence.ToString();
+                    if (sequence < 0)
+                        sequence = 0;
+                    return sequence.ToString();
                 }
                 else
                 {
