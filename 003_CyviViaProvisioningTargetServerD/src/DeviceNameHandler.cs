@@ -318,8 +318,7 @@ namespace CyviVia.Provisioning.TargetServer.DeviceNameHandler
             ds.ReadXml(nodeReader);
 
             // The result is read from table 0, row 0, column "GetDeviceNamingSequenceResult".
-            int sequence = System.Convert.ToInt32(ds.Tables[0].Rows[0]["GetDeviceNamingSequenceResult"]);
-            return (sequence);
+            return System.Convert.ToInt32(ds.Tables[0].Rows[0]["GetDeviceNamingSequenceResult"]);
         }
     }
 }
