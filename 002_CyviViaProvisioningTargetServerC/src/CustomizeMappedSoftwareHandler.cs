@@ -44,24 +44,24 @@ namespace CyviVia.Provisioning.TargetServer.CustomizeMapSoftwareHandler
         /// </summary>
         public override void doAction()
         {
-            RollingLog.Log("doAction: Starting Customize Mapped Software", new object[0]);
+            RollingLog.Log("doAction: Starting Customize Mapped Software");
             // Only the exact string "False" suppresses the UI. A null sessionData or any other
             // value still shows the dialog. This early return leaves the status unset.
             if (sessionData != null && sessionData.GetValue("_ShowClientUI") == "False")
             {
-                RollingLog.Log("doAction: No UI allowed, all done.", new object[0]);
+                RollingLog.Log("doAction: No UI allowed, all done.");
                 return;
             }
 
-            RollingLog.Log("doAction: Contacting core to get list of software. computerid: {0} taskid: {1}", new object[] { computerId, ldTaskIdn });
+            RollingLog.Log("doAction: Contacting core to get list of software. computerid: {0} taskid: {1}", computerId, ldTaskIdn);
             var packages = GetAllMappedSoftware();
 
             // Null covers every fetch failure: an empty reply, an unparseable body, a missing
             // response node or a deserialization error.
             if(packages == null)
             {
-                RollingLog.Log("doAction: GetAllMappedSoftware() return null", new object[0]);
-                response.Status(5);
+                RollingLog.Log("doAction: GetAllMappedSoftware() return null");
+                response.Status(ProvisionCodes.PROVISION_STATUS_FAILED);
                 return;
             }
 
@@ -69,8 +69,8 @@ namespace CyviVia.Provisioning.TargetServer.CustomizeMapSoftwareHandler
             // dialog.
             if (packages.Products == null)
             {
-                RollingLog.Log("doAction: Recieved no software to display, verify that Install Mapped Software action is included in the template.", new object[0]);
-                response.Status(5);
+                RollingLog.Log("doAction: Recieved no software to display, verify that Install Mapped Software action is included in the template.");
+                response.Status(ProvisionCodes.PROVISION_STATUS_FAILED);
                 return;
             }
 
@@ -98,21 +98,21 @@ namespace CyviVia.Provisioning.TargetServer.CustomizeMapSoftwareHandler
                 }
             }
             
-            RollingLog.Log("doAction: Spawning UI.", new object[0]);
+            RollingLog.Log("doAction: Spawning UI.");
             // Any result other than OK leaves the core untouched and the status unchanged.
             if (packageForm.ShowDialog() == DialogResult.OK)
             {
-                RollingLog.Log("doAction: User commited changes, update data on core.", new object[0]);
+                RollingLog.Log("doAction: User commited changes, update data on core.");
                 if (!UpdateMappedSoftware(packageForm.GetProducts()))
                 {
-                    RollingLog.Log("doAction: Failed to update data on core.", new object[0]);
-                    response.Status(5);
+                    RollingLog.Log("doAction: Failed to update data on core.");
+                    response.Status(ProvisionCodes.PROVISION_STATUS_FAILED);
                     return;
                 }
             }
             else
             {
-                RollingLog.Log("Changes cancelled or no input recieved, not updating core.", new object[0]);
+                RollingLog.Log("Changes cancelled or no input recieved, not updating core.");
             }
         }
 
@@ -148,7 +148,7 @@ namespace CyviVia.Provisioning.TargetServer.CustomizeMapSoftwareHandler
                 "<?xml version=\"1.0\" encoding=\"utf-8\"?>\r\n" +
                 "<soap12:Envelope xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:soap12=\"http://www.w3.org/2003/05/soap-envelope\">\r\n" +
                 "  <soap12:Body>\r\n" + sBodyXml + "\r\n  </soap12:Body>\r\n" +
-                "</soap12:Envelope>\r\n", new object[0]);
+                "</soap12:Envelope>\r\n");
             string sCoreName = CoreInfo.GetCoreName();
             try
             {
@@ -160,8 +160,7 @@ namespace CyviVia.Provisioning.TargetServer.CustomizeMapSoftwareHandler
             catch (Exception e)
             {
                 RollingLog.Log("{0} called CallProvisioningWebService - Exception calling ProxyhostLibWrapperUnmanaged: {1}",
-                    new object[]
-                    { sMethod, e.ToString() });
+                    sMethod, e.ToString());
             }
 
             return sRet;
@@ -176,7 +175,7 @@ namespace CyviVia.Provisioning.TargetServer.CustomizeMapSoftwareHandler
             try
             {
                 // Fixed at 1, so the request always goes through the native wrapper.
-                int iUseSoapRequest = 1; //Use 1 for native interface call and 0 for Soap Call
+                int iUseNativeCall = 1; //Use 1 for native interface call and 0 for Soap Call
 
                 XmlDocument xResponse = new XmlDocument();
                 string sUrl = "http://" + CyviVia.Provisioning.TargetServer.Common.CoreInfo.GetCoreName() + "/CyviVia/ManagementSuite/Core/ProvisioningWebService/WebService.asmx";
@@ -194,7 +193,7 @@ namespace CyviVia.Provisioning.TargetServer.CustomizeMapSoftwareHandler
                 tidn.InnerXml = (ldTaskIdn).ToString();
                 xReqRoot.AppendChild(tidn);
 
-                if (iUseSoapRequest == 0)
+                if (iUseNativeCall == 0)
                 {
                     Webservices helper = new Webservices();
                     xResponse = helper.MakeSoapRequest(xRequest, sUrl, "GetAllMappedSoftware");
@@ -209,8 +208,7 @@ namespace CyviVia.Provisioning.TargetServer.CustomizeMapSoftwareHandler
 
                     if (string.IsNullOrEmpty(sPostMessage))
                     {
-                        RollingLog.Log("GetAllMappedSoftware - Error for response XML",
-                            new object[0]);
+                        RollingLog.Log("GetAllMappedSoftware - Error for response XML");
                         return null;
                     }
 
@@ -220,16 +218,15 @@ namespace CyviVia.Provisioning.TargetServer.CustomizeMapSoftwareHandler
                         xmPostMessageBody.LoadXml(sPostMessage);
 
                         // Matches only a reply that uses the literal "soap" prefix. With no match,
-                        // nl2[0] is null and the catch below returns null.
-                        XmlNodeList nl2 = xmPostMessageBody.GetElementsByTagName("soap:Body");
+                        // bodyNodes[0] is null and the catch below returns null.
+                        XmlNodeList bodyNodes = xmPostMessageBody.GetElementsByTagName("soap:Body");
 
                         // The body's content must be a single root element for LoadXml to succeed.
-                        xResponse.LoadXml(nl2[0].InnerXml);
+                        xResponse.LoadXml(bodyNodes[0].InnerXml);
                     }
                     catch (Exception e)
                     {
-                        RollingLog.Log("GetAllMappedSoftware - Exception parsing response body: " + e.ToString(),
-                            new object[0]);
+                        RollingLog.Log("GetAllMappedSoftware - Exception parsing response body: " + e.ToString());
                         return null;
                     }
                 }
@@ -253,7 +250,7 @@ namespace CyviVia.Provisioning.TargetServer.CustomizeMapSoftwareHandler
             }
             catch(Exception e)
             {
-                RollingLog.Log("GetAllMappedSoftware: exception - {0}", new object[] { e.Message});
+                RollingLog.Log("GetAllMappedSoftware: exception - {0}", e.Message);
                 return null;
             }
         }
@@ -270,7 +267,7 @@ namespace CyviVia.Provisioning.TargetServer.CustomizeMapSoftwareHandler
             {
                 // True selects the native wrapper path. The SOAP branch runs only when this is
                 // false.
-                Boolean USE_SOAPREQ = true;
+                Boolean useNativeCall = true;
                 XmlDocument xResponse = new XmlDocument();
                 string sUrl = "http://" + CyviVia.Provisioning.TargetServer.Common.CoreInfo.GetCoreName() + "/CyviVia/ManagementSuite/Core/ProvisioningWebService/WebService.asmx";
 
@@ -303,24 +300,24 @@ namespace CyviVia.Provisioning.TargetServer.CustomizeMapSoftwareHandler
                     XmlElement wrapper = xRequest.CreateElement("UpdateProduct");
                     innerProduct.AppendChild(wrapper);
 
-                    XmlElement _id = xRequest.CreateElement("PackageID");
-                    _id.InnerXml = (product.PackageID).ToString();
-                    wrapper.AppendChild(_id);
+                    XmlElement packageId = xRequest.CreateElement("PackageID");
+                    packageId.InnerXml = (product.PackageID).ToString();
+                    wrapper.AppendChild(packageId);
 
                     // Writes lowercase "true"/"false", the xsd:boolean literals. bool.ToString()
                     // would give "True", which xsd:boolean does not accept.
-                    XmlElement _bol = xRequest.CreateElement("Critical");
+                    XmlElement critical = xRequest.CreateElement("Critical");
                     if (product.Critical)
                     {
-                        _bol.InnerXml = "true";
+                        critical.InnerXml = "true";
                     } else
                     {
-                        _bol.InnerXml = "false";
+                        critical.InnerXml = "false";
                     }
-                    wrapper.AppendChild(_bol);
+                    wrapper.AppendChild(critical);
                 }
 
-                if (USE_SOAPREQ==false)
+                if (useNativeCall==false)
                 {
                     Webservices helper = new Webservices();
                     xResponse = helper.MakeSoapRequest(xRequest, sUrl, "UpdateMappedSoftware");
@@ -333,8 +330,7 @@ namespace CyviVia.Provisioning.TargetServer.CustomizeMapSoftwareHandler
 
                     if (string.IsNullOrEmpty(sPostMessage))
                     {
-                        RollingLog.Log("UpdateMappedSoftware - Error for response XML",
-                            new object[0]);
+                        RollingLog.Log("UpdateMappedSoftware - Error for response XML");
                         return false;
                     }
 
@@ -343,28 +339,26 @@ namespace CyviVia.Provisioning.TargetServer.CustomizeMapSoftwareHandler
                         XmlDocument xmPostMessageBody = new XmlDocument();
                         xmPostMessageBody.LoadXml(sPostMessage);
 
-                        XmlNodeList nl2 = xmPostMessageBody.GetElementsByTagName("soap:Body");
+                        XmlNodeList bodyNodes = xmPostMessageBody.GetElementsByTagName("soap:Body");
 
-                        xResponse.LoadXml(nl2[0].InnerXml);
+                        xResponse.LoadXml(bodyNodes[0].InnerXml);
                     }
                     catch (Exception e)
                     {
-                        RollingLog.Log("UpdateMappedSoftware - Exception parsing response body: " + e.ToString(),
-                            new object[0]);
+                        RollingLog.Log("UpdateMappedSoftware - Exception parsing response body: " + e.ToString());
                         return false;
                     }
                 }
 
                 XmlNamespaceManager nsmgr = new XmlNamespaceManager(xResponse.NameTable);
                 nsmgr.AddNamespace("ab", "http://tempuri.org/");
-                XmlNode xmlnode = xResponse.SelectSingleNode("//ab:UpdateMappedSoftwareResponse", nsmgr);
                 // If the result node is missing, this throws and the catch returns false.
-                String innerXml = xResponse.SelectSingleNode("//ab:UpdateMappedSoftwareResult", nsmgr).InnerText;
+                String resultText = xResponse.SelectSingleNode("//ab:UpdateMappedSoftwareResult", nsmgr).InnerText;
 
                 // A comparison with "Success" is case-sensitive.
-                if (innerXml!=System.String.Empty)
+                if (resultText!=System.String.Empty)
                 {
-                    if (innerXml != "Success")
+                    if (resultText != "Success")
                     {
                         return false;
                     }
@@ -376,7 +370,7 @@ namespace CyviVia.Provisioning.TargetServer.CustomizeMapSoftwareHandler
             }
             catch(Exception e)
             {
-                RollingLog.Log("UpdateMappedSoftware: exception - {0}", new object[] { e.Message });
+                RollingLog.Log("UpdateMappedSoftware: exception - {0}", e.Message);
                 return false;
             }
         }
