@@ -14,8 +14,8 @@ namespace IxneVo
     /// </summary>
     public class ApplicationHost : HwndHost
     {
-        nint hwndApplication;
-        nint hwndHost;
+        IntPtr hwndApplication;
+        IntPtr hwndHost;
         int hostHeight;
         int hostWidth;
         HostParams _Params;
@@ -46,7 +46,7 @@ namespace IxneVo
             Visibility = System.Windows.Visibility.Hidden;
         }
 
-        public nint hwndApp
+        public IntPtr hwndApp
         {
             get
             {
@@ -172,7 +172,7 @@ namespace IxneVo
         /// Returns the program's main window handle, or zero if it could not start or showed no
         /// window in time.
         /// </summary>
-        protected nint LaunchApp(string strApp, string strParams)
+        protected IntPtr LaunchApp(string strApp, string strParams)
         {
             // Polls up to 1000 times at 100 ms, about 100 seconds, blocking the calling thread
             // meanwhile.
