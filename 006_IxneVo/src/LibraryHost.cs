@@ -87,7 +87,7 @@ namespace IxneVo
                 return;
 
             Type t = plugin.GetType(myParams.ClassName);
-            UIElement temp = null;
+            UIElement pluginElement = null;
             // A class the library does not hold leaves the host empty too.
             if (null == t)
                 return;
@@ -98,19 +98,19 @@ namespace IxneVo
             if (null != constructor )
             {
                 BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
-                var passable = InitalizeApplicationParameters(myParams);
-                temp = Activator.CreateInstance(t, flags, null, new object[] { passable }, null) as UIElement;
+                var jsonSettings = InitalizeApplicationParameters(myParams);
+                pluginElement = Activator.CreateInstance(t, flags, null, new object[] { jsonSettings }, null) as UIElement;
             }
             else
             {
-                temp = Activator.CreateInstance(t) as UIElement;
+                pluginElement = Activator.CreateInstance(t) as UIElement;
             }
 
             // OnLoad is looked up only for this one plugin type and is then called on every show.
             if (t.FullName == "CyviViaTaskHistoryDLL.MainGrid")
                 _onLoadInfo = t.GetMethod("OnLoad");
             
-            this.Children.Add(temp);
+            this.Children.Add(pluginElement);
         }
 
         public void ShowWindow()
