@@ -36,21 +36,21 @@ namespace IxneVo
         public static string GetString(string key)
         {
             resourceManager.IgnoreCase = true;
-            string temp;
+            string text;
             try
             {
                 // A missing key and a failed lookup both give an empty string here.
-                temp = resourceManager.GetString(key, ci);
+                text = resourceManager.GetString(key, ci);
             }
             catch
             {
-                temp = String.Empty;
+                text = String.Empty;
             }
-            if (temp == null)
+            if (text == null)
             {
-                temp = String.Empty;
+                text = String.Empty;
             }
-            return temp;
+            return text;
         }
 
         /// <summary>
@@ -60,10 +60,10 @@ namespace IxneVo
         public static string GetString(bool stripHotKey, string key)
         {
             resourceManager.IgnoreCase = true;
-            string tempName = stripHotKey ? resourceManager.GetString(key, ci)?.Replace("&", "") : resourceManager.GetString(key, ci);
-            if (tempName == null)
-                tempName = "String not found (" + key + ")";
-            return tempName;
+            string text = stripHotKey ? resourceManager.GetString(key, ci)?.Replace("&", "") : resourceManager.GetString(key, ci);
+            if (text == null)
+                text = "String not found (" + key + ")";
+            return text;
         }
 
 
@@ -72,12 +72,12 @@ namespace IxneVo
             resourceManager.IgnoreCase = true;
             // Uses the thread's UI culture, not the registry culture, and falls back to the key
             // itself.
-            string tempName = resourceManager.GetString(key);
-            if (tempName == null)
+            string text = resourceManager.GetString(key);
+            if (text == null)
             {
-                tempName = key;
+                text = key;
             }
-            return tempName;
+            return text;
         }
 
         /// <summary>
