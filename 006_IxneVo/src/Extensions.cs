@@ -86,13 +86,13 @@ namespace IxneVo
         {
             try
             {
-                System.Windows.Media.ImageBrush image = new System.Windows.Media.ImageBrush();
+                System.Windows.Media.ImageBrush brush = new System.Windows.Media.ImageBrush();
                 Image imageObject = new Image();
                 imageObject.Source = new BitmapImage(new Uri(s));
 
-                image.ImageSource = imageObject.Source;
+                brush.ImageSource = imageObject.Source;
 
-                return image;
+                return brush;
             }
             catch (Exception)
             {
