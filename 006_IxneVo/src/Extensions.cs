@@ -69,8 +69,7 @@ namespace IxneVo
             try
             {
                 System.Windows.Media.ImageSourceConverter imageConverter = new System.Windows.Media.ImageSourceConverter();
-                object imageObject = imageConverter.ConvertFromString(s);
-                return imageObject as System.Windows.Media.ImageSource;
+                return imageConverter.ConvertFromString(s) as System.Windows.Media.ImageSource;
             }
             catch (Exception)
             {
