@@ -559,13 +559,13 @@ public class Rc_Gui_Ipc
             {
                 RollingLog.Log("Enabling all borders.");
                 allMonitors = true;
-                foreach (System.Windows.Forms.Screen er in System.Windows.Forms.Screen.AllScreens)
+                foreach (System.Windows.Forms.Screen screen in System.Windows.Forms.Screen.AllScreens)
                 {
-                    monitor = parseDisplayID(er.DeviceName);
+                    monitor = parseDisplayID(screen.DeviceName);
                     BorderWindow currentBorder = borders.Find(x => x.nativeDisplayID == monitor);
                     if (currentBorder == null)
                     {
-                        currentBorder = new BorderWindow(er);
+                        currentBorder = new BorderWindow(screen);
                         // The window is set hidden before Show so it is created and added without
                         // flashing, then made visible once its record state is set.
                         currentBorder.Visibility = System.Windows.Visibility.Hidden;
@@ -580,16 +580,16 @@ public class Rc_Gui_Ipc
             }
             else
             {
-                foreach (System.Windows.Forms.Screen er in System.Windows.Forms.Screen.AllScreens)
+                foreach (System.Windows.Forms.Screen screen in System.Windows.Forms.Screen.AllScreens)
                 {
                     // allMonitors is always false in this branch, so only the screen whose id
                     // equals monitor matches.
-                    if (monitor == parseDisplayID(er.DeviceName) | allMonitors == true)
+                    if (monitor == parseDisplayID(screen.DeviceName) | allMonitors == true)
                     {
                         BorderWindow currentBorder = borders.Find(x => x.nativeDisplayID == monitor);
                         if (currentBorder == null)
                         {
-                            currentBorder = new BorderWindow(er);
+                            currentBorder = new BorderWindow(screen);
                             currentBorder.Visibility = System.Windows.Visibility.Hidden;
                             currentBorder.Hide();
                             currentBorder.nativeDisplayID = monitor;
@@ -608,9 +608,9 @@ public class Rc_Gui_Ipc
             String monitor;
             Boolean dummyBool = false;
             ParseShowBorderParameters(Parameter, out monitor, out dummyBool);
-            foreach (System.Windows.Forms.Screen er in System.Windows.Forms.Screen.AllScreens)
+            foreach (System.Windows.Forms.Screen screen in System.Windows.Forms.Screen.AllScreens)
             {
-                if (monitor == parseDisplayID(er.DeviceName))
+                if (monitor == parseDisplayID(screen.DeviceName))
                 {
                     BorderWindow currentBorder = borders.Find(x => x.nativeDisplayID == monitor);
                     if (currentBorder != null)
@@ -857,28 +857,28 @@ public class Rc_Gui_Ipc
     {
         // The terminate request is sent before Shutdown, because Shutdown closes the socket.
         SendMessage(BuildServerCommand(TAG_UI_TERMINATE, "true"));
-        foreach (BorderWindow ident in borders)
+        foreach (BorderWindow border in borders)
         {
-            ident.Close();
+            border.Close();
         }
         Shutdown();
     }
 
     public void ResetBorder()
     {
-        foreach (BorderWindow ident in borders)
+        foreach (BorderWindow border in borders)
         {
-            ident.Close();
+            border.Close();
         }
         // Every screen gets a new border that has no display id, so show_border and hide_border,
         // which search by id, do not find these windows.
         borders.Clear();
 
-        foreach (System.Windows.Forms.Screen myS in System.Windows.Forms.Screen.AllScreens)
+        foreach (System.Windows.Forms.Screen screen in System.Windows.Forms.Screen.AllScreens)
         {
-            BorderWindow tempBorder = new BorderWindow(myS);
-            borders.Add(tempBorder);
-            tempBorder.Show();
+            BorderWindow border = new BorderWindow(screen);
+            borders.Add(border);
+            border.Show();
         }
     }
 
@@ -931,11 +931,11 @@ public class Rc_Gui_Ipc
             }
             askIdentifierWindow = null;
         }
-        foreach (BorderWindow ident in borders)
+        foreach (BorderWindow border in borders)
         {
-            if (ident != null && ident.IsVisible)
+            if (border != null && border.IsVisible)
             {
-                ident.Close();
+                border.Close();
             }
         }
         borders.Clear();
