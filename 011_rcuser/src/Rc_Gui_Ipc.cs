@@ -477,22 +477,22 @@ public class Rc_Gui_Ipc
             RollingLog.Log("Received command to make UI visible.");
             WindowsNotifications win10Notice = new WindowsNotifications(this);
 
-            string ssuid; string prompt; int timeout; string customext;
+            string user; string prompt; int timeout; string customMessage;
             // Parse failures are not checked here; the window or notification then opens with
             // empty text and a zero timeout.
-            ParseShowUIParameters(Parameter, out ssuid, out prompt, out timeout, out customext);
+            ParseShowUIParameters(Parameter, out user, out prompt, out timeout, out customMessage);
 
             if (win10Notice.Win10NotificationsCapable())
             {
-                win10Notice.ShowUiNotification(ssuid, prompt, timeout, customext);
+                win10Notice.ShowUiNotification(user, prompt, timeout, customMessage);
             }
             else
             {
                 permWindow = new PermissionRequired();
-                permWindow.User = ssuid;
+                permWindow.User = user;
                 permWindow.Timeout = timeout;
                 permWindow.MessageKey = prompt;
-                permWindow.CustomMessage = customext;
+                permWindow.CustomMessage = customMessage;
                 permWindow.Closing += new CancelEventHandler(this.PermWindowClosing);
                 permWindow.Show();
             }
