@@ -113,7 +113,6 @@ public class Rc_Gui_Ipc
         }
         String hostOrIp = "127.0.0.1";
         RollingLog.Log("Setting connection socket on: {0}:{1}", hostOrIp, portNum);
-        String path = RollingLog.LogPath;
         try
         {
             m_Socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
