@@ -122,8 +122,7 @@ public class Rc_Gui_Ipc
 
             // The helper announces itself first and then expects an "ack" command; up to ten polls
             // half a second apart give the service about five seconds to answer.
-            String response = BuildResponse(RESPONSE_STARTED, "true");
-            SendMessage(response);
+            SendMessage(BuildResponse(RESPONSE_STARTED, "true"));
             Boolean isAcked = false;
             //Wait for an Acknowledgement.
             for (int i = 0; i < 10; i++)
@@ -655,9 +654,7 @@ public class Rc_Gui_Ipc
             RollingLog.Log("Received command to set exit: {0}.", Parameter);
 
             //Maintain ABI Backwards Compatibility send back IsClosed as command.
-            String response = BuildResponse(TAG_ISCLOSED, "true");
-
-            SendMessage(response);
+            SendMessage(BuildResponse(TAG_ISCLOSED, "true"));
 
             Shutdown();
 
@@ -666,9 +663,7 @@ public class Rc_Gui_Ipc
         {
             //Maintain ABI Backwards Compatibility send back IsClosed as command.
 
-            String response = BuildResponse(Command, "OK");
-
-            SendMessage(response);
+            SendMessage(BuildResponse(Command, "OK"));
         }
         else if ("test" == Command)
         {
@@ -769,9 +764,7 @@ public class Rc_Gui_Ipc
         XmlElement el = CreateElement(xmlDoc, Command, Status);
         eltop.AppendChild(el);
 
-        String returnDoc = xmlDoc.OuterXml;
-
-        return returnDoc;
+        return xmlDoc.OuterXml;
     }
 
     private String BuildServerCommand(String Command, String Status)
@@ -786,8 +779,7 @@ public class Rc_Gui_Ipc
         XmlElement el = CreateElement(xmlDoc, Command, Status);
         eltop.AppendChild(el);
 
-        String returnDoc = xmlDoc.OuterXml;
-        return returnDoc;
+        return xmlDoc.OuterXml;
     }
 
     private void PermWindowClosing(object sender, CancelEventArgs e)
