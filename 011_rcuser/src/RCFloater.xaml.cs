@@ -57,8 +57,7 @@ namespace rcuser
             this.Left = workingArea.Right - this.Width;
             this.Top = workingArea.Bottom - this.Height;
 
-            IntPtr Hicon = Properties.Resources.quamenia_logo.GetHicon();
-            DestroyIcon(Hicon);
+            DestroyIcon(Properties.Resources.quamenia_logo.GetHicon());
             System.Drawing.Bitmap bitmapImage = Properties.Resources.logo;
             MemoryStream ms = new MemoryStream();
             bitmapImage.Save(ms, System.Drawing.Imaging.ImageFormat.Bmp);
@@ -83,8 +82,7 @@ namespace rcuser
             this.Left = workingArea.Right - this.Width;
             this.Top = workingArea.Bottom - this.Height;
 
-            IntPtr Hicon = Properties.Resources.quamenia_logo.GetHicon();
-            DestroyIcon(Hicon);
+            DestroyIcon(Properties.Resources.quamenia_logo.GetHicon());
             System.Drawing.Bitmap bitmapImage = Properties.Resources.logo;
             MemoryStream ms = new MemoryStream();
             bitmapImage.Save(ms, System.Drawing.Imaging.ImageFormat.Bmp);
