@@ -69,8 +69,7 @@ namespace IxneVo
             try
             {
                 System.Windows.Media.ImageSourceConverter imageConverter = new System.Windows.Media.ImageSourceConverter();
-                object imageObject = imageConverter.ConvertFromString(s);
-                return imageObject as System.Windows.Media.ImageSource;
+                return imageConverter.ConvertFromString(s) as System.Windows.Media.ImageSource;
             }
             catch (Exception)
             {
@@ -86,13 +85,13 @@ namespace IxneVo
         {
             try
             {
-                System.Windows.Media.ImageBrush image = new System.Windows.Media.ImageBrush();
+                System.Windows.Media.ImageBrush brush = new System.Windows.Media.ImageBrush();
                 Image imageObject = new Image();
                 imageObject.Source = new BitmapImage(new Uri(s));
 
-                image.ImageSource = imageObject.Source;
+                brush.ImageSource = imageObject.Source;
 
-                return image;
+                return brush;
             }
             catch (Exception)
             {

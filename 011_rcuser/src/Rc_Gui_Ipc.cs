@@ -113,7 +113,6 @@ public class Rc_Gui_Ipc
         }
         String hostOrIp = "127.0.0.1";
         RollingLog.Log("Setting connection socket on: {0}:{1}", hostOrIp, portNum);
-        String path = RollingLog.LogPath;
         try
         {
             m_Socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
@@ -123,8 +122,7 @@ public class Rc_Gui_Ipc
 
             // The helper announces itself first and then expects an "ack" command; up to ten polls
             // half a second apart give the service about five seconds to answer.
-            String response = BuildResponse(RESPONSE_STARTED, "true");
-            SendMessage(response);
+            SendMessage(BuildResponse(RESPONSE_STARTED, "true"));
             Boolean isAcked = false;
             //Wait for an Acknowledgement.
             for (int i = 0; i < 10; i++)
@@ -477,22 +475,22 @@ public class Rc_Gui_Ipc
             RollingLog.Log("Received command to make UI visible.");
             WindowsNotifications win10Notice = new WindowsNotifications(this);
 
-            string ssuid; string prompt; int timeout; string customext;
+            string user; string prompt; int timeout; string customMessage;
             // Parse failures are not checked here; the window or notification then opens with
             // empty text and a zero timeout.
-            ParseShowUIParameters(Parameter, out ssuid, out prompt, out timeout, out customext);
+            ParseShowUIParameters(Parameter, out user, out prompt, out timeout, out customMessage);
 
             if (win10Notice.Win10NotificationsCapable())
             {
-                win10Notice.ShowUiNotification(ssuid, prompt, timeout, customext);
+                win10Notice.ShowUiNotification(user, prompt, timeout, customMessage);
             }
             else
             {
                 permWindow = new PermissionRequired();
-                permWindow.User = ssuid;
+                permWindow.User = user;
                 permWindow.Timeout = timeout;
                 permWindow.MessageKey = prompt;
-                permWindow.CustomMessage = customext;
+                permWindow.CustomMessage = customMessage;
                 permWindow.Closing += new CancelEventHandler(this.PermWindowClosing);
                 permWindow.Show();
             }
@@ -559,13 +557,13 @@ public class Rc_Gui_Ipc
             {
                 RollingLog.Log("Enabling all borders.");
                 allMonitors = true;
-                foreach (System.Windows.Forms.Screen er in System.Windows.Forms.Screen.AllScreens)
+                foreach (System.Windows.Forms.Screen screen in System.Windows.Forms.Screen.AllScreens)
                 {
-                    monitor = parseDisplayID(er.DeviceName);
+                    monitor = parseDisplayID(screen.DeviceName);
                     BorderWindow currentBorder = borders.Find(x => x.nativeDisplayID == monitor);
                     if (currentBorder == null)
                     {
-                        currentBorder = new BorderWindow(er);
+                        currentBorder = new BorderWindow(screen);
                         // The window is set hidden before Show so it is created and added without
                         // flashing, then made visible once its record state is set.
                         currentBorder.Visibility = System.Windows.Visibility.Hidden;
@@ -580,16 +578,16 @@ public class Rc_Gui_Ipc
             }
             else
             {
-                foreach (System.Windows.Forms.Screen er in System.Windows.Forms.Screen.AllScreens)
+                foreach (System.Windows.Forms.Screen screen in System.Windows.Forms.Screen.AllScreens)
                 {
                     // allMonitors is always false in this branch, so only the screen whose id
                     // equals monitor matches.
-                    if (monitor == parseDisplayID(er.DeviceName) | allMonitors == true)
+                    if (monitor == parseDisplayID(screen.DeviceName) | allMonitors == true)
                     {
                         BorderWindow currentBorder = borders.Find(x => x.nativeDisplayID == monitor);
                         if (currentBorder == null)
                         {
-                            currentBorder = new BorderWindow(er);
+                            currentBorder = new BorderWindow(screen);
                             currentBorder.Visibility = System.Windows.Visibility.Hidden;
                             currentBorder.Hide();
                             currentBorder.nativeDisplayID = monitor;
@@ -608,9 +606,9 @@ public class Rc_Gui_Ipc
             String monitor;
             Boolean dummyBool = false;
             ParseShowBorderParameters(Parameter, out monitor, out dummyBool);
-            foreach (System.Windows.Forms.Screen er in System.Windows.Forms.Screen.AllScreens)
+            foreach (System.Windows.Forms.Screen screen in System.Windows.Forms.Screen.AllScreens)
             {
-                if (monitor == parseDisplayID(er.DeviceName))
+                if (monitor == parseDisplayID(screen.DeviceName))
                 {
                     BorderWindow currentBorder = borders.Find(x => x.nativeDisplayID == monitor);
                     if (currentBorder != null)
@@ -656,9 +654,7 @@ public class Rc_Gui_Ipc
             RollingLog.Log("Received command to set exit: {0}.", Parameter);
 
             //Maintain ABI Backwards Compatibility send back IsClosed as command.
-            String response = BuildResponse(TAG_ISCLOSED, "true");
-
-            SendMessage(response);
+            SendMessage(BuildResponse(TAG_ISCLOSED, "true"));
 
             Shutdown();
 
@@ -667,9 +663,7 @@ public class Rc_Gui_Ipc
         {
             //Maintain ABI Backwards Compatibility send back IsClosed as command.
 
-            String response = BuildResponse(Command, "OK");
-
-            SendMessage(response);
+            SendMessage(BuildResponse(Command, "OK"));
         }
         else if ("test" == Command)
         {
@@ -770,9 +764,7 @@ public class Rc_Gui_Ipc
         XmlElement el = CreateElement(xmlDoc, Command, Status);
         eltop.AppendChild(el);
 
-        String returnDoc = xmlDoc.OuterXml;
-
-        return returnDoc;
+        return xmlDoc.OuterXml;
     }
 
     private String BuildServerCommand(String Command, String Status)
@@ -787,8 +779,7 @@ public class Rc_Gui_Ipc
         XmlElement el = CreateElement(xmlDoc, Command, Status);
         eltop.AppendChild(el);
 
-        String returnDoc = xmlDoc.OuterXml;
-        return returnDoc;
+        return xmlDoc.OuterXml;
     }
 
     private void PermWindowClosing(object sender, CancelEventArgs e)
@@ -857,28 +848,28 @@ public class Rc_Gui_Ipc
     {
         // The terminate request is sent before Shutdown, because Shutdown closes the socket.
         SendMessage(BuildServerCommand(TAG_UI_TERMINATE, "true"));
-        foreach (BorderWindow ident in borders)
+        foreach (BorderWindow border in borders)
         {
-            ident.Close();
+            border.Close();
         }
         Shutdown();
     }
 
     public void ResetBorder()
     {
-        foreach (BorderWindow ident in borders)
+        foreach (BorderWindow border in borders)
         {
-            ident.Close();
+            border.Close();
         }
         // Every screen gets a new border that has no display id, so show_border and hide_border,
         // which search by id, do not find these windows.
         borders.Clear();
 
-        foreach (System.Windows.Forms.Screen myS in System.Windows.Forms.Screen.AllScreens)
+        foreach (System.Windows.Forms.Screen screen in System.Windows.Forms.Screen.AllScreens)
         {
-            BorderWindow tempBorder = new BorderWindow(myS);
-            borders.Add(tempBorder);
-            tempBorder.Show();
+            BorderWindow border = new BorderWindow(screen);
+            borders.Add(border);
+            border.Show();
         }
     }
 
@@ -931,11 +922,11 @@ public class Rc_Gui_Ipc
             }
             askIdentifierWindow = null;
         }
-        foreach (BorderWindow ident in borders)
+        foreach (BorderWindow border in borders)
         {
-            if (ident != null && ident.IsVisible)
+            if (border != null && border.IsVisible)
             {
-                ident.Close();
+                border.Close();
             }
         }
         borders.Clear();
