@@ -171,11 +171,11 @@ namespace CyviVia.Provisioning.TargetServer.CompareVariableHandler
         {
             CyviVia.ClientRollingLog.RollingLog.LogPath = ".\\";
             CyviVia.ClientRollingLog.RollingLog.Log("Starting Compare Variable Handler");
-            bool useOldName = false;
-            bool preWin10 = false;
+            bool bRenamedX86File = false;
+            bool bRenamedProxyhostLib = false;
             // Renamed before the first call into ProxyhostLibWrapper.dll. The result and out flag
             // are both needed to restore it after Run returns.
-            preWin10 = ProvisionHandlerLibrary.CSharpHelper.RenameProxyhostLibWrapper("CompareVariableHandler", out useOldName);
+            bRenamedProxyhostLib = ProvisionHandlerLibrary.CSharpHelper.RenameProxyhostLibWrapper("CompareVariableHandler", out bRenamedX86File);
             ProvisionAppContext context = new ProvisionAppContext();
 
             useCommandLine = false;
@@ -188,7 +188,7 @@ namespace CyviVia.Provisioning.TargetServer.CompareVariableHandler
             Application.Idle += StartForm;
             Application.SetCompatibleTextRenderingDefault(false);
             Application.Run(context);
-            ProvisionHandlerLibrary.CSharpHelper.RestoreProxyhostLibWrapper("CompareVariableHandler", useOldName, preWin10);
+            ProvisionHandlerLibrary.CSharpHelper.RestoreProxyhostLibWrapper("CompareVariableHandler", bRenamedX86File, bRenamedProxyhostLib);
         }
         #endregion
     }
